@@ -1,0 +1,9 @@
+namespace ResourceRadar.AiProviders.Codex;
+
+internal readonly record struct CodexRateLimitWindowData(
+    double? UsedPercent,
+    DateTime? ResetsAtUtc,
+    int? WindowMinutes)
+{
+    public bool HasUsageData => UsedPercent.HasValue;
+}

@@ -1,0 +1,3 @@
+namespace ResourceRadar.Hardware;
+
+internal readonly record struct CpuTemperatureCandidate(string Name, float TemperatureC);

@@ -1,0 +1,7 @@
+namespace ResourceRadar;
+
+internal readonly record struct CodexRefreshCheckpointEvent(
+    CodexRefreshCheckpoint Checkpoint,
+    DateTime TimestampUtc,
+    int ManagedThreadId,
+    bool OnDispatcherThread);

@@ -1,0 +1,9 @@
+namespace ResourceRadar.AiProviders.Codex;
+
+internal sealed class CodexJsonRpcStdioChannelFactory : ICodexJsonRpcChannelFactory
+{
+    public ICodexJsonRpcChannel Create(ICodexAppServerProcess process)
+    {
+        return new CodexJsonRpcStdioChannel(process);
+    }
+}

@@ -1,0 +1,3 @@
+namespace ResourceRadar.Collectors;
+
+internal readonly record struct RamMetrics(float UsagePercent, float UsedGB, float TotalGB);

@@ -1,0 +1,10 @@
+using ResourceRadar.Hardware;
+
+namespace ResourceRadar.Diagnostics;
+
+internal enum DiagnosticsEventLevel
+{
+    Info,
+    Warning,
+    Error,
+}

@@ -1,0 +1,6 @@
+namespace ResourceRadar.Diagnostics;
+
+internal interface IDiagnosticsClock
+{
+    DateTime UtcNow { get; }
+}

@@ -1,0 +1,8 @@
+namespace ResourceRadar.Hardware;
+
+internal enum CpuVendor
+{
+    Unknown,
+    Intel,
+    Amd,
+}

@@ -1,0 +1,8 @@
+namespace ResourceRadar.Hardware;
+
+public enum PreferredGpuPolicy
+{
+    AutoDedicated,
+    AutoDynamic,
+    Pinned,
+}

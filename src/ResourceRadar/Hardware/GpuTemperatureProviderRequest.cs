@@ -1,0 +1,5 @@
+namespace ResourceRadar.Hardware;
+
+internal readonly record struct GpuTemperatureProviderRequest(
+    SelectedGpuIdentity SelectedGpu,
+    DateTime CapturedAtUtc);

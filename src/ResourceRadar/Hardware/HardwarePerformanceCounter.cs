@@ -1,0 +1,6 @@
+namespace ResourceRadar.Hardware;
+
+internal delegate IHardwarePerformanceCounter HardwarePerformanceCounterFactory(
+    string categoryName,
+    string counterName,
+    string instanceName);

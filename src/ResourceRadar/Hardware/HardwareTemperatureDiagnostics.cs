@@ -1,0 +1,8 @@
+namespace ResourceRadar.Hardware;
+
+internal enum HardwareTemperatureMetricKind
+{
+    Unknown,
+    CpuTemperature,
+    GpuTemperature,
+}

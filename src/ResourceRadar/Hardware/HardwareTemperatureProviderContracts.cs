@@ -1,0 +1,10 @@
+namespace ResourceRadar.Hardware;
+
+public enum HardwareTemperatureProviderKind
+{
+    Unknown,
+    LibreHardwareMonitor,
+    NvidiaNvml,
+    AmdAdlx,
+    IntelLevelZeroSysman,
+}

@@ -1,0 +1,7 @@
+namespace ResourceRadar.Hardware;
+
+public enum HardwareTemperatureSensorSelectionMode
+{
+    Auto,
+    Manual,
+}

@@ -1,0 +1,10 @@
+namespace ResourceRadar.Hardware;
+
+internal enum HardwareTemperatureSensorCacheState
+{
+    Unknown,
+    Current,
+    Cached,
+    Stale,
+    Missing,
+}

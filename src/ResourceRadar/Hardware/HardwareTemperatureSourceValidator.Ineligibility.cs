@@ -1,0 +1,9 @@
+namespace ResourceRadar.Hardware;
+
+public enum HardwareTemperatureRejectReason
+{
+    None,
+    InvalidValue,
+    UnsupportedDomain,
+    AmbiguousDomain,
+}

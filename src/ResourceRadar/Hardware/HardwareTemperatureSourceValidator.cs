@@ -1,0 +1,12 @@
+namespace ResourceRadar.Hardware;
+
+internal enum HardwareTemperatureSensorValueState
+{
+    Unknown,
+    CurrentValid,
+    MissingValue,
+    NullValue,
+    InvalidValue,
+    StaleValue,
+    SensorMissing,
+}

@@ -1,0 +1,6 @@
+namespace ResourceRadar.Hardware;
+
+internal interface INvidiaNvmlTemperatureNativeLoader
+{
+    NvidiaNvmlTemperatureLoadResult Load();
+}

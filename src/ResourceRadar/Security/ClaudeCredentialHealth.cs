@@ -1,0 +1,12 @@
+namespace ResourceRadar.Security;
+
+public enum ClaudeCredentialStatusKind
+{
+    None,
+    ClaudeCodeTokenValid,
+    ClaudeCodeTokenExpired,
+    ClaudeCodeTokenMissingScope,
+    ClaudeCodeTokenRejected,
+    CredentialsFileCorrupt,
+    CredentialsFilePermissionDenied,
+}

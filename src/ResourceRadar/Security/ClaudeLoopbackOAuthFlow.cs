@@ -1,0 +1,9 @@
+using System.Security.Cryptography;
+
+namespace ResourceRadar.Security;
+
+public enum OAuthFlowFailureKind
+{
+    None,
+    BillingStatus,
+}

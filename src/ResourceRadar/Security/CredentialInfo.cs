@@ -1,0 +1,10 @@
+using System.Text.Json;
+
+namespace ResourceRadar.Security;
+
+public enum CredentialSource
+{
+    None,
+    ClaudeCodeFile,
+    Cache,
+}

@@ -1,0 +1,11 @@
+using ResourceRadar.Hardware;
+
+namespace ResourceRadar.SettingsUi;
+
+internal enum SettingsTemperatureSensorOptionKind
+{
+    Sensor,
+    Loading,
+    Fallback,
+    MissingSavedSelection,
+}

@@ -1,0 +1,3 @@
+namespace ResourceRadar.Toolbar;
+
+internal readonly record struct ScaledValue(string Value, string Unit);
