@@ -7,8 +7,6 @@ using System.Runtime.InteropServices;
 using System.Net.NetworkInformation;
 using ResourceRadar.Diagnostics;
 using ResourceRadar.Hardware;
-using ResourceRadar.Networking;
-using ResourceRadar.Processes;
 
 namespace ResourceRadar
 {

@@ -9,7 +9,6 @@ using Forms = System.Windows.Forms;
 using ResourceRadar.AiProviders;
 using ResourceRadar.AiProviders.Claude;
 using ResourceRadar.AiProviders.Codex;
-using ResourceRadar.Platform;
 using ResourceRadar.Security;
 
 namespace ResourceRadar;

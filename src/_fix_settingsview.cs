@@ -1024,11 +1024,6 @@ namespace ResourceRadar.AiProviders.Codex
         event EventHandler<CodexUsageSnapshotAvailableEventArgs> SnapshotAvailable;
     }
 
-    internal interface ICodexUsageSnapshotSource
-    {
-        CodexUsageSnapshotSourceReadResult TryRead(CodexUsageSnapshotSourceContext context);
-    }
-
     internal interface ICodexUsageSnapshotSourceLifecycle
     {
         void Start();
@@ -1038,11 +1033,6 @@ namespace ResourceRadar.AiProviders.Codex
     internal interface ICodexUsageSnapshotSourceLiveUpdateControl
     {
         IDisposable PauseLiveUpdates();
-    }
-
-    internal interface ICodexUsageSnapshotSourceProvider
-    {
-        IReadOnlyList<ICodexUsageSnapshotSource> GetSources();
     }
 
     internal interface ICodexUsageSnapshotSourceUpdateNotifier

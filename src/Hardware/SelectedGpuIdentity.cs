@@ -4,6 +4,10 @@ public readonly record struct SelectedGpuIdentity
 {
     public static SelectedGpuIdentity Empty { get; } = new();
 
+    public SelectedGpuIdentity()
+    {
+    }
+
     public WindowsGpuAdapterKey AdapterKey { get; init; } = WindowsGpuAdapterKey.Empty;
 
     public WindowsGpuAdapterId PersistedAdapterId { get; init; } = WindowsGpuAdapterId.Empty;

@@ -1,6 +1,4 @@
-using ResourceRadar.AiProviders.ClaudeAi;
 using ResourceRadar.AiProviders.Codex;
-using ResourceRadar.AiProviders.Gemini;
 using ResourceRadar.Toolbar;
 using System;
 using System.IO;

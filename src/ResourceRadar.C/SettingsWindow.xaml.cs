@@ -1,5 +1,4 @@
 using ResourceRadar.AiProviders.Claude;
-using ResourceRadar.Configuration;
 using ResourceRadar.Security;
 using Microsoft.Win32;
 using System.Security;

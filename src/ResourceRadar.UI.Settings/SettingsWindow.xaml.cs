@@ -12,10 +12,7 @@ using System.Windows.Controls.Primitives;
 using Microsoft.Win32;
 using ResourceRadar.Diagnostics;
 using ResourceRadar.Hardware;
-using ResourceRadar.Network;
-using ResourceRadar.Services;
 using ResourceRadar.SettingsUi;
-using ResourceRadar.UI;
 
 namespace ResourceRadar
 {

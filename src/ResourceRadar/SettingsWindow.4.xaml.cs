@@ -17,7 +17,6 @@ using ResourceRadar.AiProviders;
 using ResourceRadar.AiProviders.Claude;
 using ResourceRadar.AiProviders.Codex;
 using ResourceRadar.Diagnostics;
-using ResourceRadar.Localization;
 using ResourceRadar.Security;
 using Interop = System.Windows.Interop;
 

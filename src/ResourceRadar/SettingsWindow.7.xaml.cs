@@ -3,7 +3,6 @@ using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
-using ResourceRadar.AiProviders.ClaudeCode;
 using ResourceRadar.AiProviders.Codex;
 
 namespace ResourceRadar;
@@ -189,16 +188,5 @@ public partial class SettingsWindow : Window
             ResolvedLastSuccessfulUpdateUtc = this.ResolvedLastSuccessfulUpdateUtc;
             Presentation = this.Presentation;
         }
-    }
-
-    private readonly partial record struct TemperatureSensorManualButtonPresentation : IEquatable<TemperatureSensorManualButtonPresentation>
-    {
-        public TemperatureSensorManualButtonPresentation(string Content, string ToolTipText)
-        {
-            this.Content = Content;
-            this.ToolTipText = ToolTipText;
-        }
-
-        public string Content { get; init; }
     }
 }

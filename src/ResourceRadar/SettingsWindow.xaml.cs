@@ -13,7 +13,6 @@ using System.Collections.ObjectModel;
 using System.Threading;
 using System.Threading.Tasks;
 using ResourceRadar.AiProviders.Claude;
-using ResourceRadar.AiProviders.ClaudeCli;
 using ResourceRadar.AiProviders.Codex;
 using ResourceRadar.Hardware;
 using ResourceRadar.Security;

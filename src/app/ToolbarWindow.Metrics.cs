@@ -4,9 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Shapes;
 using System.Windows.Media;
-using ResourceRadar.Application;
-using ResourceRadar.Helpers;
-using ResourceRadar.Monitoring;
 using ResourceRadar.Toolbar;
 
 namespace ResourceRadar;

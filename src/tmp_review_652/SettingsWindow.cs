@@ -25,15 +25,10 @@ using ResourceRadar.AiProviders.Claude;
 using ResourceRadar.AiProviders.Codex;
 using ResourceRadar.Compatibility;
 using ResourceRadar.Diagnostics;
-using ResourceRadar.HoverDetails;
 using ResourceRadar.Hardware;
-using ResourceRadar.Presentation;
 using ResourceRadar.SettingsUi;
 using ResourceRadar.Security;
-using ResourceRadar.LiquidDock;
 using ResourceRadar.Toolbar;
-using ResourceRadar.Updates;
-using ResourceRadar.Workflow;
 using WinForms = System.Windows.Forms;
 
 namespace ResourceRadar;

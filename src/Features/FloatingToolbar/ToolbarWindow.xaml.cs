@@ -15,8 +15,6 @@ using DrawingFont = System.Drawing.Font;
 using DrawingPen = System.Drawing.Pen;
 using DrawingPoint = System.Drawing.Point;
 using ResourceRadar.Compatibility;
-using ResourceRadar.Core;
-using ResourceRadar.Runtime.Performance;
 using ResourceRadar.Toolbar;
 using ResourceRadar.Tray;
 

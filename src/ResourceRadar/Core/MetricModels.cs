@@ -2,16 +2,6 @@ using ResourceRadar.Hardware;
 
 namespace ResourceRadar;
 
-public enum GpuTemperatureUnavailableReason
-{
-    NotByReason = 0,
-    NoSelectedGpu,
-    SourceSelectionRequired,
-    WaitingForIntegratedProxy,
-    SelectedGpuChanged,
-    SharedProxyRestricted
-}
-
 public readonly record struct MetricSnapshot(
     float CpuUsage,
     CpuMetricMode ActiveCpuMode,

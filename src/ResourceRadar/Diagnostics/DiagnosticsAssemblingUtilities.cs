@@ -1,10 +1,5 @@
 using System.Windows;
-using ResourceRadar.Codex;
-using ResourceRadar.Configuration;
 using ResourceRadar.Diagnostics;
-using ResourceRadar.Logging;
-using ResourceRadar.Monitoring;
-using ResourceRadar.Monitoring.Ide;
 
 namespace ResourceRadar.Diagnostics;
 

@@ -7,6 +7,10 @@ public readonly record struct HardwareReadSnapshot
 {
     public static HardwareReadSnapshot Empty { get; } = new();
 
+    public HardwareReadSnapshot()
+    {
+    }
+
     public string CpuName { get; init; } = string.Empty;
 
     /// <summary>CPU temperature in °C; null when unavailable.</summary>

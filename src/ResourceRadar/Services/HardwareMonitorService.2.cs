@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using System.Windows.Threading;
 using ResourceRadar.Diagnostics;
 using ResourceRadar.Hardware;
-using ResourceRadar.Models;
 using Forms = System.Windows.Forms;
 
 namespace ResourceRadar;

@@ -1,8 +1,6 @@
 using Forms = System.Windows.Forms;
 using LibreHardwareMonitor.Hardware;
-using ResourceRadar.Helpers;
 using ResourceRadar.Hardware;
-using ResourceRadar.Models;
 
 namespace ResourceRadar;
 

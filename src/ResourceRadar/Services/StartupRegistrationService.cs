@@ -1,6 +1,7 @@
 using System.Buffers;
 using System.ComponentModel;
 using System.Diagnostics;
+using System.IO;
 using System.Runtime.Versioning;
 using System.Windows;
 using ResourceRadar.Compatibility;

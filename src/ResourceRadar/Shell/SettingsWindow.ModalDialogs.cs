@@ -7,12 +7,9 @@ using System.Windows.Automation.Peers;
 using System.Windows.Input;
 using ResourceRadar.AiProviders.Claude;
 using ResourceRadar.AiProviders.Codex;
-using ResourceRadar.ApiSignals;
 using ResourceRadar.Compatibility;
 using ResourceRadar.Diagnostics;
-using ResourceRadar.Displays;
 using ResourceRadar.Hardware;
-using ResourceRadar.Windowing;
 
 namespace ResourceRadar
 {

@@ -23,10 +23,8 @@ using ResourceRadar.AiProviders.Claude;
 using ResourceRadar.AiProviders.Codex;
 using ResourceRadar.Diagnostics;
 using ResourceRadar.Hardware;
-using ResourceRadar.Hardware.Gpu;
 using ResourceRadar.Security;
 using ResourceRadar.SettingsUi;
-using ResourceRadar.Storage;
 
 namespace ResourceRadar;
 

@@ -1,4 +1,3 @@
-using ResourceRadar.Gpu.Selection;
 
 namespace ResourceRadar.Hardware;
 

@@ -3,45 +3,6 @@ using ResourceRadar.Toolbar;
 
 namespace ResourceRadar.Diagnostics;
 
-public readonly record struct DiagnosticsAppEnvironmentProjectionInput
-{
-    public DiagnosticsAppMetadata App { get; init; }
-
-    public DiagnosticsSystemMetadata System { get; init; }
-
-    public AppSettings? PersistedSettings { get; init; }
-
-    public AppSettings? RepresentedSettings { get; init; }
-
-    public bool ShouldSaveSettings { get; init; }
-
-    public string StartupRecovery { get; init; }
-
-    public string SettingsStateCategory { get; init; }
-
-    public string SettingsSaveHealth { get; init; }
-
-    public DiagnosticsStartupRegistrationMetadata StartupRegistration { get; init; }
-
-    public DiagnosticsLocalDataMetadata LocalData { get; init; }
-
-    public string? PreviousSessionExitState { get; init; }
-
-    public ResourceRadar.Hardware.HardwareReaderContentionCounters HardwareReaderContention { get; init; }
-        = ResourceRadar.Hardware.HardwareReaderContentionCounters.Initial;
-
-    public EnvironmentCapabilitySnapshot EnvironmentCapability { get; init; }
-        = EnvironmentCapabilitySnapshot.Initial;
-
-    public PerformanceCounterHealthSnapshot PerformanceCounterHealth { get; init; }
-        = PerformanceCounterHealthSnapshot.Initial;
-
-    public IReadOnlyList<DiagnosticsLifecycleCategory> LifecycleEntries { get; init; }
-        = Array.Empty<DiagnosticsLifecycleCategory>();
-
-    public DateTime GeneratedAtUtc { get; init; }
-}
-
 internal sealed class DiagnosticsAppEnvironmentProjector
 {
     private const string Unknown = "Unknown";

@@ -1,8 +1,9 @@
-using Diagnostics = System.Diagnostics;
 using ResourceRadar.Security;
 using System.Threading.Tasks;
 
 namespace ResourceRadar.AiProviders.Claude;
+
+using Diagnostics = System.Diagnostics;
 
 internal sealed class ClaudeAuthStatusProcess : IClaudeAuthStatusProcess
 {

@@ -1,6 +1,6 @@
-using Diagnostics = System.Diagnostics;
-
 namespace ResourceRadar.AiProviders.Claude;
+
+using Diagnostics = System.Diagnostics;
 
 internal sealed class ClaudeAuthStatusProcessRunner : IClaudeAuthStatusProcessRunner
 {

@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using Diagnostics = System.Diagnostics;
 using System.IO;
 using System.Text;
 using System.Text.Json;
@@ -8,6 +7,8 @@ using ResourceRadar.Security;
 using System.Threading.Tasks;
 
 namespace ResourceRadar.AiProviders.Claude;
+
+using Diagnostics = System.Diagnostics;
 
 /// <summary>
 /// Read-only adapter for <c>claude auth status --json</c>.

@@ -1,5 +1,3 @@
-using ResourceRadar.AiProviders.Operational;
-using ResourceRadar.Services;
 using System;
 using System.Net.Http;
 using System.Net.Http.Headers;

@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace ResourceRadar.AiProviders.Codex;
 
 internal sealed class CodexAppServerStderrDrain : IDisposable
