@@ -589,7 +589,8 @@ namespace ResourceRadar
                 if (!adapter.IsSoftware)
                 {
                     candidates.Add(new GpuSelectionCandidate(
-                        CreateWindowsSelectedGpuIdentity(adapter.AdapterKey, adapter)));
+                        CreateWindowsSelectedGpuIdentity(adapter.AdapterKey, adapter),
+                        UsagePercent: null));
                 }
             }
 

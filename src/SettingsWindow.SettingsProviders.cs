@@ -14,6 +14,16 @@ public partial class SettingsWindow
         };
     }
 
+    private static ResourceRadar.Hardware.HardwareTemperatureMetricKind ResolveTemperatureMetricKind(string metricKey)
+    {
+        return AppSettings.NormalizeMetricKey(metricKey) switch
+        {
+            "CpuTemp" => ResourceRadar.Hardware.HardwareTemperatureMetricKind.CpuTemperature,
+            "GpuTemp" => ResourceRadar.Hardware.HardwareTemperatureMetricKind.GpuTemperature,
+            _ => ResourceRadar.Hardware.HardwareTemperatureMetricKind.Unknown
+        };
+    }
+
     private static SettingsShellModalKind ResolveTemperatureSensorModalKind(ResourceRadar.Hardware.HardwareTemperatureMetricKind metricKind)
     {
         return metricKind == ResourceRadar.Hardware.HardwareTemperatureMetricKind.GpuTemperature

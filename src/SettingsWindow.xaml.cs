@@ -29,7 +29,7 @@ public partial class SettingsWindow : Window
         return string.IsNullOrWhiteSpace(value) ? string.Empty : value.Trim().ToLowerInvariant();
     }
 
-    private void UpdateClaudeTimestampTextCore(DateTime? lastCheckedUtc, DateTime? lastSuccessfulUpdateUtc, long? operationVersion)
+    private void UpdateClaudeTimestampTextCore(DateTime? lastCheckedUtc, DateTime? lastSuccessfulUpdateUtc = null, long? operationVersion = null)
     {
         if (!CanApplyClaudeOperation(operationVersion))
         {
@@ -52,7 +52,7 @@ public partial class SettingsWindow : Window
         UpdateCodexTimestampTextCore(lastCheckedUtc, lastSuccessfulUpdateUtc, operationVersion: null);
     }
 
-    private void UpdateCodexTimestampTextCore(DateTime? lastCheckedUtc, DateTime? lastSuccessfulUpdateUtc, long? operationVersion)
+    private void UpdateCodexTimestampTextCore(DateTime? lastCheckedUtc, DateTime? lastSuccessfulUpdateUtc = null, long? operationVersion = null)
     {
         if (!CanApplyCodexOperation(operationVersion))
         {
@@ -376,13 +376,13 @@ public partial class SettingsWindow : Window
             AiRefreshCredentialState.Available when presentation.Result.UsageState is AiRefreshUsageState.RateLimited &&
                                                       presentation.Result.RecommendedAction == AiRefreshRecommendedAction.WaitForBackgroundRefresh => presentation.HintText,
             AiRefreshCredentialState.Available when presentation.Result.UsageState is AiRefreshUsageState.Error &&
-                                                      presentation.Result.RecommendedAction is AiRefreshRecommendedAction.OpenDocumentation or AiRefreshRecommendedAction.SignIn => presentation.HintText,
+                                                      presentation.Result.RecommendedAction is AiRefreshRecommendedAction.OpenLocalClient or AiRefreshRecommendedAction.SignIn => presentation.HintText,
             AiRefreshCredentialState.Expired when presentation.Result.UsageState is AiRefreshUsageState.Unavailable or AiRefreshUsageState.Error &&
-                                                 presentation.Result.RecommendedAction is AiRefreshRecommendedAction.OpenDocumentation or AiRefreshRecommendedAction.SignIn => presentation.HintText,
+                                                 presentation.Result.RecommendedAction is AiRefreshRecommendedAction.OpenLocalClient or AiRefreshRecommendedAction.SignIn => presentation.HintText,
             AiRefreshCredentialState.MissingScope when presentation.Result.UsageState is AiRefreshUsageState.Unavailable or AiRefreshUsageState.Error &&
                                                        presentation.Result.RecommendedAction == AiRefreshRecommendedAction.SignIn => presentation.HintText,
             AiRefreshCredentialState.Rejected when presentation.Result.UsageState == AiRefreshUsageState.Error &&
-                                                   presentation.Result.RecommendedAction is AiRefreshRecommendedAction.OpenDocumentation or AiRefreshRecommendedAction.SignIn => presentation.HintText,
+                                                   presentation.Result.RecommendedAction is AiRefreshRecommendedAction.OpenLocalClient or AiRefreshRecommendedAction.SignIn => presentation.HintText,
             _ => null
         };
     }

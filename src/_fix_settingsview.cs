@@ -101,6 +101,8 @@ namespace ResourceRadar
         NoSupportedSource = 4,
         SharedProxyRestricted = 5,
         SourceSelectionRequired = 6,
+        ProviderUnavailable = 7,
+        NoConfiguredGpuSelection = 8,
     }
 
     internal enum HardwareTelemetryRefreshReason
@@ -186,6 +188,8 @@ namespace ResourceRadar
         Low = 1,
         Medium = 2,
         High = 3,
+        Estimated = 4,
+        Unknown = 5,
     }
 
     public enum TemperatureUnavailableReason
@@ -290,6 +294,13 @@ namespace ResourceRadar.AiProviders
         NeedsRefresh = 2,
         NeedsSignIn = 3,
         NeedsAccountAlignment = 4,
+        NotSignedIn = 5,
+        SignInRequired = 6,
+        Expired = 7,
+        MissingScope = 8,
+        Disconnected = 9,
+        NoLoginRequired = 10,
+        AccountSelectionRequired = 11,
     }
 }
 
@@ -346,6 +357,9 @@ namespace ResourceRadar.AiProviders.Claude
         BoundaryInsufficient = 27,
         BoundaryChanged = 28,
         BoundaryMismatch = 29,
+        CallerExecutableChangedBeforeStart = 30,
+        RequestBoundaryChangedBeforeStart = 31,
+        RequestBoundaryChangedAfterSuccess = 32,
     }
 
     internal enum ClaudeBrowserlessProvisioningOutcome
@@ -446,6 +460,8 @@ namespace ResourceRadar.AiProviders.Claude
         EmptyResponse = 5,
         RequestFailed = 6,
         BillingStatus = 7,
+        InvalidToken = 8,
+        Unavailable = 9,
     }
 
     internal interface IClaudeAuthStatusProcess : IDisposable
@@ -705,6 +721,16 @@ namespace ResourceRadar.AiProviders.Codex
         OAuthTokenRejected = 7,
         AuthFileCorrupt = 8,
         AuthFilePermissionDenied = 9,
+        AccountMismatch = 10,
+        NotSignedIn = 11,
+        TokenExpired = 12,
+        MissingScope = 13,
+        MissingAccountId = 14,
+        NeedsAccountAlignment = 15,
+        RateLimitRequestRejected = 16,
+        RateLimitRequestTimedOut = 17,
+        RateLimitRequestUnreachable = 18,
+        RateLimitRequestRejectedWithoutCredentialChange = 19,
     }
 
     internal enum CodexExecutableLocationSource
@@ -777,6 +803,8 @@ namespace ResourceRadar.AiProviders.Codex
         ActiveSessionFileNotFound = 6,
         ActiveSessionReadFailed = 7,
         ActiveSessionAvailable = 8,
+        AppServer = 9,
+        Unavailable = 10,
     }
 
     internal enum CodexSettingsPresentationStateKind
@@ -797,6 +825,14 @@ namespace ResourceRadar.AiProviders.Codex
         UsagePendingAccountSwitch = 13,
         UsageUnavailableNoActivity = 14,
         Connected = 15,
+        NotConnected = 16,
+        ServiceDisabled = 17,
+        UnsupportedApiKeyMode = 18,
+        TokenExpired = 19,
+        TokenRejected = 20,
+        RefreshTokenRejected = 21,
+        AccountMismatch = 22,
+        AccountIdentityUnavailable = 23,
     }
 
     internal enum CodexSettingsStatusKind
@@ -842,6 +878,8 @@ namespace ResourceRadar.AiProviders.Codex
         Watcher = 3,
         Periodic = 4,
         LifecycleRecovery = 5,
+        StartupEstablishment = 6,
+        None = 7,
     }
 
     internal interface ICodexAppServerAccountBootstrapClient

@@ -259,15 +259,15 @@ namespace ResourceRadar
             var useTaskManagerGpuUsage = ShouldUseTaskManagerGpuUsage(
                 preferredGpuPolicy: runtimePreferences.PreferredGpuPolicy,
                 hardwareTelemetry: hardwareTelemetry,
-                taskManagerGpuSelection: taskManagerGpuSelection,
-                hasTaskManagerGpuUsageReading: hasTaskManagerGpuUsageReading,
-                taskManagerGpuUsage: taskManagerGpuUsage);
+                taskManagerTelemetry: taskManagerGpuSelection,
+                taskManagerGpuUsageAvailable: hasTaskManagerGpuUsageReading,
+                taskManagerGpuUsagePercent: taskManagerGpuUsage);
             var useTaskManagerGpuIdentity = ShouldUseTaskManagerGpuIdentity(
                 preferredGpuPolicy: runtimePreferences.PreferredGpuPolicy,
                 hardwareTelemetry: hardwareTelemetry,
-                taskManagerGpuSelection: taskManagerGpuSelection,
+                taskManagerTelemetry: taskManagerGpuSelection,
                 useTaskManagerGpuUsage: useTaskManagerGpuUsage,
-                taskManagerGpuUsage: taskManagerGpuUsage);
+                taskManagerGpuUsagePercent: taskManagerGpuUsage);
             var selectedGpu = hardwareTelemetry.SelectedGpu;
             var gpuName = hardwareTelemetry.GpuName;
             if (useTaskManagerGpuIdentity)
@@ -690,7 +690,7 @@ namespace ResourceRadar
                 () => _hardwareReaderSnapshotReadOverride?.Invoke(reader, selectedGpu, allowCpuTemperatureFallback)
                     ?? reader.ReadSnapshot(selectedGpu, allowCpuTemperatureFallback),
                 out var snapshot,
-                postFailureCleanup: () => DisposeHardwareReaderIfDetached(reader))
+                operationCompleted: () => DisposeHardwareReaderIfDetached(reader))
                 ? snapshot
                 : HardwareReadSnapshot.Empty;
         }
@@ -763,26 +763,29 @@ namespace ResourceRadar
             if (providerAttempts.TryGetSelectedTemperature(out var attempt) &&
                 TryResolveGpuTemperatureSource(attempt.Provider, out var providerSource))
             {
-                var updatedHardware = hardware;
-                updatedHardware.GpuTemperatureC = attempt.TemperatureC;
-                updatedHardware.GpuTemperatureSource = providerSource;
-                updatedHardware.GpuTemperatureUnavailableReason = GpuTemperatureUnavailableReason.None;
-                updatedHardware.GpuTemperatureMetadata = TemperatureMetadata.Accepted(
-                    attempt.Provider,
-                    attempt.Domain,
-                    attempt.Confidence,
-                    attempt.IsCoarse,
-                    attempt.TimestampUtc,
-                    attempt.CandidateCount,
-                    attempt.RejectedCandidateCount,
-                    attempt.SelectionReason);
-                updatedHardware.GpuTemperatureProviderAttempts = mergedAttempts;
-                updatedHardware.SelectedGpu = providerSelectedGpu;
+                var updatedHardware = hardware with
+                {
+                    GpuTemperatureC = attempt.TemperatureC,
+                    GpuTemperatureSource = providerSource,
+                    GpuTemperatureUnavailableReason = GpuTemperatureUnavailableReason.None,
+                    GpuTemperatureMetadata = TemperatureMetadata.Accepted(
+                        attempt.Provider,
+                        attempt.Domain,
+                        attempt.Confidence,
+                        attempt.IsCoarse,
+                        attempt.TimestampUtc,
+                        attempt.CandidateCount,
+                        attempt.RejectedCandidateCount),
+                    GpuTemperatureProviderAttempts = mergedAttempts,
+                    SelectedGpu = providerSelectedGpu
+                };
                 return updatedHardware;
             }
 
-            var updatedFallbackHardware = hardware;
-            updatedFallbackHardware.GpuTemperatureProviderAttempts = mergedAttempts;
+            var updatedFallbackHardware = hardware with
+            {
+                GpuTemperatureProviderAttempts = mergedAttempts
+            };
             return updatedFallbackHardware;
         }
 

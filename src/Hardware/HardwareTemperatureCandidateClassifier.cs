@@ -82,7 +82,7 @@ internal static class HardwareTemperatureCandidateClassifier
     internal static HardwareTemperatureSelectionResult CreateLhmCpuSelectionResult(
         CpuVendor vendor,
         IReadOnlyList<CpuTemperatureCandidate> candidates,
-        bool isMotherboardFallback,
+        bool isMotherboardFallback = false,
         DateTime? timestampUtc = null)
     {
         var classifiedCandidates = new List<HardwareTemperatureCandidate>(candidates.Count);

@@ -85,4 +85,24 @@ public readonly partial record struct WindowsGpuAdapterId
     {
         return (value ?? string.Empty).Trim();
     }
+
+    private static string NormalizeDescription(string? description)
+    {
+        if (string.IsNullOrWhiteSpace(description))
+        {
+            return string.Empty;
+        }
+
+        var chars = new char[description.Length];
+        var count = 0;
+        foreach (var ch in description)
+        {
+            if (char.IsLetterOrDigit(ch))
+            {
+                chars[count++] = char.ToLowerInvariant(ch);
+            }
+        }
+
+        return new string(chars, 0, count);
+    }
 }

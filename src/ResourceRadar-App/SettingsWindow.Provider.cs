@@ -131,7 +131,7 @@ namespace ResourceRadar
                     {
                         await Task.Run(() =>
                         {
-                            alignApp.RestartCodexAppServer(force: true);
+                            alignApp.RestartCodexAppServer();
                         }).ConfigureAwait(true);
                         _codexRestartCount++;
                         if (!CanApplyCodexOperation(requestVersion)) return;
@@ -287,8 +287,8 @@ namespace ResourceRadar
         }
 
         private CodexSettingsStatusRead ReadCodexSettingsStatus(
-            CodexUsageSnapshot? usageSnapshotOverride,
-            bool includeCleanupReport)
+            CodexUsageSnapshot? usageSnapshotOverride = null,
+            bool includeCleanupReport = false)
         {
             var service = _codexService;
             var credentialStatus = _codexCredentialProvider.InspectStatus();

@@ -19,8 +19,8 @@ namespace ResourceRadar
         {
             RequestClaudeRefreshCore(
                 allowTokenRefresh: true,
-                forceBillingRecoveryValidation: true,
-                waitForFreshServiceCheckWhenQueued: false,
+                invalidateCredentialCache: true,
+                userTriggered: false,
                 origin: ClaudeRefreshOrigin.BrowserlessRecovery);
         }
 
@@ -199,7 +199,7 @@ namespace ResourceRadar
             ClaudeAutoDetectSection.IsEnabled = true;
         }
 
-        private void ApplyClaudeConnectedActionState(bool isConnected, long? operationVersion)
+        private void ApplyClaudeConnectedActionState(bool isConnected, long? operationVersion = null)
         {
             if (!CanApplyClaudeOperation(operationVersion))
             {
@@ -487,10 +487,18 @@ namespace ResourceRadar
                 snapshot.HasQuotaSummary;
             if (hasSuccessfulTimestamp)
             {
-                _lastClaudeSuccessfulDataUtc =
+                DateTime successfulDataUtc =
                     snapshot.Updated ??
                     snapshot.LastChecked ??
                     DateTime.UtcNow;
+                if (usedDirectSettingsQuotaRead)
+                {
+                    RememberClaudeDirectSuccessfulUpdateUtc(successfulDataUtc, token, credentialStatus);
+                }
+                else
+                {
+                    RememberClaudeServiceSuccessfulUpdateUtc(successfulDataUtc);
+                }
             }
 
             string statusKind = "unavailable";
@@ -529,9 +537,9 @@ namespace ResourceRadar
                         operationVersion: operationVersion);
                 }
             }
-            else if (snapshot.ErrorKind is ClaudeUsageErrorKind.InvalidToken or
+            else if (snapshot.ErrorKind is ClaudeUsageErrorKind.Forbidden or
                      ClaudeUsageErrorKind.TokenExpired or
-                     ClaudeUsageErrorKind.MissingScope)
+                     ClaudeUsageErrorKind.InsufficientScope)
             {
                 _lastClaudeDirectUsageSnapshot = default;
                 _claudeQuotaReadPathText = null;
@@ -543,7 +551,7 @@ namespace ResourceRadar
                         Kind = ClaudeCredentialStatusKind.ClaudeCodeTokenExpired
                     };
                 }
-                else if (snapshot.ErrorKind == ClaudeUsageErrorKind.InvalidToken)
+                else if (snapshot.ErrorKind == ClaudeUsageErrorKind.Forbidden)
                 {
                     rejectedStatus = rejectedStatus with
                     {
@@ -551,13 +559,13 @@ namespace ResourceRadar
                     };
                 }
 
-                if (snapshot.ErrorKind == ClaudeUsageErrorKind.MissingScope)
+                if (snapshot.ErrorKind == ClaudeUsageErrorKind.InsufficientScope)
                 {
                     statusKind = "unavailable";
                 }
                 else if (allowTokenRefresh &&
                     CanRunClaudeBrowserlessRecoveryForOrigin(credentialStatus, origin) &&
-                    snapshot.ErrorKind is ClaudeUsageErrorKind.InvalidToken or ClaudeUsageErrorKind.TokenExpired &&
+                    snapshot.ErrorKind is ClaudeUsageErrorKind.Forbidden or ClaudeUsageErrorKind.TokenExpired &&
                     await RecoverExpiredClaudeCredentialsFileWithBrowserlessProvisioningAsync(requestVersion).ConfigureAwait(true))
                 {
                     ClaudeUsageService? previousService = _claudeService;
@@ -614,6 +622,71 @@ namespace ResourceRadar
             }
         }
 
+        private string? ClaudeSettingsQuotaReadPathText =>
+            ClaudeRefreshPresentationBuilder.BuildQuotaReadPathText(_lastClaudeDirectUsageSnapshot);
+
+        private async Task<ClaudeUsageSnapshot> FetchClaudeUsageSnapshotAsync(
+            string token,
+            ClaudeQuotaReadPath quotaReadPath)
+        {
+            CancellationToken cancellationToken = _claudeSettingsWorkCts.Token;
+            _lastClaudeQuotaAttemptUtc = DateTime.UtcNow;
+            if (_claudeUsageSnapshotFetchFunc is not null)
+            {
+                return await _claudeUsageSnapshotFetchFunc(token, quotaReadPath, cancellationToken).ConfigureAwait(true);
+            }
+
+            using var client = new ClaudeUsageClient();
+            ClaudeUsageSnapshot snapshot = await client.FetchUsageAsync(token, cancellationToken).ConfigureAwait(true);
+            return snapshot with { QuotaReadPath = quotaReadPath };
+        }
+
+        private void ApplyClaudeQuotaFields(ClaudeUsageSnapshot snapshot, long? operationVersion)
+        {
+            if (!CanApplyClaudeOperation(operationVersion))
+            {
+                return;
+            }
+
+            ApplyClaudeRefreshPresentationCore(
+                ClaudeRefreshPresentationBuilder.CreateUsageSnapshot(
+                    snapshot,
+                    _claudeCredentialProvider.LastSource,
+                    _settingsService.Current.ClaudeServiceEnabled,
+                    _lastClaudeCheckUtc,
+                    GetClaudeLastSuccessfulUpdateUtc(),
+                    _claudeService?.GetBackoffUntilUtc(),
+                    _lastClaudeCredentialStatus),
+                operationVersion);
+        }
+
+        private void ApplyClaudeFactAndDetailVisibility(
+            bool factVisible,
+            string? summaryText,
+            bool detailVisible,
+            string? detailText,
+            Brush? detailForeground,
+            long? operationVersion)
+        {
+            if (!CanApplyClaudeOperation(operationVersion))
+            {
+                return;
+            }
+
+            ClaudeAiTimestampText.Visibility = factVisible ? Visibility.Visible : Visibility.Collapsed;
+            ClaudeAiTimestampText.ToolTip = summaryText;
+            ClaudeAiExpiryText.Visibility = detailVisible ? Visibility.Visible : Visibility.Collapsed;
+            if (detailText is not null)
+            {
+                ClaudeAiExpiryText.Text = detailText;
+            }
+
+            if (detailForeground is not null)
+            {
+                ClaudeAiExpiryText.Foreground = detailForeground;
+            }
+        }
+
         private async Task<(ClaudeUsageSnapshot Snapshot, bool UsedDirectSettingsQuotaRead)> WaitForServiceSnapshotWithSourceAsync(
             string token,
             long requestVersion,
@@ -639,7 +712,7 @@ namespace ResourceRadar
                     CanUseClaudeServiceSnapshot(
                         service,
                         recoveredServiceSnapshot.Value,
-                        allowTokenRejected: true))
+                        hasKnownCredential: true))
                 {
                     return (recoveredServiceSnapshot.Value, false);
                 }
@@ -647,8 +720,8 @@ namespace ResourceRadar
                 ClaudeUsageSnapshot directSnapshot = await FetchClaudeUsageSnapshotAsync(
                         token,
                         quotaReadFollowsTokenRefresh
-                            ? ClaudeQuotaReadPath.TokenRefreshRecoverySettingsRead
-                            : ClaudeQuotaReadPath.UserInitiatedOauthUsageRead)
+                            ? ClaudeQuotaReadPath.TokenRefreshFollowedByRead
+                            : ClaudeQuotaReadPath.DirectSettingsRead)
                     .ConfigureAwait(true);
                 return (
                     directSnapshot,
@@ -678,8 +751,8 @@ namespace ResourceRadar
                         ClaudeUsageSnapshot directSnapshot = await FetchClaudeUsageSnapshotAsync(
                                 token,
                                 quotaReadFollowsTokenRefresh
-                                    ? ClaudeQuotaReadPath.TokenRefreshRecoverySettingsRead
-                                    : ClaudeQuotaReadPath.UserInitiatedOauthUsageRead)
+                                    ? ClaudeQuotaReadPath.TokenRefreshFollowedByRead
+                                    : ClaudeQuotaReadPath.DirectSettingsRead)
                             .ConfigureAwait(true);
                         return (
                             directSnapshot,
@@ -693,7 +766,7 @@ namespace ResourceRadar
             if (CanUseClaudeServiceSnapshot(
                     service,
                     currentSnapshot,
-                    allowTokenRejected: true))
+                    hasKnownCredential: true))
             {
                 return (currentSnapshot, false);
             }
@@ -729,7 +802,7 @@ namespace ResourceRadar
                 if (CanUseClaudeServiceSnapshot(
                         _claudeService,
                         snapshot,
-                        allowTokenRejected: true))
+                        hasKnownCredential: true))
                 {
                     return (snapshot, false);
                 }
@@ -739,8 +812,8 @@ namespace ResourceRadar
                     ClaudeUsageSnapshot directSnapshot = await FetchClaudeUsageSnapshotAsync(
                             token,
                             quotaReadFollowsTokenRefresh
-                                ? ClaudeQuotaReadPath.TokenRefreshRecoverySettingsRead
-                                : ClaudeQuotaReadPath.UserInitiatedOauthUsageRead)
+                                ? ClaudeQuotaReadPath.TokenRefreshFollowedByRead
+                                : ClaudeQuotaReadPath.DirectSettingsRead)
                         .ConfigureAwait(true);
                     return (
                         directSnapshot,
@@ -753,8 +826,8 @@ namespace ResourceRadar
                 ClaudeUsageSnapshot directSnapshot = await FetchClaudeUsageSnapshotAsync(
                         token,
                         quotaReadFollowsTokenRefresh
-                            ? ClaudeQuotaReadPath.TokenRefreshRecoverySettingsRead
-                            : ClaudeQuotaReadPath.UserInitiatedOauthUsageRead)
+                            ? ClaudeQuotaReadPath.TokenRefreshFollowedByRead
+                            : ClaudeQuotaReadPath.DirectSettingsRead)
                     .ConfigureAwait(true);
                 return (
                     directSnapshot,
@@ -779,14 +852,14 @@ namespace ResourceRadar
         private static ClaudeUsageSnapshot CreateClaudeBackgroundRefreshFallbackSnapshot(bool pollQueued)
         {
             return new ClaudeUsageSnapshot(
-                    geminiPercentage: 0,
-                    chatGptPercentage: 0,
-                    lastChecked: null,
-                    updated: null,
-                    nextUpdate: null,
-                    isRateLimited: false,
-                    errorKind: ClaudeUsageErrorKind.RequestFailed,
-                    errorMessage: pollQueued
+                    0,
+                    0,
+                    null,
+                    null,
+                    null,
+                    false,
+                    ClaudeUsageErrorKind.RequestFailed,
+                    pollQueued
                         ? "Background refresh is still running"
                         : "Background refresh is backing off after rate limiting")
                 {
@@ -815,7 +888,7 @@ namespace ResourceRadar
                 }
 
                 ClaudeUsageSnapshot snapshot = service.GetSnapshot();
-                if (CanUseClaudeServiceSnapshot(service, snapshot, allowTokenRejected: true))
+                if (CanUseClaudeServiceSnapshot(service, snapshot, hasKnownCredential: true))
                 {
                     tcs.TrySetResult(snapshot);
                     return;

@@ -8,11 +8,11 @@ internal sealed class CodexDiagnosticsProjectionInput
 {
     public bool Enabled { get; init; }
 
-    public CodexCredentialStatus? CredentialStatus { get; init; }
+    public CodexCredentialStatus CredentialStatus { get; init; }
 
-    public CodexUsageSnapshot? UsageSnapshot { get; init; }
+    public CodexUsageSnapshot UsageSnapshot { get; init; }
 
-    public CodexAuthoritativeUsageReadOutcome? AuthoritativeReadOutcome { get; init; }
+    public CodexAuthoritativeUsageReadOutcome AuthoritativeReadOutcome { get; init; }
 
     public CodexRefreshPresentation? Presentation { get; init; }
 

@@ -105,7 +105,7 @@ internal sealed class IntelLevelZeroSysmanNativeApi : IIntelLevelZeroSysmanTempe
             return IntelLevelZeroSysmanTemperatureNativeResult.Unavailable(
                 GpuTemperatureProviderErrorType.SelectedAdapterMismatch,
                 providerVisibleDeviceCount > 0,
-                physicalDomain: HardwareTemperaturePhysicalDomain.Unknown,
+                domain: HardwareTemperaturePhysicalDomain.Unknown,
                 candidateCount: providerVisibleDeviceCount,
                 rejectedCandidateCount: providerVisibleDeviceCount);
         }

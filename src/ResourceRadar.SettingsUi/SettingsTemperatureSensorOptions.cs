@@ -91,7 +91,7 @@ internal sealed class SettingsTemperatureSensorOptionItem
 
     public bool IsPublishable { get; }
 
-    public Visibility SelectorVisibility => Kind == SettingsTemperatureSensorOptionKind.Automatic ||
+    public Visibility SelectorVisibility => Kind == SettingsTemperatureSensorOptionKind.Sensor ||
                                              Kind == SettingsTemperatureSensorOptionKind.MissingSavedSelection
                                                 ? Visibility.Visible
                                                 : Visibility.Hidden;

@@ -205,7 +205,7 @@ namespace ResourceRadar
 
             if (!isLoading)
             {
-                TryFocusPendingSourceCombo(focusEmptyCombos: true);
+                TryFocusPendingSourceCombo(clearIfUnavailable: true);
             }
         }
 
@@ -264,7 +264,7 @@ namespace ResourceRadar
                 _isSyncingSourceOptions = false;
             }
 
-            TryFocusPendingSourceCombo(focusEmptyCombos: false);
+            TryFocusPendingSourceCombo(clearIfUnavailable: false);
         }
 
         private static List<SettingsOptionItem> GetSourceOptions(ComboBox comboBox)
@@ -307,7 +307,7 @@ namespace ResourceRadar
             HardwareTemperatureMetricKind metricKind = ResolveSelectedTemperatureMetricKind();
             if (TemperatureSensorAutoModeButton == null ||
                 TemperatureSensorManualModeButton == null ||
-                metricKind == HardwareTemperatureMetricKind.None)
+                metricKind == HardwareTemperatureMetricKind.Unknown)
             {
                 return;
             }
@@ -349,7 +349,7 @@ namespace ResourceRadar
         private TemperatureSensorManualButtonPresentation ResolveManualTemperatureSensorModeButtonPresentation(
             HardwareTemperatureMetricKind metricKind)
         {
-            if (metricKind == HardwareTemperatureMetricKind.None)
+            if (metricKind == HardwareTemperatureMetricKind.Unknown)
             {
                 return new TemperatureSensorManualButtonPresentation("Manual (Not Selected)");
             }
@@ -380,7 +380,7 @@ namespace ResourceRadar
             string manualSensorKey)
         {
             SettingsTemperatureSensorOptionItem? option = FindTemperatureSensorOption(metricKind, manualSensorKey);
-            return option?.Kind != SettingsTemperatureSensorOptionKind.Selectable
+            return option?.Kind != SettingsTemperatureSensorOptionKind.Sensor
                 ? string.Empty
                 : ExtractTemperatureSensorButtonName(option.Label);
         }
@@ -497,16 +497,16 @@ namespace ResourceRadar
                 : "Saved CPU sensor missing";
             return new SettingsTemperatureSensorOptionItem(
                 metricKind,
-                SettingsTemperatureSensorOptionKind.Unavailable,
+                SettingsTemperatureSensorOptionKind.MissingSavedSelection,
                 normalizedKey,
                 display,
                 isSelectable: false,
                 isPublishable: false,
-                SettingsTemperatureSensorOptionReason.Missing,
+                SettingsTemperatureSensorOptionReason.MissingSavedSelection,
                 HardwareTemperatureSensorInventoryResultState.Unavailable,
-                HardwareTemperatureSensorSelectionState.Missing,
-                HardwareTemperatureSensorValueState.Missing,
-                HardwareTemperatureSensorCacheState.Miss,
+                HardwareTemperatureSensorSelectionState.ManualUnavailable,
+                HardwareTemperatureSensorValueState.SensorMissing,
+                HardwareTemperatureSensorCacheState.Missing,
                 HardwareTemperatureManualFailureReason.SensorMissing,
                 HardwareTemperaturePhysicalDomain.Unknown,
                 HardwareTemperatureProviderKind.Unknown,
@@ -525,7 +525,7 @@ namespace ResourceRadar
         private void UpdateTemperatureSensorControlState()
         {
             HardwareTemperatureMetricKind metricKind = ResolveSelectedTemperatureMetricKind();
-            bool manual = metricKind != HardwareTemperatureMetricKind.None &&
+            bool manual = metricKind != HardwareTemperatureMetricKind.Unknown &&
                 GetPendingTemperatureSensorMode(metricKind) == HardwareTemperatureSensorSelectionMode.Manual;
             bool selectionLoading = IsTemperatureOptionsLoading(metricKind);
             bool validationRequired = manual &&

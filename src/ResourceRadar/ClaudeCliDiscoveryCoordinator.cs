@@ -17,6 +17,14 @@ internal sealed class ClaudeCliDiscoveryCoordinator :
     private RefreshOperation? _refreshOperation;
     private bool _disposed;
 
+    internal ClaudeCliDiscoveryCoordinator()
+        : this(
+            () => Environment.GetEnvironmentVariable("PATH") ?? string.Empty,
+            () => DateTime.UtcNow,
+            ClaudeCredentialProvider.DiscoverClaudeCli)
+    {
+    }
+
     internal ClaudeCliDiscoveryCoordinator(
         Func<string> readPathEnvironment,
         Func<DateTime> utcNow,

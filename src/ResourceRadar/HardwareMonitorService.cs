@@ -244,7 +244,7 @@ public sealed partial class HardwareMonitorService : IDisposable
     internal HardwareReaderContentionCounters GetHardwareReaderContentionCounters()
     {
         return new HardwareReaderContentionCounters(
-            IsAvailable: true,
+            IsKnown: true,
             InFlightSkipCount: Interlocked.Read(in _hardwareReaderInFlightSkipCount),
             OperationTimeoutCount: Interlocked.Read(in _hardwareReaderOperationTimeoutCount),
             DeferredPreferenceApplyCount: Interlocked.Read(in _hardwareReaderDeferredPreferenceApplyCount),
@@ -356,7 +356,7 @@ public sealed partial class HardwareMonitorService : IDisposable
         HardwareTemperatureDiagnosticsWindowsGpu windowsGpu = options?.CaptureWindowsGpu?.Invoke(preferences, requirements)
             ?? CaptureWindowsGpuDiagnostics(preferences, requirements);
         HardwareTemperatureDiagnosticsSelection selection = CreateSelectionDiagnostics(lhm, windowsGpu);
-        HardwareReadSnapshot displaySelectionSnapshot = CreateSelectedGpuIdentity(
+        SelectedGpuIdentity displaySelectionSnapshot = CreateSelectedGpuIdentity(
             selection.EffectiveSelectedGpuIdentity);
         HardwareReadSnapshot displayReadSnapshot = IntegrateGpuTemperatureProviders(
             lhm.Snapshot,

@@ -166,7 +166,7 @@ public partial class SettingsWindow : Window
             var normalizedMetricKey = AppSettings.NormalizeMetricKey(metricKey);
             if (normalizedMetricKey.Length == 0)
             {
-                normalizedMetricKey = ToolbarMetricKey.Cpu;
+                normalizedMetricKey = nameof(ToolbarMetricKey.Cpu);
             }
 
             _pendingState = GetPendingState().WithSelectedMetric(normalizedMetricKey);
@@ -249,13 +249,13 @@ public partial class SettingsWindow : Window
 
         private void UpdateInspectorSettingsPanels(string metricKey)
         {
-            var showDisk = string.Equals(metricKey, ToolbarMetricKey.Disk, StringComparison.Ordinal);
-            var showNetwork = string.Equals(metricKey, ToolbarMetricKey.Network, StringComparison.Ordinal);
-            var showGpu = string.Equals(metricKey, ToolbarMetricKey.Gpu, StringComparison.Ordinal);
-            var isTemperatureMetric = string.Equals(metricKey, ToolbarMetricKey.CpuTemp, StringComparison.Ordinal) ||
-                                      string.Equals(metricKey, ToolbarMetricKey.GpuTemp, StringComparison.Ordinal);
-            var showClaude = string.Equals(metricKey, ToolbarMetricKey.Claude, StringComparison.Ordinal);
-            var showCodex = string.Equals(metricKey, ToolbarMetricKey.Codex, StringComparison.Ordinal);
+            var showDisk = string.Equals(metricKey, nameof(ToolbarMetricKey.Disk), StringComparison.Ordinal);
+            var showNetwork = string.Equals(metricKey, nameof(ToolbarMetricKey.Network), StringComparison.Ordinal);
+            var showGpu = string.Equals(metricKey, nameof(ToolbarMetricKey.Gpu), StringComparison.Ordinal);
+            var isTemperatureMetric = string.Equals(metricKey, nameof(ToolbarMetricKey.CpuTemp), StringComparison.Ordinal) ||
+                                      string.Equals(metricKey, nameof(ToolbarMetricKey.GpuTemp), StringComparison.Ordinal);
+            var showClaude = string.Equals(metricKey, nameof(ToolbarMetricKey.Claude), StringComparison.Ordinal);
+            var showCodex = string.Equals(metricKey, nameof(ToolbarMetricKey.Codex), StringComparison.Ordinal);
             var showSources = showDisk || showNetwork || showGpu;
 
             if (SourcesGroupBox != null)
@@ -416,11 +416,11 @@ public partial class SettingsWindow : Window
         {
             return AppSettings.NormalizeMetricKey(metricKey) switch
             {
-                ToolbarMetricKey.Cpu => true,
-                ToolbarMetricKey.CpuTemp => true,
-                ToolbarMetricKey.Gpu => true,
-                ToolbarMetricKey.GpuTemp => true,
-                ToolbarMetricKey.Ram => true,
+                nameof(ToolbarMetricKey.Cpu) => true,
+                nameof(ToolbarMetricKey.CpuTemp) => true,
+                nameof(ToolbarMetricKey.Gpu) => true,
+                nameof(ToolbarMetricKey.GpuTemp) => true,
+                nameof(ToolbarMetricKey.Ram) => true,
                 _ => false
             };
         }
@@ -495,7 +495,7 @@ public partial class SettingsWindow : Window
                 ClaudeAiDot.Fill = brush;
             }
 
-            RefreshInspectorProviderStatusForMetric(ToolbarMetricKey.Claude);
+            RefreshInspectorProviderStatusForMetric(nameof(ToolbarMetricKey.Claude));
         }
 
         private void ApplyCodexProviderHeaderStatus(CodexSettingsHeaderDetailPresentation presentation)
@@ -508,7 +508,7 @@ public partial class SettingsWindow : Window
                 CodexStatusDot.Fill = brush;
             }
 
-            RefreshInspectorProviderStatusForMetric(ToolbarMetricKey.Codex);
+            RefreshInspectorProviderStatusForMetric(nameof(ToolbarMetricKey.Codex));
         }
 
         private void ApplyClaudeFallbackProviderHeaderStatus(string statusText, AiRefreshTone tone)
@@ -523,7 +523,7 @@ public partial class SettingsWindow : Window
                 ClaudeAiDot.Fill = brush;
             }
 
-            RefreshInspectorProviderStatusForMetric(ToolbarMetricKey.Claude);
+            RefreshInspectorProviderStatusForMetric(nameof(ToolbarMetricKey.Claude));
         }
 
         private void ApplyCodexFallbackProviderHeaderStatus(string statusText, bool showUseAutoButton, AiRefreshTone tone)
@@ -538,7 +538,7 @@ public partial class SettingsWindow : Window
                 CodexStatusDot.Fill = brush;
             }
 
-            RefreshInspectorProviderStatusForMetric(ToolbarMetricKey.Codex);
+            RefreshInspectorProviderStatusForMetric(nameof(ToolbarMetricKey.Codex));
         }
 
         private string ResolveClaudeFallbackProviderHeaderText(string statusText)

@@ -157,9 +157,9 @@ namespace ResourceRadar
             }
 
             var alignment = CodexAccountAlignment.Evaluate(metadata, runtimeState);
-            return alignment.Kind is CodexAccountAlignmentKind.ReadyForSilentSelect
-                or CodexAccountAlignmentKind.AlreadyRuntimeAligned
-                or CodexAccountAlignmentKind.EmailUnavailableForVerification;
+            return alignment.Kind is CodexAccountAlignmentKind.RuntimeMissing
+                or CodexAccountAlignmentKind.Aligned
+                or CodexAccountAlignmentKind.RuntimeEmailMissing;
         }
 
         private void ApplyCodexRefreshPresentationCore(
@@ -215,7 +215,7 @@ namespace ResourceRadar
             }
         }
 
-        private void SetCodexAutoDetectStatusCore(Color color, string text, bool showUseAutoButton, long? operationVersion)
+        private void SetCodexAutoDetectStatusCore(Color color, string text, bool showUseAutoButton = false, long? operationVersion = null)
         {
             if (!CanApplyCodexOperation(operationVersion))
             {
@@ -229,7 +229,7 @@ namespace ResourceRadar
                 : Visibility.Collapsed;
         }
 
-        private void SetCodexTransientStatusCore(Color color, string text, bool showUseAutoButton, long? operationVersion)
+        private void SetCodexTransientStatusCore(Color color, string text, bool showUseAutoButton = false, long? operationVersion = null)
         {
             if (!CanApplyCodexOperation(operationVersion))
             {
@@ -279,7 +279,7 @@ namespace ResourceRadar
                         ? app.RefreshCodexUsageFromSettings(
                             codexService,
                             new CodexUsageRefreshOptions(
-                                ForceAuthoritativeRead: true,
+                                InvalidateCredentialCache: true,
                                 Origin: CodexUsageRefreshOrigin.Watcher))
                         : app.RefreshCodexUsageFromSettings(codexService);
                 }
@@ -287,7 +287,7 @@ namespace ResourceRadar
                 return origin == CodexRefreshOrigin.BackgroundWatcher
                     ? codexService.RefreshNow(
                         new CodexUsageRefreshOptions(
-                            ForceAuthoritativeRead: true,
+                            InvalidateCredentialCache: true,
                             Origin: CodexUsageRefreshOrigin.Watcher))
                     : codexService.RefreshNow(CodexUsageRefreshOptions.ManualRescan);
             }
@@ -498,7 +498,7 @@ namespace ResourceRadar
 
         private static CodexUsageSnapshot CreateUnavailableCodexUsageSnapshot(DateTime? usageReadBoundaryUtc)
         {
-            return new CodexUsageSnapshot(0, 0, hasUsageData: false)
+            return new CodexUsageSnapshot(0, 0, IsAvailable: false)
             {
                 UsageReadBoundaryUtc = usageReadBoundaryUtc
             };
@@ -513,9 +513,9 @@ namespace ResourceRadar
             }
 
             RequestCodexRefresh(
-                forceAuthInspection: true,
+                allowTokenRefresh: true,
                 origin: CodexRefreshOrigin.UserInitiated,
-                userInitiated: true);
+                userTriggered: true);
         }
 
         private async void CodexStateCleanupButton_Click(object sender, RoutedEventArgs e)
@@ -681,12 +681,33 @@ namespace ResourceRadar
             SetCodexRefreshButtonState(false, null, null);
         }
 
+        private void ClaudeAiLogoutButton_Click(object sender, RoutedEventArgs e)
+        {
+            var settings = _settingsService.Current.Clone();
+            settings.ClaudeServiceEnabled = false;
+            settings.ClaudeAutoConnectSuppressed = true;
+            if (!TryUpdateSettings(settings))
+            {
+                return;
+            }
+
+            BeginClaudeDisconnectOperationBoundary();
+
+            if (Application.Current is App app)
+            {
+                app.UpdateClaudeServiceState();
+            }
+
+            CheckClaudeAiStatus();
+            SetClaudeRefreshButtonState(false);
+        }
+
         public void RefreshCodexAiStatus()
         {
             RequestCodexRefresh(
-                forceAuthInspection: false,
+                allowTokenRefresh: false,
                 origin: CodexRefreshOrigin.BackgroundWatcher,
-                userInitiated: false);
+                userTriggered: false);
         }
 
         private void InvalidateCodexReadPolicyState(bool invalidateSharedTailCache)
@@ -697,9 +718,9 @@ namespace ResourceRadar
         public void RefreshClaudeAiStatus()
         {
             RequestClaudeRefreshCore(
-                forceAuthInspection: true,
-                repeatLastRefresh: true,
-                userInitiated: false,
+                allowTokenRefresh: true,
+                invalidateCredentialCache: true,
+                userTriggered: false,
                 origin: ClaudeRefreshOrigin.BackgroundWatcher);
         }
     }

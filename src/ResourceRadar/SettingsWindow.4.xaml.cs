@@ -133,7 +133,7 @@ public partial class SettingsWindow : Window
 
         var expectedText = ClaudeRefreshPresentationBuilder.BuildQuotaReadPathText(
             _lastClaudeDirectUsageSnapshot,
-            sourceTextOverride: null);
+            explicitPath: null);
         return !string.IsNullOrWhiteSpace(expectedText) &&
             string.Equals(_claudeQuotaReadPathText, expectedText, StringComparison.Ordinal);
     }
@@ -151,7 +151,7 @@ public partial class SettingsWindow : Window
         return snapshot;
     }
 
-    private void SetClaudeCurrentOperationText(string? operationText, long? operationVersion)
+    private void SetClaudeCurrentOperationText(string? operationText, long? operationVersion = null)
     {
         if (!CanApplyClaudeOperation(operationVersion))
         {
@@ -161,7 +161,7 @@ public partial class SettingsWindow : Window
         _claudeCurrentOperationText = NormalizeCurrentOperationText(operationText);
     }
 
-    private void SetCodexCurrentOperationText(string? operationText, long? operationVersion)
+    private void SetCodexCurrentOperationText(string? operationText, long? operationVersion = null)
     {
         if (!CanApplyCodexOperation(operationVersion))
         {
@@ -216,11 +216,11 @@ public partial class SettingsWindow : Window
         if (canUseServiceSnapshot)
         {
             _lastClaudeDirectUsageSnapshot = default;
-            var quotaReadPath = ResolveClaudeQuotaReadPath(snapshot, connected: true, hasLastPollAttempt: false);
+            var quotaReadPath = ResolveClaudeQuotaReadPath(snapshot, serviceSnapshotPath: true, quotaReadFollowsTokenRefresh: false);
             snapshot = snapshot with { QuotaReadPath = quotaReadPath };
             _claudeQuotaReadPathText = ClaudeRefreshPresentationBuilder.BuildQuotaReadPathText(
                 snapshot,
-                sourceTextOverride: null);
+                explicitPath: null);
             if (snapshot.ProviderEvidence is not null)
             {
                 RememberClaudeProviderEvidence(snapshot.ProviderEvidence, connection.CliStatus);

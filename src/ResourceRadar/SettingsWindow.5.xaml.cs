@@ -162,7 +162,7 @@ public partial class SettingsWindow : Window
         ApplyExplicitRefreshButtonToolTip(button, state.ToolTipText);
     }
 
-    private static void ApplyExplicitRefreshButtonToolTip(Button button, string toolTipText)
+    private static void ApplyExplicitRefreshButtonToolTip(Button button, string toolTipText = null)
     {
         button.ToolTip = string.IsNullOrWhiteSpace(toolTipText) ? null : toolTipText;
         ToolTipService.SetShowOnDisabled(button, !string.IsNullOrWhiteSpace(toolTipText));
@@ -487,9 +487,9 @@ public partial class SettingsWindow : Window
         }
 
         RequestClaudeRefresh(
-            userTriggered: true,
-            allowDuringCooldown: true,
-            allowDuringRateLimitBackoff: true);
+            allowTokenRefresh: true,
+            invalidateCredentialCache: true,
+            userTriggered: true);
     }
 
     private void ClaudeUseAutoButton_Click(object sender, RoutedEventArgs e)
@@ -523,9 +523,9 @@ public partial class SettingsWindow : Window
         var (idleEnabled, idleSource, _, _, _) = ResolveClaudeConnectionState();
         ApplyClaudeConnectionUi(idleEnabled, idleSource);
         RequestClaudeRefreshCore(
-            force: true,
-            allowDuringCooldown: false,
-            allowDuringRateLimitBackoff: false,
+            allowTokenRefresh: true,
+            invalidateCredentialCache: true,
+            userTriggered: true,
             origin: ClaudeRefreshOrigin.UseAuto);
     }
 
@@ -573,7 +573,7 @@ public partial class SettingsWindow : Window
             app?.CancelQueuedCodexAppServerStartupForReconnect();
 
         RequestCodexRefresh(
-            force: true,
+            allowTokenRefresh: true,
             origin: CodexRefreshOrigin.Reconnect,
             userTriggered: userTriggered);
     }
@@ -618,11 +618,11 @@ public partial class SettingsWindow : Window
                 if (!TryUpdateSettings(updated))
                     return;
                 if (Application.Current is App app)
-                    app.UpdateCodexServiceState(stopRuntime: false);
+                    app.UpdateCodexServiceState();
                 CodexSignInButton.Visibility = Visibility.Collapsed;
                 FinalizeCodexSignInUi(operationVersion);
                 RequestCodexRefresh(
-                    force: false,
+                    allowTokenRefresh: false,
                     origin: CodexRefreshOrigin.UserInitiated,
                     userTriggered: false);
             }
@@ -653,6 +653,131 @@ public partial class SettingsWindow : Window
             if (CanFinalizeCodexSignInUi(operationVersion))
                 FinalizeCodexSignInUi(operationVersion);
         }
+    }
+
+    private ISettingsWindowSignInSession CreateCodexSignInSession()
+    {
+        return _codexSignInSessionFactory?.Invoke() ?? new CodexSettingsWindowSignInSession();
+    }
+
+    private bool CanApplyCodexSignInResult(long operationVersion)
+    {
+        return _activeCodexSignInOperationVersion == operationVersion && CanApplyCodexOperation(operationVersion);
+    }
+
+    private bool CanFinalizeCodexSignInUi(long operationVersion)
+    {
+        return _activeCodexSignInOperationVersion == operationVersion;
+    }
+
+    private void FinalizeCodexSignInUi(long operationVersion)
+    {
+        if (_activeCodexSignInOperationVersion != operationVersion)
+            return;
+
+        _activeCodexSignInOperationVersion = null;
+        if (_isWindowClosingOrClosed)
+            return;
+
+        CodexSignInButton.IsEnabled = true;
+        CodexSignInButton.Content = "Sign In";
+        ApplyCodexExplicitRefreshButtonState();
+    }
+
+    private static string SanitizeSignInErrorMessage(string? message, string fallbackMessage)
+    {
+        var firstLine = message?.Split('\n')[0].Trim();
+        return string.IsNullOrWhiteSpace(firstLine) ? fallbackMessage : firstLine;
+    }
+
+    internal async Task RunClaudeSignInAsync()
+    {
+        var operationVersion = BeginClaudeOperationVersion();
+        _activeClaudeSignInOperationVersion = operationVersion;
+        _isClaudeSigningIn = true;
+        _claudeSignInChangedCredentialDetected = false;
+
+        ClaudeSignInButton.IsEnabled = false;
+        ClaudeSignInButton.Content = "Signing in...";
+        ApplyClaudeSignInInProgressRefreshButtonState();
+        SetClaudeTransientStatusCore("Orange", "Waiting for Claude Code sign-in...", operationVersion);
+
+        try
+        {
+            _oauthService?.Dispose();
+            _oauthService = _claudeSignInSessionFactory?.Invoke()
+                ?? new ClaudeSettingsWindowSignInSession(_claudeCredentialProvider);
+            var result = await _oauthService.SignInAsync();
+
+            if (_activeClaudeSignInOperationVersion != operationVersion || !CanApplyClaudeOperation(operationVersion))
+                return;
+
+            if (result.Success || _claudeSignInChangedCredentialDetected)
+            {
+                TryFinalizeClaudeSignInFromChangedCredentialProof(operationVersion);
+            }
+            else
+            {
+                SetClaudeTransientStatusCore(
+                    "Orange",
+                    SanitizeSignInErrorMessage(result.ErrorMessage, "Sign-in failed. Please try again."),
+                    operationVersion);
+            }
+        }
+        catch (Exception ex)
+        {
+            if (_activeClaudeSignInOperationVersion == operationVersion && CanApplyClaudeOperation(operationVersion))
+            {
+                SetClaudeTransientStatusCore(
+                    "Orange",
+                    SanitizeSignInErrorMessage($"Sign-in error: {ex.Message}", "Sign-in error. Please try again."),
+                    operationVersion);
+            }
+        }
+        finally
+        {
+            FinalizeClaudeSignInUi(operationVersion);
+        }
+    }
+
+    private bool TryFinalizeClaudeSignInFromChangedCredentialProof(long operationVersion)
+    {
+        if (!_isClaudeSigningIn || _activeClaudeSignInOperationVersion != operationVersion || _isWindowClosingOrClosed)
+            return false;
+
+        _claudeCredentialProvider.InvalidateCredentialCache();
+        var updated = _settingsService.Current.Clone();
+        updated.ClaudeServiceEnabled = true;
+        updated.ClaudeAutoConnectSuppressed = false;
+        if (!TryUpdateSettings(updated))
+            return false;
+
+        FinalizeClaudeSignInUi(operationVersion);
+        ClaudeSignInButton.Visibility = Visibility.Collapsed;
+        if (Application.Current is App app)
+            app.UpdateClaudeServiceState();
+        RequestClaudeRefresh(
+            allowTokenRefresh: false,
+            invalidateCredentialCache: true,
+            userTriggered: false);
+        return true;
+    }
+
+    private void FinalizeClaudeSignInUi(long operationVersion)
+    {
+        if (_activeClaudeSignInOperationVersion != operationVersion)
+            return;
+
+        _activeClaudeSignInOperationVersion = null;
+        _isClaudeSigningIn = false;
+        _claudeSignInChangedCredentialDetected = false;
+        if (_isWindowClosingOrClosed)
+            return;
+
+        ClaudeSignInButton.IsEnabled = true;
+        ClaudeSignInButton.Content = "Sign In";
+        UpdateClaudeCliHintVisibility();
+        ApplyClaudeExplicitRefreshButtonState();
     }
 
     private async void ClaudeSignInButton_Click(object sender, RoutedEventArgs e)

@@ -12,7 +12,7 @@ public partial class SettingsWindow : Window
 {
     private readonly record struct TemperatureSensorManualButtonPresentation(
         string Content,
-        string ToolTipText);
+        string? ToolTipText = null);
 
     private readonly record struct DiagnosticsProviderCredentialState(
         ClaudeCredentialStatus ClaudeCredentialStatus,

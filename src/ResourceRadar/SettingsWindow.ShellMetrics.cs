@@ -38,6 +38,29 @@ public partial class SettingsWindow
         return true;
     }
 
+    private bool TryMoveSelectedSettingsShellMetric(int offset)
+    {
+        SettingsShellMetricItem? item = GetSelectedSettingsShellMetricItem();
+        if (item is null)
+        {
+            return false;
+        }
+
+        List<string> previousOrder = ReadSettingsShellMetricOrder();
+        if (!TryMoveShellMetricOrderItem(item.Key, offset))
+        {
+            return false;
+        }
+
+        SelectSettingsShellMetric(item.Key);
+        if (!TryCommitSettingsShellMetricOrder(previousOrder))
+        {
+            RestoreSettingsShellMetricOrder(previousOrder, item.Key);
+        }
+
+        return true;
+    }
+
     private bool TryCommitSettingsShellMetricVisibility(
         SettingsShellMetricItem item,
         bool previousVisible,
@@ -148,17 +171,17 @@ public partial class SettingsWindow
                 if (normalizedKey == "Disk")
                 {
                     _pendingDiskSelection = NormalizeDiskSelectionForUi(settings.SelectedDiskInstance);
-                    this.SelectComboValue(DiskComboBox, _pendingDiskSelection, NormalizeDiskSelectionForUi);
+                    SelectComboValue(DiskComboBox, _pendingDiskSelection, NormalizeDiskSelectionForUi);
                 }
                 else if (normalizedKey == "Network")
                 {
                     _pendingNetworkSelection = NormalizeNetworkSelectionForUi(settings.SelectedNetworkAdapter);
-                    this.SelectComboValue(NetworkComboBox, _pendingNetworkSelection, NormalizeNetworkSelectionForUi);
+                    SelectComboValue(NetworkComboBox, _pendingNetworkSelection, NormalizeNetworkSelectionForUi);
                 }
                 else if (normalizedKey == "Gpu")
                 {
                     _pendingGpuSelection = ReadVisibleGpuSelectionForUi(settings);
-                    this.SelectComboValue(GpuComboBox, _pendingGpuSelection, NormalizeGpuSelectionForUi);
+                    SelectComboValue(GpuComboBox, _pendingGpuSelection, NormalizeGpuSelectionForUi);
                 }
             }
             finally
@@ -185,7 +208,7 @@ public partial class SettingsWindow
     {
         string normalizedKey = AppSettings.NormalizeMetricKey(item.Key);
         HardwareTemperatureMetricKind expectedKind = ResolveTemperatureMetricKind(normalizedKey);
-        if (expectedKind == HardwareTemperatureMetricKind.None)
+        if (expectedKind == HardwareTemperatureMetricKind.Unknown)
         {
             return true;
         }
@@ -584,6 +607,88 @@ public partial class SettingsWindow
         MessageBox.Show(this, message, "Resource Radar Settings", MessageBoxButton.OK, MessageBoxImage.Warning);
     }
 
+    private void OnExportSettingsClick(object sender, RoutedEventArgs e)
+    {
+        var dialog = new Microsoft.Win32.SaveFileDialog
+        {
+            Title = "Export Resource Radar Settings",
+            Filter = "JSON Files (*.json)|*.json|All Files (*.*)|*.*",
+            DefaultExt = "json",
+            FileName = "ResourceRadarSettings.json",
+            AddExtension = true,
+            OverwritePrompt = true
+        };
+        if (dialog.ShowDialog(this) != true)
+        {
+            return;
+        }
+
+        try
+        {
+            System.IO.File.WriteAllText(
+                dialog.FileName,
+                System.Text.Json.JsonSerializer.Serialize(_settingsService.Current, ExportJsonOptions));
+        }
+        catch (Exception exception) when (exception is System.IO.IOException or UnauthorizedAccessException)
+        {
+            ShowSettingsFileErrorMessage("Failed to export settings: " + exception.Message);
+        }
+    }
+
+    private void OnImportSettingsClick(object sender, RoutedEventArgs e)
+    {
+        var dialog = new Microsoft.Win32.OpenFileDialog
+        {
+            Title = "Import Resource Radar Settings",
+            Filter = "JSON Files (*.json)|*.json|All Files (*.*)|*.*",
+            DefaultExt = "json"
+        };
+        if (dialog.ShowDialog(this) != true)
+        {
+            return;
+        }
+
+        AppSettings? imported;
+        try
+        {
+            imported = System.Text.Json.JsonSerializer.Deserialize<AppSettings>(System.IO.File.ReadAllText(dialog.FileName));
+        }
+        catch (Exception exception) when (exception is System.IO.IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
+        {
+            ShowSettingsFileErrorMessage("Failed to import settings: " + exception.Message);
+            return;
+        }
+
+        if (imported is null || !this.TryUpdateSettings(imported.Clone()))
+        {
+            ShowSettingsFileErrorMessage("Failed to import settings.");
+            return;
+        }
+
+        this.LoadCurrentSettings();
+    }
+
+    private void OnResetSettingsClick(object sender, RoutedEventArgs e)
+    {
+        if (MessageBox.Show(
+                this,
+                "Reset all settings to their defaults?",
+                "Resource Radar Settings",
+                MessageBoxButton.YesNo,
+                MessageBoxImage.Question) != MessageBoxResult.Yes)
+        {
+            return;
+        }
+
+        if (!_settingsService.TryResetToDefaults())
+        {
+            ShowSettingsFileErrorMessage("Failed to reset settings.");
+            return;
+        }
+
+        this.LoadCurrentSettings();
+    }
+
     private void ShowSettingsFileErrorMessage(string message)
     {
         MessageBox.Show(this, message, "Resource Radar Settings", MessageBoxButton.OK, MessageBoxImage.Error);
@@ -651,7 +756,7 @@ public partial class SettingsWindow
             {
                 this.SetInspectorColorEditorColor(
                     MetricColorPaletteSettings.NormalizeHexColor(activeColor, GetInspectorSlotDefaultHex(activeSlot, item.Key)),
-                    preserveSelection: true);
+                    updateText: true);
             }
 
             this.ApplyInspectorAppearanceToShellItem(item);
@@ -846,7 +951,7 @@ public partial class SettingsWindow
     private bool StageDefaultTemperatureSensorSelectionForSelectedMetric(SettingsShellMetricItem item)
     {
         HardwareTemperatureMetricKind metricKind = ResolveTemperatureMetricKind(item.Key);
-        if (metricKind == HardwareTemperatureMetricKind.None)
+        if (metricKind == HardwareTemperatureMetricKind.Unknown)
         {
             return false;
         }

@@ -76,7 +76,7 @@ public partial class SettingsWindow
         {
             var result = _startupRegistrationService.Apply(
                 StartupRegistrationRequest.FromSettings(updated),
-                allowElevation: true);
+                allowElevationPrompt: true);
             UpdateStartupTaskDisabledByUserHint(result);
             if (result.Succeeded)
             {
@@ -112,7 +112,7 @@ public partial class SettingsWindow
             {
                 try
                 {
-                    return service.Apply(request, allowElevation: true);
+                    return service.Apply(request, allowElevationPrompt: true);
                 }
                 catch (Exception ex)
                 {
@@ -137,7 +137,7 @@ public partial class SettingsWindow
 
         try
         {
-            _ = _startupRegistrationService.Apply(request, allowElevation: true).Succeeded;
+            _ = _startupRegistrationService.Apply(request, allowElevationPrompt: true).Succeeded;
         }
         catch (Exception)
         {
@@ -329,13 +329,12 @@ public partial class SettingsWindow
                 return;
             }
 
-            _lastClaudeCredentialStatus = readResult.CredentialStatus;
+            _lastClaudeCredentialStatus = readResult.Status;
             ApplyClaudeConnectionUiCore(
-                readResult.Connected,
-                readResult.Source,
+                readResult.IsConnected,
+                readResult.ActiveSource,
                 operationVersion,
-                readResult.CredentialStatus,
-                skipClaudeRefreshView: true);
+                readResult.Status);
             ApplyClaudeCurrentPresentation(readResult, operationVersion);
         }
         catch (Exception ex)
@@ -392,7 +391,6 @@ public partial class SettingsWindow
                 SetCodexTransientStatusCore(
                     System.Windows.Media.Colors.Red,
                     $"Codex status check failed: {ex.Message}",
-                    resetTimestamp: false,
                     operationVersion: operationVersion);
             }
         }
@@ -413,12 +411,11 @@ public partial class SettingsWindow
         }
 
         var createdReadyService = _codexService is null;
-        var reconnectOrigin = origin == CodexRefreshOrigin.Reconnect;
         var app = Application.Current as App;
         var attachedFreshCodexService = false;
         if (app is not null && _codexService is null)
         {
-            app.UpdateCodexServiceState(forceRecreate: reconnectOrigin);
+            app.UpdateCodexServiceState();
             AttachCurrentCodexServiceFromApp(app);
             attachedFreshCodexService = true;
         }
@@ -436,7 +433,7 @@ public partial class SettingsWindow
 
         if (_codexService is null && app is not null && !attachedFreshCodexService)
         {
-            app.UpdateCodexServiceState(forceRecreate: reconnectOrigin);
+            app.UpdateCodexServiceState();
             AttachCurrentCodexServiceFromApp(app);
         }
 

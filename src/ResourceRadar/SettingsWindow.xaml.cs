@@ -79,12 +79,12 @@ public partial class SettingsWindow : Window
         ClaudeAuthStatusReader? authStatusReader = null,
         IStartupRegistrationService? startupRegistrationService = null,
         Func<DetectedDevicePresentationSnapshot>? detectedDeviceSnapshotProvider = null,
-        Func<MetricSnapshot>? diagnosticsMetricSnapshotProvider = null,
+        Func<MetricSnapshot>? diagnosticsSnapshotProvider = null,
         Diagnostics.IDiagnosticsClock? diagnosticsClock = null,
         Diagnostics.ICloudDiagnosticsReporter? cloudDiagnosticsReporter = null,
-        Func<Diagnostics.CloudReportingInstallIdentity>? cloudReportingInstallIdentityProvider = null,
-        Action<DateTime>? cloudDiagnosticsAcceptedAtUtcRecorder = null,
-        Func<HardwareTemperatureMetricKind, Task>? temperatureSensorSelectionCommittedAfterModalClose = null)
+        Func<Diagnostics.CloudReportingInstallIdentity>? cloudInstallIdentityProvider = null,
+        Action<DateTime>? cloudDiagnosticsAcceptedTimestampRecorder = null,
+        Func<HardwareTemperatureMetricKind, Task>? temperatureSelectionCommitApplier = null)
     {
         InitializeComponent();
         ApplyContentAwareHeightBounds();
@@ -94,12 +94,12 @@ public partial class SettingsWindow : Window
         _temperatureSensorInventoryService = new HardwareMonitorService(intervalMs: 500, settingsService: settingsService);
         _startupRegistrationService = startupRegistrationService;
         _detectedDeviceSnapshotProvider = detectedDeviceSnapshotProvider ?? (() => DetectedDevicePresentationSnapshot.Empty);
-        _diagnosticsMetricSnapshotProvider = diagnosticsMetricSnapshotProvider ?? (() => default);
-        _temperatureSensorSelectionCommittedAfterModalClose = temperatureSensorSelectionCommittedAfterModalClose;
+        _diagnosticsMetricSnapshotProvider = diagnosticsSnapshotProvider ?? (() => default);
+        _temperatureSensorSelectionCommittedAfterModalClose = temperatureSelectionCommitApplier;
         _diagnosticsClock = diagnosticsClock ?? new Diagnostics.DiagnosticsSystemClock();
         _cloudDiagnosticsReporter = cloudDiagnosticsReporter;
-        _cloudReportingInstallIdentityProvider = cloudReportingInstallIdentityProvider;
-        _cloudDiagnosticsAcceptedAtUtcRecorder = cloudDiagnosticsAcceptedAtUtcRecorder;
+        _cloudReportingInstallIdentityProvider = cloudInstallIdentityProvider;
+        _cloudDiagnosticsAcceptedAtUtcRecorder = cloudDiagnosticsAcceptedTimestampRecorder;
         _previewRefreshTimer = new System.Windows.Threading.DispatcherTimer(System.Windows.Threading.DispatcherPriority.Background, Dispatcher)
         {
             Interval = TimeSpan.FromSeconds(1),
@@ -140,6 +140,34 @@ public partial class SettingsWindow : Window
             TryFocusPendingSourceCombo(false);
             _previewRefreshTimer.Start();
         };
+    }
+
+    private void OnWindowClosing(object? sender, System.ComponentModel.CancelEventArgs e)
+    {
+        _isWindowClosingOrClosed = true;
+        CancelSettingsShellMetricDrag();
+        StopTemperatureSensorModalSampler();
+        _previewRefreshTimer.Stop();
+        _refreshButtonLockTimer?.Stop();
+        _oauthService?.Cancel();
+        _codexOAuthService?.Cancel();
+    }
+
+    private void OnWindowClosed(object? sender, EventArgs e)
+    {
+        _isWindowClosingOrClosed = true;
+        _optionsLoadCts.Cancel();
+        _temperatureOptionsLoadCts.Cancel();
+        _claudeSettingsWorkCts.Cancel();
+        _cloudDiagnosticsSendCts.Cancel();
+        DetachClaudeCliDiscoverySubscription();
+        DetachClaudeServiceSubscription(_claudeService);
+        DetachCodexServiceSubscription(_codexService);
+        _oauthService?.Dispose();
+        _oauthService = null;
+        _codexOAuthService?.Dispose();
+        _codexOAuthService = null;
+        _temperatureSensorInventoryService.Dispose();
     }
 
     private void ApplyContentAwareHeightBounds()
@@ -384,6 +412,24 @@ public partial class SettingsWindow : Window
             SelectSettingsShellMetric(item.Key);
             QueueProviderStatusRefreshForMetric(item.Key);
         }
+    }
+
+    private static T? FindVisualParent<T>(DependencyObject? child)
+        where T : DependencyObject
+    {
+        while (child != null)
+        {
+            if (child is T match)
+            {
+                return match;
+            }
+
+            child = child is Visual
+                ? VisualTreeHelper.GetParent(child)
+                : LogicalTreeHelper.GetParent(child);
+        }
+
+        return null;
     }
 
     private void OnMetricListPreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)

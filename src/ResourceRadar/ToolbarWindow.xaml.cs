@@ -144,20 +144,20 @@ namespace ResourceRadar
             this.ApplyDisplayModeForDualTextSection(settings, ResourceRadar.Toolbar.ToolbarMetricKey.Disk, this.DiskSection, this.DiskTextPanel, this.DiskLineArea, this.DiskPromptPanel, ResourceRadar.ToolbarWindow.DualTextLineAreaSectionWidth);
             this.ClearIoLineAreaToolTipsOutsideLineAreaMode();
             this.ApplyLayoutForAiUsageTwoBarSection(ResourceRadar.Toolbar.ToolbarMetricKey.Claude, this.ClaudeSection, this.ClaudeBarPanel, this.ClaudeSignInPanel);
-            this.UpdateAiUsageTwoBarModeWidth(ResourceRadar.Toolbar.ToolbarMetricKey.Claude, this.ClaudeSection, this.ClaudeBarPanel, this.ClaudeSignInPanel, this.Claude5hText, this.Claude7dText, twoBarMode: true);
+            this.UpdateAiUsageTwoBarModeWidth(ResourceRadar.Toolbar.ToolbarMetricKey.Claude, this.ClaudeSection, this.ClaudeBarPanel, this.ClaudeSignInPanel, this.Claude5hText, this.Claude7dText);
             this.ApplyLayoutForAiUsageTwoBarSection(ResourceRadar.Toolbar.ToolbarMetricKey.Codex, this.CodexSection, this.CodexBarPanel, this.CodexSignInPanel);
-            this.UpdateAiUsageTwoBarModeWidth(ResourceRadar.Toolbar.ToolbarMetricKey.Codex, this.CodexSection, this.CodexBarPanel, this.CodexSignInPanel, this.Codex5hText, this.Codex7dText, twoBarMode: true);
+            this.UpdateAiUsageTwoBarModeWidth(ResourceRadar.Toolbar.ToolbarMetricKey.Codex, this.CodexSection, this.CodexBarPanel, this.CodexSignInPanel, this.Codex5hText, this.Codex7dText);
         }
 
         private void ClearIoLineAreaToolTipsOutsideLineAreaMode()
         {
             if (!this.IsLineAreaMode(ResourceRadar.Toolbar.ToolbarMetricKey.Network) || this.ShouldShowSourcePrompt(ResourceRadar.Toolbar.ToolbarMetricKey.Network))
             {
-                this.SetSectionToolTip(this.NetworkSection, this.NetworkDetailToolTip, this.NetworkTooltipText, null, false);
+                ResourceRadar.ToolbarWindow.SetSectionToolTip(this.NetworkSection, this.NetworkDetailToolTip, this.NetworkTooltipText, null, false);
             }
             if (!this.IsLineAreaMode(ResourceRadar.Toolbar.ToolbarMetricKey.Disk) || this.ShouldShowSourcePrompt(ResourceRadar.Toolbar.ToolbarMetricKey.Disk))
             {
-                this.SetSectionToolTip(this.DiskSection, this.DiskDetailToolTip, this.DiskTooltipText, null, false);
+                ResourceRadar.ToolbarWindow.SetSectionToolTip(this.DiskSection, this.DiskDetailToolTip, this.DiskTooltipText, null, false);
             }
         }
 
@@ -580,14 +580,14 @@ namespace ResourceRadar
             {
                 if (this.ClaudeSection.Visibility == System.Windows.Visibility.Visible)
                 {
-                    this.SetSectionToolTip(this.ClaudeSection, this.ClaudeResetToolTip, this.ClaudeResetTooltipText, null, false);
+                    ResourceRadar.ToolbarWindow.SetSectionToolTip(this.ClaudeSection, this.ClaudeResetToolTip, this.ClaudeResetTooltipText, null, false);
                 }
                 else
                 {
-                    this.DisableSectionToolTip(this.ClaudeSection, this.ClaudeResetToolTip);
+                    ResourceRadar.ToolbarWindow.DisableSectionToolTip(this.ClaudeSection, this.ClaudeResetToolTip);
                 }
             }
-            this.UpdateAiUsageTwoBarModeWidth(ResourceRadar.Toolbar.ToolbarMetricKey.Claude, this.ClaudeSection, this.ClaudeBarPanel, this.ClaudeSignInPanel, this.Claude5hText, this.Claude7dText, twoBarMode: true);
+            this.UpdateAiUsageTwoBarModeWidth(ResourceRadar.Toolbar.ToolbarMetricKey.Claude, this.ClaudeSection, this.ClaudeBarPanel, this.ClaudeSignInPanel, this.Claude5hText, this.Claude7dText);
         }
 
         private void OnClaudeSignInClick(object sender, System.Windows.Input.MouseButtonEventArgs e)

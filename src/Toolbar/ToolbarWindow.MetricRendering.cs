@@ -12,21 +12,13 @@ namespace ResourceRadar;
 
 public partial class ToolbarWindow
 {
-    internal enum GpuTemperatureUnavailableReason
-    {
-        None,
-        NoSelectedGpu,
-        SourceSelectionRequired,
-        NoSupportedSource
-    }
-
     private void RenderGpu(MetricSnapshot snapshot)
     {
         bool shouldApplyVisualUpdate = ShouldRefreshMetricSectionUi(ToolbarMetricKey.Gpu);
 
         if (GpuPromptPanel.Visibility == Visibility.Visible)
         {
-            UpdateGpuToolTipIfVisible(snapshot, shouldApplyVisualUpdate, allowPromptState: true);
+            UpdateGpuToolTipIfVisible(snapshot, shouldApplyVisualUpdate, sourcePromptVisible: true);
             return;
         }
 
@@ -36,7 +28,7 @@ public partial class ToolbarWindow
             _gpuBuffer,
             GpuLineArea,
             shouldApplyVisualUpdate);
-        UpdateGpuToolTipIfVisible(snapshot, shouldApplyVisualUpdate, allowPromptState: false);
+        UpdateGpuToolTipIfVisible(snapshot, shouldApplyVisualUpdate, sourcePromptVisible: false);
 
         if (!snapshot.GpuAvailable)
         {
@@ -161,7 +153,7 @@ public partial class ToolbarWindow
 
         if (ShouldShowSourcePrompt(ToolbarMetricKey.Network))
         {
-            UpdateNetworkToolTipIfVisible(snapshot, shouldApplyVisualUpdate, allowPromptState: true);
+            UpdateNetworkToolTipIfVisible(snapshot, shouldApplyVisualUpdate, sourcePromptVisible: true);
             return;
         }
 
@@ -179,7 +171,7 @@ public partial class ToolbarWindow
         bool hasBothValues = snapshot.NetDownAvailable && snapshot.NetUpAvailable;
         bool isLineAreaMode = IsLineAreaMode(ToolbarMetricKey.Network);
         bool warmupActive = isLineAreaMode && IsNetworkLineAreaWarmupActive();
-        UpdateNetworkToolTipIfVisible(snapshot, shouldApplyVisualUpdate, allowPromptState: false);
+        UpdateNetworkToolTipIfVisible(snapshot, shouldApplyVisualUpdate, sourcePromptVisible: false);
         if (!hasBothValues)
         {
             ClearNetworkLineAreaBuffers();
@@ -263,7 +255,7 @@ public partial class ToolbarWindow
 
         if (ShouldShowSourcePrompt(ToolbarMetricKey.Disk))
         {
-            UpdateDiskToolTipIfVisible(snapshot, shouldApplyVisualUpdate, allowPromptState: true);
+            UpdateDiskToolTipIfVisible(snapshot, shouldApplyVisualUpdate, sourcePromptVisible: true);
             return;
         }
 
@@ -281,7 +273,7 @@ public partial class ToolbarWindow
         bool hasBothValues = snapshot.DiskReadAvailable && snapshot.DiskWriteAvailable;
         bool isLineAreaMode = IsLineAreaMode(ToolbarMetricKey.Disk);
         bool warmupActive = isLineAreaMode && IsDiskLineAreaWarmupActive();
-        UpdateDiskToolTipIfVisible(snapshot, shouldApplyVisualUpdate, allowPromptState: false);
+        UpdateDiskToolTipIfVisible(snapshot, shouldApplyVisualUpdate, sourcePromptVisible: false);
         if (!hasBothValues)
         {
             ClearDiskLineAreaBuffers();
@@ -373,7 +365,7 @@ public partial class ToolbarWindow
         DateTime? lastSuccessfulPollUtc = _claudeService?.GetLastSuccessfulPollUtc();
         bool canDisplayPreservedSnapshot =
             usage.IsAvailable
-            || (usage.ErrorKind != ClaudePollErrorKind.None
+            || (usage.ErrorKind != ClaudeUsageErrorKind.None
                 && ClaudeRefreshPresentationBuilder.CanDisplaySnapshot(usage, lastSuccessfulPollUtc));
         UsagePercentDisplay display5h = canDisplayPreservedSnapshot
             ? ToolbarValueFormatting.FormatUsagePercent(usage.FiveHourUtilization, shouldShowRemaining)
@@ -563,7 +555,7 @@ public partial class ToolbarWindow
         toolTipTextBlock.Inlines.Clear();
         if (!hasToolTip)
         {
-            ApplyToolbarToolTipOpenState(placementTarget, toolTip, keepOpen: false);
+            ApplyToolbarToolTipOpenState(placementTarget, toolTip, isTargetHovered: false);
             return;
         }
 
@@ -606,7 +598,7 @@ public partial class ToolbarWindow
     {
         toolTip.IsEnabled = false;
         Controls.ToolTipService.SetIsEnabled(placementTarget, false);
-        ApplyToolbarToolTipOpenState(placementTarget, toolTip, keepOpen: false);
+        ApplyToolbarToolTipOpenState(placementTarget, toolTip, isTargetHovered: false);
     }
 
     internal static string? GetCpuToolTipText(bool isAvailable, float cpuUsage)
@@ -760,7 +752,7 @@ public partial class ToolbarWindow
         bool includeValueWhenAvailableWithoutMetadata)
     {
         string? detailText = isAvailable
-            ? FormatTemperatureMetadataToolTipDetail(metadata)
+            ? (metadata.HasValue ? FormatTemperatureMetadataToolTipDetail(metadata.Value) : null)
             : unavailableDetailText;
         if (isAvailable
             && string.IsNullOrWhiteSpace(detailText)

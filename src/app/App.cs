@@ -391,8 +391,10 @@ public partial class App : Application
         {
             var result = new ClaudeBrowserlessCredentialRecoveryResult(
                 ClaudeBrowserlessCredentialRecoveryOutcome.Cancelled,
-                PreventsRetainedSnapshotReuse: false,
-                BrowserlessOutcome: ClaudeBrowserlessProvisioningOutcome.Cancelled);
+                ProcessStarted: false,
+                ProvisioningOutcome: ClaudeBrowserlessProvisioningOutcome.Cancelled,
+                BoundaryComparisonKind: null,
+                CooldownUntilUtc: null);
             RememberClaudeAutomaticBrowserlessRecoveryDiagnostic(
                 result,
                 provider?.LastRefreshProviderEvidence);
@@ -970,7 +972,7 @@ public partial class App : Application
 
     private async Task ValidateToolbarStartupAsync()
     {
-        await Dispatcher.Yield(System.Windows.Threading.DispatcherPriority.Background);
+        await System.Windows.Threading.Dispatcher.Yield(System.Windows.Threading.DispatcherPriority.Background);
         await Task.Delay(1200);
 
         if (_isExiting)
@@ -1080,6 +1082,7 @@ public partial class App : Application
         }
 
         _toolbar = new ToolbarWindow(_monitor!, _settingsService!, _codexCredentialProvider);
+        _toolbar.SetDiagnosticsEventSink(RecordDiagnosticsEvent);
         _toolbar.SetClaudeCredentialProvider(_claudeCredentialProvider!);
         _toolbar.SetClaudeService(_claudeUsageService);
         _toolbar.SetCodexService(_codexUsageService);
@@ -1188,9 +1191,9 @@ public partial class App : Application
                 _ = RunCodexAuthoritativeRefresh(
                     usageService,
                     new CodexUsageRefreshOptions(
-                        invalidateCredentialCache: false,
-                        origin: CodexUsageRefreshOrigin.OnDemand,
-                        useFirstEstablishmentSemantics: true));
+                        InvalidateCredentialCache: false,
+                        Origin: CodexUsageRefreshOrigin.OnDemand,
+                        UseFirstEstablishmentSemantics: true));
             }
             catch (Exception ex)
             {
@@ -1247,7 +1250,8 @@ public partial class App : Application
             _codexNoExecutableStartupState = new CodexAppServerStartupState(
                 CodexAppServerStartupStatus.Degraded,
                 CodexAppServerProcessStartStatus.Unsuitable,
-                executableLocation);
+                executableLocation,
+                executableLocation.DetailMessage);
             return new CodexUsageService(_codexCredentialProvider);
         }
 
@@ -1436,8 +1440,8 @@ public partial class App : Application
     {
         if (_sessionMarkerActive)
         {
-            ResourceRadar.Diagnostics.SessionExitSentinel.MarkCleanExit(
-                ResourceRadar.Diagnostics.SessionExitSentinel.GetDefaultMarkerPath());
+            SessionExitSentinel.MarkCleanExit(
+                SessionExitSentinel.GetDefaultMarkerPath());
         }
 
         base.OnExit(e);
@@ -2566,8 +2570,8 @@ public partial class App : Application
         }
 
         var refreshOptions = new CodexUsageRefreshOptions(
-            invalidateCredentialCache: true,
-            origin: CodexUsageRefreshOrigin.LifecycleRecovery);
+            InvalidateCredentialCache: true,
+            Origin: CodexUsageRefreshOrigin.LifecycleRecovery);
         var usageService = _codexUsageService;
         if (_settingsService.Current.CodexServiceEnabled && usageService is null)
         {

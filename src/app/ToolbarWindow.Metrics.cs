@@ -332,10 +332,11 @@ public partial class ToolbarWindow
             ? GetGpuTemperatureToolTipText(snapshot.GpuTemperatureAvailable, snapshot.GpuTemperature,
                 _activeSettings.DisplayTemperatureInFahrenheit, (float)_activeSettings.MaxTemperatureScaleC,
                 snapshot.GpuTemperatureUnavailableReason, snapshot.GpuTemperatureMetadata,
-                includeScaleLimit: true)
+                includeValueWhenAvailableWithoutMetadata: true)
             : GetGpuTemperatureToolTipText(snapshot.GpuTemperatureAvailable, snapshot.GpuTemperature,
                 _activeSettings.DisplayTemperatureInFahrenheit, (float)_activeSettings.MaxTemperatureScaleC,
-                snapshot.GpuTemperatureUnavailableReason, snapshot.GpuTemperatureMetadata);
+                snapshot.GpuTemperatureUnavailableReason, snapshot.GpuTemperatureMetadata,
+                includeValueWhenAvailableWithoutMetadata: false);
         SetSectionToolTip(GpuTempSection, GpuTempDetailToolTip, GpuTempTooltipText, toolTip);
     }
 

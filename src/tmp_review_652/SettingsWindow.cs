@@ -590,7 +590,7 @@ public partial class SettingsWindow : Window
             return;
         }
 
-        if (GetPendingState().OpenModal != SettingsModal.None)
+        if (GetPendingState().OpenModal != SettingsShellModalKind.None)
         {
             CloseSettingsModal();
             e.Handled = true;

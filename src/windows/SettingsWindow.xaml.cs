@@ -60,7 +60,7 @@ namespace ResourceRadar
                 MetricColorPaletteSettings.NormalizeHexColor(
                     currentColor,
                     GetInspectorSlotDefaultHex(slot, item.Key)),
-                updateInputs: true);
+                updateText: true);
             RefreshInspectorAppearanceColorSlotSelection();
             RefreshSelectedResourceActionButtons(item);
         }
@@ -75,7 +75,7 @@ namespace ResourceRadar
                 return;
             }
 
-            SetInspectorColorEditorColor(normalizedColor, updateInputs: false);
+            SetInspectorColorEditorColor(normalizedColor, updateText: false);
             ApplyInspectorAppearanceColor(slot, normalizedColor, keepEditorOpen: true);
         }
 
@@ -120,7 +120,7 @@ namespace ResourceRadar
                 return;
             }
 
-            SetInspectorColorEditorColor(normalizedColor, updateInputs: true);
+            SetInspectorColorEditorColor(normalizedColor, updateText: true);
             ApplyInspectorAppearanceColor(slot, normalizedColor, keepEditorOpen: true);
         }
 
@@ -190,7 +190,7 @@ namespace ResourceRadar
                 item.DisplayName,
                 item.Key,
                 out var entry,
-                persistBaselineOnMissingColors: true))
+                showValidationMessage: true))
             {
                 return false;
             }
@@ -534,7 +534,7 @@ namespace ResourceRadar
                     item.DisplayName,
                     item.Key,
                     out var entry,
-                    persistBaselineOnMissingColors: false))
+                    showValidationMessage: false))
             {
                 return false;
             }
@@ -672,7 +672,7 @@ namespace ResourceRadar
         private bool HasSelectedMetricTemperatureSensorSelection(SettingsShellMetricItem item)
         {
             var kind = ResolveTemperatureMetricKind(item.Key);
-            if (kind == HardwareTemperatureMetricKind.None)
+            if (kind == HardwareTemperatureMetricKind.Unknown)
             {
                 return false;
             }

@@ -28,9 +28,9 @@ internal static class CodexAccountAlignment
             return CreateDecision(
                 localAccountId is null && localEmail is null
                     ? CodexAccountAlignmentKind.LocalMissing
-                    : CodexAccountAlignmentKind.RuntimeSnapshotMissing,
+                    : CodexAccountAlignmentKind.RuntimeMissing,
                 localEmail,
-                localEmail is null ? CodexAccountEmailSource.None : CodexAccountEmailSource.AuthJson,
+                localEmail is null ? CodexAccountEmailSource.None : CodexAccountEmailSource.LocalAuthMetadata,
                 hasLocalAccountId,
                 hasLocalEmail,
                 false,
@@ -107,7 +107,7 @@ internal static class CodexAccountAlignment
             return CreateDecision(
                 CodexAccountAlignmentKind.Aligned,
                 localEmail,
-                localEmail is null ? CodexAccountEmailSource.None : CodexAccountEmailSource.AuthJson,
+                localEmail is null ? CodexAccountEmailSource.None : CodexAccountEmailSource.LocalAuthMetadata,
                 hasLocalAccountId,
                 hasLocalEmail,
                 hasRuntimeAccountId,

@@ -81,8 +81,8 @@ internal sealed class CodexAppServerAccountBootstrapClient : ICodexAppServerAcco
         {
             return CodexAppServerAccountBootstrapResult.Failure(
                 startupState.IsDegraded
-                    ? CodexAppServerAccountBootstrapStatus.LifecycleDegraded
-                    : CodexAppServerAccountBootstrapStatus.LifecycleFailed,
+                    ? CodexAppServerAccountBootstrapStatus.StartupDegraded
+                    : CodexAppServerAccountBootstrapStatus.StartupNotStarted,
                 startupState,
                 startupState.DetailMessage ?? "Codex app-server did not reach a started state.");
         }

@@ -347,6 +347,12 @@ internal sealed partial class CodexCompositeUsageSnapshotReader :
         return string.IsNullOrWhiteSpace(value) ? "<null>" : value;
     }
 
+    private static string FormatSnapshotValue<T>(T? value)
+        where T : struct
+    {
+        return value is T actual ? FormattableString.Invariant($"{actual}") : "<null>";
+    }
+
     private sealed class CompositeLiveUpdatePauseLease : IDisposable
     {
         private IReadOnlyList<IDisposable>? _leases;

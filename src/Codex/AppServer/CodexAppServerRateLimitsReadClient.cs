@@ -107,6 +107,81 @@ internal sealed partial class CodexAppServerRateLimitsReadClient : ICodexAppServ
         StopListenerTask(listenerCancellation, listenerTask, listenerChannel);
     }
 
+    public void StartListening()
+    {
+        lock (_sync)
+        {
+            _listeningEnabled = true;
+        }
+
+        if (!TryCreateChannelForCurrentProcess(out var process, out var channel, out var failure))
+        {
+            lock (_sync)
+            {
+                _hasListenerStartupFailure = true;
+                _listenerStartupFailure = failure;
+            }
+
+            return;
+        }
+
+        lock (_sync)
+        {
+            if (!_listeningEnabled || IsActiveListenerForProcessNoLock(process) || ReferenceEquals(_listenerStartupProcess, process))
+            {
+                return;
+            }
+
+            _listenerStartupProcess = process;
+        }
+
+        CodexAppServerRateLimitsReadResult initializeResult;
+        using (var initializeCancellation = new CancellationTokenSource(_options.OperationTimeout))
+        {
+            try
+            {
+                initializeResult = EnsureInitialized(process, channel, initializeCancellation.Token);
+            }
+            catch (OperationCanceledException)
+            {
+                initializeResult = CreateTimeoutFailure();
+            }
+        }
+
+        CancellationTokenSource? previousCancellation;
+        Task? previousTask;
+        ICodexJsonRpcChannel? previousChannel;
+        lock (_sync)
+        {
+            ClearListenerStartupProcessNoLock(process);
+            if (!_listeningEnabled)
+            {
+                return;
+            }
+
+            if (initializeResult.Status != CodexAppServerRateLimitsReadStatus.Succeeded)
+            {
+                _hasListenerStartupFailure = true;
+                _listenerStartupFailure = initializeResult;
+                return;
+            }
+
+            previousCancellation = _listenerCancellation;
+            previousTask = _listenerTask;
+            previousChannel = _listeningChannel;
+            var listenerGeneration = CreateNextListenerGenerationNoLock();
+            var listenerCancellation = new CancellationTokenSource();
+            _listenerCancellation = listenerCancellation;
+            _listeningProcess = process;
+            _listeningChannel = channel;
+            _hasListenerStartupFailure = false;
+            _listenerStartupFailure = default;
+            _listenerTask = Task.Run(() => ListenForMessagesAsync(channel, listenerGeneration, listenerCancellation.Token));
+        }
+
+        StopListenerTask(previousCancellation, previousTask, previousChannel);
+    }
+
     private CodexAppServerRateLimitsReadResult ReadRateLimitsDirect(CancellationToken cancellationToken)
     {
         if (!TryCreateChannelForCurrentProcess(out var process, out var channel, out var failure))

@@ -222,8 +222,7 @@ public partial class ToolbarWindow
             CodexBarPanel,
             CodexSignInPanel,
             Codex5hText,
-            Codex7dText,
-            useCurrentLayout: true);
+            Codex7dText);
     }
 
     private bool IsCodexConnected()

@@ -110,7 +110,7 @@ public sealed class PdhCpuUsageProvider : ICpuUsageProvider, IDisposable
             }
 
             return TryReadCounter(_counter, out var value)
-                ? new CpuSample(value, _activeMode, IsValid: true, capturedAt)
+                ? new CpuSample(value, _activeMode, isValid: true, capturedAt)
                 : CpuSample.Invalid(_activeMode);
         }
     }

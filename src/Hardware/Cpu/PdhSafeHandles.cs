@@ -116,7 +116,7 @@ internal static class PdhSafeHandles
 
         var status = PdhNative.PdhGetFormattedCounterValue(
             counter.DangerousGetHandle(),
-            PdhConstants.PDH_FMT_DOUBLE,
+            PdhNative.PDH_FMT_DOUBLE,
             out _,
             out var formattedValue);
 

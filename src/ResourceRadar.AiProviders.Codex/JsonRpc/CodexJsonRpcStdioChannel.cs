@@ -271,7 +271,7 @@ internal sealed class CodexJsonRpcStdioChannel : ICodexJsonRpcChannel, ICodexJso
 
     private void DispatchRoutedReadResult(CodexJsonRpcReadResult readResult)
     {
-        if (readResult.Status != CodexJsonRpcReadStatus.Success)
+        if (readResult.Status != CodexJsonRpcReadStatus.Message)
         {
             _sharedReadState.TryCompleteAllRoutedRequests(readResult);
             return;

@@ -27,7 +27,7 @@ internal sealed record ClaudeCredentialBoundary(
     ClaudeCredentialRefreshTokenAvailability RefreshTokenAvailability,
     ClaudeCredentialTokenValidity TokenValidity)
 {
-    public bool HasCredentialFile => ReadState != ClaudeCredentialBoundaryReadState.MissingFile;
+    public bool HasCredentialFile => ReadState != ClaudeCredentialBoundaryReadState.Missing;
     public bool HasExplicitScopes => Scopes.Count > 0;
     public bool HasRequiredBrowserlessScopes => HasScope("user:profile") && HasScope("user:inference");
     public bool HasAccountIdentity =>

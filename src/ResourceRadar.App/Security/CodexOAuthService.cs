@@ -214,7 +214,11 @@ public sealed class CodexOAuthService : IDisposable
                 return null;
             }
 
-            var context = contextTask.Result;
+            if (contextTask.Result is not { } context)
+            {
+                return null;
+            }
+
             var classification = ClassifyCallback(context.AbsolutePath, context.Code, context.State, context.Error, expectedState);
             switch (classification.Kind)
             {
@@ -331,8 +335,9 @@ public sealed class CodexOAuthService : IDisposable
             AccessToken: data.AccessToken,
             RefreshToken: data.RefreshToken,
             IdToken: data.IdToken,
-            ExpiresAt: expiresAt,
-            GrantedScopes: scopes);
+            ExpiresAtUtc: expiresAt,
+            Scopes: scopes,
+            ErrorMessage: null);
     }
 
     private static bool IsBearerTokenType(string? tokenType)
@@ -608,7 +613,7 @@ public sealed class CodexOAuthService : IDisposable
         return client;
     }
 
-    private static ICodexOAuthCallbackListener CreateDefaultListener(int port)
+    internal static ICodexOAuthCallbackListener CreateDefaultListener(int port)
     {
         return new HttpListenerCallbackListener(port);
     }
@@ -653,7 +658,7 @@ public sealed class CodexOAuthService : IDisposable
             .Replace('/', '_');
     }
 
-    private static int FindAvailablePort()
+    internal static int FindAvailablePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -687,7 +692,7 @@ public sealed class CodexOAuthService : IDisposable
             _listener.Start();
         }
 
-        public async Task<CodexOAuthCallbackContext> GetContextAsync()
+        public async Task<CodexOAuthCallbackContext?> GetContextAsync()
         {
             var context = await _listener.GetContextAsync().ConfigureAwait(false);
             var request = context.Request;

@@ -2,6 +2,7 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
+using ResourceRadar.AiProviders.Claude;
 
 namespace ResourceRadar;
 
@@ -68,7 +69,7 @@ public partial class SettingsWindow
         }
 
         if (!snapshot.IsAvailable &&
-            AiProviders.Claude.ClaudeRefreshPresentationBuilder.CanDisplaySnapshot(snapshot))
+            AiProviders.Claude.ClaudeRefreshPresentationBuilder.CanDisplaySnapshot(snapshot, null))
         {
             return AiProviders.Claude.ClaudeQuotaReadPath.RetainedSnapshot;
         }
@@ -161,10 +162,10 @@ public partial class SettingsWindow
         }
 
         SetClaudeRefreshButtonState(
-            isRefreshing: true,
-            text: AiProviders.Claude.ClaudeRefreshPresentationBuilder.BuildBrowserlessRecoveryPendingStatusText());
+            isBusy: true,
+            busyText: AiProviders.Claude.ClaudeRefreshPresentationBuilder.BuildBrowserlessRecoveryPendingStatusText());
         SetClaudeTransientStatusCore(
-            colorKey: "Orange",
+            colorName: "Orange",
             text: AiProviders.Claude.ClaudeRefreshPresentationBuilder.BuildBrowserlessRecoveryPendingStatusText(),
             operationVersion: requestVersion);
         ClaudeAiPlanText.Visibility = Visibility.Collapsed;
@@ -493,7 +494,7 @@ public partial class SettingsWindow
         return currentIdentity;
     }
 
-    private void ClearClaudeAuthStatusCache(ClaudeAuthStatusCacheIdentity? nextIdentity)
+    private void ClearClaudeAuthStatusCache(ClaudeAuthStatusCacheIdentity? nextIdentity = null)
     {
         _lastClaudeAuthStatus = null;
         _lastClaudeAuthStatusIdentity = nextIdentity;
@@ -578,10 +579,9 @@ public partial class SettingsWindow
     {
         return status is { IsClaudeCliAvailable: true, Source: Security.CredentialSource.ClaudeCodeFile } &&
                !string.IsNullOrWhiteSpace(status.ActiveCredentialFilePath) &&
-               status.Kind is Security.ClaudeCredentialStatusKind.Ready or
+               status.Kind is Security.ClaudeCredentialStatusKind.ClaudeCodeTokenValid or
                    Security.ClaudeCredentialStatusKind.ClaudeCodeTokenExpired or
-                   Security.ClaudeCredentialStatusKind.AccessDenied or
-                   Security.ClaudeCredentialStatusKind.BillingHold;
+                   Security.ClaudeCredentialStatusKind.ClaudeCodeTokenRejected;
     }
 
     private void ShowExpiryHintCore(string? text, long? operationVersion)

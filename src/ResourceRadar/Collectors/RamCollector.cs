@@ -1,6 +1,6 @@
 using System.Runtime.InteropServices;
 
-namespace ResourceRadar.Collectors;
+namespace ResourceRadar.Hardware;
 
 internal sealed class RamCollector
 {

@@ -1,3 +1,3 @@
-namespace ResourceRadar.Collectors;
+namespace ResourceRadar.Hardware;
 
 internal readonly record struct RamMetrics(float UsagePercent, float UsedGB, float TotalGB);

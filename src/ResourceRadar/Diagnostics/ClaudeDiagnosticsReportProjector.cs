@@ -27,7 +27,7 @@ internal sealed class ClaudeDiagnosticsReportProjector
 
         ClaudeDiagnosticDetail? detail = input.DiagnosticDetail;
         ClaudeCredentialStatus? status = input.CredentialStatus;
-        ClaudeUsageSnapshot snapshot = input.UsageSnapshot;
+        ClaudeUsageSnapshot snapshot = input.UsageSnapshot ?? default;
         ClaudeRefreshPresentation? presentation = input.Presentation;
         ClaudeProviderFailureEvidence? providerEvidence = input.ProviderEvidence;
 
@@ -340,7 +340,8 @@ internal sealed class ClaudeDiagnosticsReportProjector
         {
             return SafeOptional(ClaudeRefreshPresentationBuilder.CreateCredentialStatus(
                 status.Value,
-                detail?.AccountDataCheckUtc).StatusText);
+                detail?.AccountDataCheckUtc,
+                ResolveLastSuccessfulQuotaReadUtc(status, detail, snapshot)).StatusText);
         }
 
         return SafeOptional(safeStatusMessage);

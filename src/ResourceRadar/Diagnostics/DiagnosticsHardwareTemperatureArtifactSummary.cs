@@ -1,6 +1,6 @@
 namespace ResourceRadar.Diagnostics;
 
-internal readonly record struct DiagnosticsHardwareTemperatureArtifactSummary(
+internal record struct DiagnosticsHardwareTemperatureArtifactSummary(
     string SummaryStatus,
     string CaptureAge,
     string ProcessElevated,
@@ -25,8 +25,8 @@ internal readonly record struct DiagnosticsHardwareTemperatureArtifactSummary(
     string AdapterCountBuckets,
     string RedactionFlags)
 {
-    public string SummarySource { get; init; } = "unknown";
-    public string TemperatureRequirementSource { get; init; } = "unknown";
+    public string SummarySource { get; set; } = "unknown";
+    public string TemperatureRequirementSource { get; set; } = "unknown";
     public string CpuHardwarePresence { get; init; } = "unknown";
     public string CpuTemperatureSensorCountBucket { get; init; } = "unknown";
     public string CpuValuedTemperatureSensorCountBucket { get; init; } = "unknown";

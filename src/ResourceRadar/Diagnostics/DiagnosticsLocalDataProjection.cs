@@ -1,6 +1,6 @@
 namespace ResourceRadar.Diagnostics;
 
-internal readonly record struct DiagnosticsLocalDataProjection(
+internal record struct DiagnosticsLocalDataProjection(
     string LocalDataHealth,
     string StorageRootKind,
     string SettingsFileHealth,

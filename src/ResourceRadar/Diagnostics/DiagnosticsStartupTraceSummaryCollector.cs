@@ -197,39 +197,39 @@ internal static class DiagnosticsStartupTraceSummaryCollector
         }
 
         return new DiagnosticsStartupTraceSummary(
-            parseState: truncationState,
-            evidenceCompleteness: completeness,
-            startupOutcome: ResolveOutcome(sessionState),
-            startupSequenceCountBucket: ResolveStartupCountBucket(
+            SummaryStatus: truncationState,
+            LatestSessionCompleteness: completeness,
+            LatestSessionOutcome: ResolveOutcome(sessionState),
+            StartupCountBucket: ResolveStartupCountBucket(
                 startupEvidenceSequenceCount,
                 startupCountUnknown),
-            toolbarShown: sessionState.ToolbarShown,
-            toolbarShowDelayBucket: ResolveDelayBucket(
+            ToolbarShown: sessionState.ToolbarShown,
+            ToolbarShowDelayBucket: ResolveDelayBucket(
                 sessionState.BeginAt,
                 sessionState.ToolbarShownAt),
-            hardwareStartState: sessionState.HardwareStartState,
-            hardwareStartDelayBucket: ResolveDelayBucket(
+            HardwareStartState: sessionState.HardwareStartState,
+            HardwareStartDelayBucket: ResolveDelayBucket(
                 sessionState.BeginAt,
                 sessionState.HardwareStartAt),
-            startupGuardState: sessionState.StartupGuardState,
-            startupRegistrationState: sessionState.StartupRegistrationState,
-            codexStartupState: sessionState.CodexStartupState,
-            codexAppServerStartStatus: sessionState.CodexAppServerStartStatus,
-            codexAppServerLocationStatus: sessionState.CodexAppServerLocationStatus,
-            codexRuntimeAuthCategory: sessionState.CodexRuntimeAuthCategory,
-            claudeStartupState: sessionState.ClaudeStartupState,
-            claudeBrowserlessRecoveryState: sessionState.ClaudeBrowserlessRecoveryState,
-            lifecycleRecoveryCountBucket: ResolveCountBucket(
+            StartupGuardState: sessionState.StartupGuardState,
+            StartupRegistrationState: sessionState.StartupRegistrationState,
+            CodexStartupState: sessionState.CodexStartupState,
+            CodexAppServerStartStatus: sessionState.CodexAppServerStartStatus,
+            CodexAppServerLocationStatus: sessionState.CodexAppServerLocationStatus,
+            CodexRuntimeAuthCategory: sessionState.CodexRuntimeAuthCategory,
+            ClaudeStartupState: sessionState.ClaudeStartupState,
+            ClaudeBrowserlessRecoveryState: sessionState.ClaudeBrowserlessRecoveryState,
+            LifecycleRecoveryCountBucket: ResolveCountBucket(
                 sessionState.LifecycleRecoveryCount,
                 overFiveOnly: true),
-            settingsWindowOpenCountBucket: ResolveCountBucket(
+            SettingsWindowOpenCountBucket: ResolveCountBucket(
                 sessionState.SettingsWindowOpenCount,
                 overFiveOnly: false),
-            settingsWindowStaleReferenceCountBucket: ResolveCountBucket(
+            SettingsWindowStaleReferenceCountBucket: ResolveCountBucket(
                 sessionState.SettingsWindowStaleReferenceCount,
                 overFiveOnly: true),
-            failureCategories: ResolveFailureCategories(sessionState, completeness),
-            skippedUnsafeLineCountBucket: ResolveSkippedUnsafeLineCountBucket(skippedUnsafeLineCount))
+            FailureCategories: ResolveFailureCategories(sessionState, completeness),
+            SkippedUnsafeLineCountBucket: ResolveSkippedUnsafeLineCountBucket(skippedUnsafeLineCount))
         {
             OwnerProcessElevation = sessionState.OwnerProcessElevation,
             SingleInstanceOwnership = sessionState.SingleInstanceOwnership,

@@ -174,10 +174,10 @@ internal sealed class AmdAdlxTemperatureProvider : IGpuTemperatureProviderClient
         return GpuTemperatureProviderResult.Success(
             domain: domain,
             confidence: TemperatureConfidence.High,
-            diagnosticOnly: false,
+            isCoarse: false,
             candidateCount: Math.Max(1, nativeResult.CandidateCount),
             rejectedCandidateCount: Math.Max(0, nativeResult.RejectedCandidateCount),
-            selectedTemperatureC: temperatureC);
+            temperatureC: temperatureC);
     }
 
     private static bool IsDefaultGpuTemperatureDomain(HardwareTemperaturePhysicalDomain domain)

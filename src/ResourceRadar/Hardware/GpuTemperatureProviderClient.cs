@@ -14,4 +14,9 @@ internal enum GpuTemperatureProviderErrorType
     SelectedAdapterMismatch,
     SleepingGpu,
     Exception,
+    CandidateRejected,
+    ImplausibleTemperature,
+    ReadFailure,
+    AccessDenied,
+    Unavailable,
 }

@@ -996,7 +996,7 @@ public sealed class HardwareReader : IDisposable
             HardwareTemperatureSelectionResult selectionResult = HardwareTemperatureCandidateClassifier.CreateLhmCpuSelectionResult(
                 CpuVendor.Unknown,
                 candidates,
-                allowMotherboardFallback: true);
+                isMotherboardFallback: true);
             selectedCandidate = selectionResult.SelectedCandidate;
         }
 
@@ -1033,7 +1033,7 @@ public sealed class HardwareReader : IDisposable
         HardwareTemperatureSelectionResult result = HardwareTemperatureCandidateClassifier.CreateLhmCpuSelectionResult(
             CpuVendor.Unknown,
             candidates,
-            allowMotherboardFallback: true);
+            isMotherboardFallback: true);
 
         if (CpuTemperaturePreferenceResolver.TrySelectBestMotherboardFallbackCandidate(
             candidates,
@@ -1496,16 +1496,16 @@ public sealed class HardwareReader : IDisposable
             string sensorIdentifier = sensor.Identifier.ToString();
             HardwareTemperatureSensorIdentity identity = new(
                 HardwareTemperatureProviderKind.LibreHardwareMonitor,
-                hardwareType: hardware.HardwareType.ToString(),
-                stableHardwareKey: hardwareIdentifier,
-                hardwareName: contextName,
-                hardwareIdentifier: hardwareIdentifier,
-                subHardwarePath: subHardwarePath,
-                sensorIdentifier: sensorIdentifier,
-                sensorName: sensor.Name ?? string.Empty,
-                sensorType: sensor.SensorType.ToString(),
-                stableSensorKey: sensorIdentifier,
-                enumerationIndex: currentSensorIndex);
+                HardwareType: hardware.HardwareType.ToString(),
+                HardwareIdentifier: hardwareIdentifier,
+                HardwareContext: contextName,
+                HardwarePath: hardwareIdentifier,
+                SubHardwarePath: subHardwarePath ?? string.Empty,
+                SensorIdentifier: sensorIdentifier,
+                SensorName: sensor.Name ?? string.Empty,
+                SensorType: sensor.SensorType.ToString(),
+                SensorPath: sensorIdentifier,
+                SensorIndex: currentSensorIndex);
 
             selections.Add(CreateTemperatureSensorInventorySelection(
                 metricKind,
@@ -2135,7 +2135,7 @@ public sealed class HardwareReader : IDisposable
         HardwareTemperatureSelectionResult result = HardwareTemperatureCandidateClassifier.CreateLhmCpuSelectionResult(
             CpuVendor.Unknown,
             candidates,
-            allowMotherboardFallback: true);
+            isMotherboardFallback: true);
         if (result.SelectedCandidate.HasValue)
         {
             selectedCandidate = result.SelectedCandidate.Value;

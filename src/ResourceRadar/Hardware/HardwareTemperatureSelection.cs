@@ -17,4 +17,7 @@ internal enum HardwareTemperatureManualFailureReason
     InvalidSelectionKey,
     UnknownCacheState,
     MissingCacheState,
+    HardwareClassMismatch,
+    UnknownDomain,
+    MissingCurrentValue,
 }

@@ -6,4 +6,11 @@ public enum HardwareTemperatureRejectReason
     InvalidValue,
     UnsupportedDomain,
     AmbiguousDomain,
+    DomainUnknown,
+    DomainRejected,
+    UnknownDomain,
+    MemoryDomain,
+    ImplausibleValue,
+    NoValidValue,
+    OutOfRange,
 }

@@ -270,7 +270,7 @@ internal sealed class IntelLevelZeroSysmanTemperatureProvider : IGpuTemperatureP
         return GpuTemperatureProviderResult.Success(
             domain,
             TemperatureConfidence.High,
-            selectedFallback: false,
+            isCoarse: false,
             candidateCount: Math.Max(1, nativeResult.CandidateCount),
             rejectedCandidateCount: Math.Max(0, nativeResult.RejectedCandidateCount),
             temperatureC);

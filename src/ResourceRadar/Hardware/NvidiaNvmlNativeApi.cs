@@ -79,12 +79,12 @@ internal sealed class NvidiaNvmlNativeApi : INvidiaNvmlTemperatureNativeApi
         {
             return NvidiaNvmlTemperatureNativeResult.Unavailable(
                 GpuTemperatureProviderErrorType.SelectedAdapterMismatch,
-                dependencyMissing: false,
-                driverOrLibraryFailure: false,
-                unsupportedSensor: false,
+                supported: false,
+                selected: false,
+                sensorPresentButNull: false,
                 candidateCount: 0,
                 rejectedCandidateCount: 0,
-                firstUsefulOnboardingAttempt: false);
+                requiresSessionReload: false);
         }
 
         return ReadMatchedDeviceTemperature(selectedGpu, deviceCount, cancellationToken);
@@ -118,12 +118,12 @@ internal sealed class NvidiaNvmlNativeApi : INvidiaNvmlTemperatureNativeApi
         {
             return NvidiaNvmlTemperatureNativeResult.Unavailable(
                 GpuTemperatureProviderErrorType.SelectedAdapterMismatch,
-                dependencyMissing: true,
-                driverOrLibraryFailure: false,
-                unsupportedSensor: false,
+                supported: true,
+                selected: false,
+                sensorPresentButNull: false,
                 candidateCount: candidateCount,
                 rejectedCandidateCount: candidateCount,
-                firstUsefulOnboardingAttempt: false);
+                requiresSessionReload: false);
         }
 
         var matchedDevice = IntPtr.Zero;
@@ -161,12 +161,12 @@ internal sealed class NvidiaNvmlNativeApi : INvidiaNvmlTemperatureNativeApi
         {
             return NvidiaNvmlTemperatureNativeResult.Unavailable(
                 GpuTemperatureProviderErrorType.SelectedAdapterMismatch,
-                dependencyMissing: true,
-                driverOrLibraryFailure: false,
-                unsupportedSensor: false,
+                supported: true,
+                selected: false,
+                sensorPresentButNull: false,
                 candidateCount: candidateCount,
                 rejectedCandidateCount: rejectedCount,
-                firstUsefulOnboardingAttempt: false);
+                requiresSessionReload: false);
         }
 
         return ReadDeviceTemperature(matchedDevice, cancellationToken, candidateCount, rejectedCount);
@@ -204,12 +204,12 @@ internal sealed class NvidiaNvmlNativeApi : INvidiaNvmlTemperatureNativeApi
         {
             return NvidiaNvmlTemperatureNativeResult.Unavailable(
                 GpuTemperatureProviderErrorType.DependencyUnavailable,
-                dependencyMissing: true,
-                driverOrLibraryFailure: true,
-                unsupportedSensor: false,
+                supported: true,
+                selected: true,
+                sensorPresentButNull: false,
                 candidateCount: candidateCount,
                 rejectedCandidateCount: rejectedCandidateCount,
-                firstUsefulOnboardingAttempt: false);
+                requiresSessionReload: false);
         }
 
         var result = _deviceGetTemperature(device, NvmlTemperatureSensorsGpu, out var fallbackTemperature);
@@ -244,12 +244,12 @@ internal sealed class NvidiaNvmlNativeApi : INvidiaNvmlTemperatureNativeApi
 
         return NvidiaNvmlTemperatureNativeResult.Unavailable(
             errorType,
-            dependencyMissing: errorType is not GpuTemperatureProviderErrorType.UnsupportedSensor,
-            driverOrLibraryFailure: errorType is not GpuTemperatureProviderErrorType.SelectedAdapterMismatch,
-            unsupportedSensor: errorType is GpuTemperatureProviderErrorType.UnsupportedSensor,
+            supported: errorType is not GpuTemperatureProviderErrorType.UnsupportedSensor,
+            selected: errorType is not GpuTemperatureProviderErrorType.SelectedAdapterMismatch,
+            sensorPresentButNull: errorType is GpuTemperatureProviderErrorType.UnsupportedSensor,
             candidateCount: candidateCount,
             rejectedCandidateCount: rejectedCandidateCount,
-            firstUsefulOnboardingAttempt: nvmlReturn is NvmlErrorUninitialized or NvmlErrorDriverNotLoaded or NvmlErrorGpuIsLost or NvmlErrorLibRmVersionMismatch or NvmlErrorUnknown);
+            requiresSessionReload: nvmlReturn is NvmlErrorUninitialized or NvmlErrorDriverNotLoaded or NvmlErrorGpuIsLost or NvmlErrorLibRmVersionMismatch or NvmlErrorUnknown);
     }
 
     private static bool TryParseSelectedPciIdentity(SelectedGpuIdentity selectedGpu, out SelectedPciIdentity identity)

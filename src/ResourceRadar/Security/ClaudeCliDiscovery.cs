@@ -14,4 +14,6 @@ internal enum ClaudeCliDiscoverySnapshotState
     Unavailable,
     Failed,
     Stale,
+    NotChecked = Unknown,
+    Checking = Refreshing,
 }

@@ -11,19 +11,19 @@ public sealed partial class HardwareMonitorService : IDisposable
     private static readonly TimeSpan DefaultHardwareReaderOperationTimeout = TimeSpan.FromSeconds(2);
     private static readonly TimeSpan ImmediateTelemetryRefreshBoundedWait = TimeSpan.FromSeconds(3);
     private static readonly HardwarePollingRequirements DefaultPollingRequirements = new(
-        RequiresCpu: true,
-        RequiresRam: true,
-        RequiresStorage: true,
-        RequiresNetwork: true,
-        RequiresGpuHardware: true,
-        RequiresGpuTelemetry: true,
-        RequiresCpuTemperature: true);
+        CpuUsage: true,
+        RamUsage: true,
+        DiskIo: true,
+        NetworkIo: true,
+        GpuUsage: true,
+        GpuTemperature: true,
+        CpuTemperature: true);
     private static readonly HardwareMonitorSettingsImpact InitialHardwareSettingsImpact = new(
-        pollingRequirementsChanged: true,
-        includeGpuHardware: true,
-        includeCpuTemperature: true,
-        includeMotherboard: true,
-        includeMemory: true);
+        DiskSource: true,
+        NetworkSource: true,
+        GpuPreference: true,
+        TemperatureSensorSelection: true,
+        PollingRequirements: true);
     private static readonly TimeSpan GpuReaderRecoveryBackoff = TimeSpan.FromSeconds(15);
     private static readonly TimeSpan GpuMetadataSlowCadence = TimeSpan.FromSeconds(5);
     private static readonly System.Text.RegularExpressions.Regex GpuEngineInstanceRegex = new(

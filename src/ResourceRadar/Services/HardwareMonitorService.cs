@@ -156,9 +156,9 @@ public sealed partial class HardwareMonitorService : IDisposable
     }
 
     internal HardwareMonitorService(
-        int intervalMs,
-        SettingsService? settingsService,
-        HardwarePerformanceCounterFactory? createPerformanceCounter,
+        int intervalMs = 500,
+        SettingsService? settingsService = null,
+        HardwarePerformanceCounterFactory? createPerformanceCounter = null,
         Action<DiagnosticsEventLevel, string?, string, string>? diagnosticsEventSink = null,
         GpuTemperatureProviderHost? gpuTemperatureProviderHost = null)
     {

@@ -277,12 +277,12 @@ public partial class SettingsWindow
         DateTime generatedUtc)
     {
         return new ClaudeCliDiscoveryDiagnostics(
-            State: FormatClaudeCliDiscoveryState(snapshot.State),
-            AvailableKnown: snapshot.IsClaudeCliAvailable,
+            DiscoveryState: FormatClaudeCliDiscoveryState(snapshot.State),
+            Available: snapshot.IsClaudeCliAvailable,
             SourceCategory: ResolveClaudeCliSourceCategory(snapshot),
             CandidateCount: snapshot.CandidateCount,
             VersionPresent: ResolveClaudeCliVersionPresent(snapshot),
-            ResultAgeBucket: ResolveClaudeCliDiscoveryAgeBucket(snapshot, generatedUtc));
+            DiscoveryAgeBucket: ResolveClaudeCliDiscoveryAgeBucket(snapshot, generatedUtc));
     }
 
     private static string FormatClaudeCliDiscoveryState(ClaudeCliDiscoverySnapshotState state)
@@ -375,7 +375,7 @@ public partial class SettingsWindow
             RefreshButtonVisible: refreshVisible,
             RefreshButtonEnabled: refreshEnabled,
             RefreshButtonReason: ResolveClaudeRefreshButtonReason(status),
-            EffectiveActionState: ResolveClaudeVisibleActionState(
+            VisibleActionState: ResolveClaudeVisibleActionState(
                 status,
                 cliSnapshot,
                 signInVisible,

@@ -218,7 +218,7 @@ namespace ResourceRadar
                 _diagnosticsUserMessagePlaceholderDismissed = false;
             }
 
-            RefreshDisplayedDiagnosticsReportText(markGeneratedReport: true);
+            RefreshDisplayedDiagnosticsReportText();
             RefreshDiagnosticsUserMessagePlaceholder();
             ApplyDiagnosticsSendInputState(false);
         }
@@ -327,10 +327,10 @@ namespace ResourceRadar
                         representedClaudeServiceEnabled);
                 claudePresentation = builtClaudePresentation;
                 claudeDiagnosticDetail = BuildClaudeDiagnosticDetail(
-                    applyUsageGatePolicyGuard: false,
-                    renderedStatus: claudeCredentialStatus,
-                    renderedUsageSnapshot: claudeUsageSnapshot,
-                    nowUtc: generatedUtc);
+                    clearStaleProviderEvidence: false,
+                    credentialStatus: claudeCredentialStatus,
+                    usageSnapshot: claudeUsageSnapshot,
+                    generatedUtc: generatedUtc);
             }
             catch (Exception ex) when (ex is not OperationCanceledException and not OutOfMemoryException)
             {
@@ -389,10 +389,10 @@ namespace ResourceRadar
             try
             {
                 return BuildClaudeDiagnosticDetail(
-                    applyUsageGatePolicyGuard: false,
-                    renderedStatus: null,
-                    renderedUsageSnapshot: null,
-                    nowUtc: null);
+                    clearStaleProviderEvidence: false,
+                    credentialStatus: null,
+                    usageSnapshot: null,
+                    generatedUtc: null);
             }
             catch
             {
@@ -414,7 +414,7 @@ namespace ResourceRadar
                                         ClaudeServiceSnapshotSelection.CanUseSnapshot(
                                             usageSnapshot,
                                             lastSuccessfulPollUtc,
-                                            expectedFailureVisibility: true);
+                                            hasKnownCredential: true);
             if (useApiSignalSnapshot)
             {
                 bool diagnosticForegroundUpgrade = _claudeService != null &&
@@ -424,7 +424,7 @@ namespace ResourceRadar
                     QuotaReadPath = ResolveClaudeQuotaReadPath(
                         usageSnapshot,
                         diagnosticForegroundUpgrade,
-                        refreshKeepFailedRetainedEvidence: false)
+                        quotaReadFollowsTokenRefresh: false)
                 };
 
                 return (usageSnapshot, ClaudeRefreshPresentationBuilder.CreateUsageSnapshot(
@@ -435,7 +435,7 @@ namespace ResourceRadar
                     lastSuccessfulUpdateUtc,
                     _claudeService?.GetBackoffUntilUtc(),
                     status,
-                    expectedFailureVisibility: true));
+                    showRetainedSnapshotHint: true));
             }
 
             if (TryCreateAutomaticClaudeBrowserlessRecoveryPresentation(
@@ -521,13 +521,13 @@ namespace ResourceRadar
             AppSettings representedSettings)
         {
             string settingsPath = _settingsService?.SettingsPath ?? string.Empty;
-            string settingsFileHealth = ResolveDiagnosticsFileHealth(settingsPath, missingCategory: "missing");
+            string settingsFileHealth = ResolveDiagnosticsFileHealth(settingsPath, missingValue: "missing");
             string settingsTempFileState = string.IsNullOrWhiteSpace(settingsPath)
                 ? "unknown"
-                : ResolveDiagnosticsFileHealth(settingsPath + ".tmp", missingCategory: "absent");
+                : ResolveDiagnosticsFileHealth(settingsPath + ".tmp", missingValue: "absent");
             string settingsBackupState = string.IsNullOrWhiteSpace(settingsPath)
                 ? "unknown"
-                : ResolveDiagnosticsFileHealth(settingsPath + ".bak", missingCategory: "absent");
+                : ResolveDiagnosticsFileHealth(settingsPath + ".bak", missingValue: "absent");
 
             DiagnosticsKnownArtifactMetadata startupTraceArtifact = BuildDiagnosticsKnownArtifactMetadata(
                 "startup-trace.log",
@@ -542,16 +542,16 @@ namespace ResourceRadar
                 BuildDiagnosticsHardwareTemperatureSummary(generatedUtc, representedSettings);
 
             DiagnosticsLocalDataProjection localData = new(
-                localDataHealth: "healthy",
-                storageRootCategory: ResolveDiagnosticsStorageRootKind(settingsPath),
-                settingsFileHealth: settingsFileHealth,
-                settingsTempFileState: settingsTempFileState,
-                settingsBackupState: settingsBackupState,
-                runtimeSnapshotState: "notObserved",
-                startupTraceArtifact: startupTraceArtifact,
-                startupTraceSummary: startupTraceSummary,
-                hardwareTemperatureArtifact: hardwareTemperatureArtifact,
-                hardwareTemperatureSummary: hardwareTemperatureSummary);
+                LocalDataHealth: "healthy",
+                StorageRootKind: ResolveDiagnosticsStorageRootKind(settingsPath),
+                SettingsFileHealth: settingsFileHealth,
+                SettingsTempState: settingsTempFileState,
+                SettingsBackupState: settingsBackupState,
+                AppDataWriteHealth: "notObserved",
+                StartupTrace: startupTraceArtifact,
+                StartupTraceSummary: startupTraceSummary,
+                HardwareTemperatureDiagnostics: hardwareTemperatureArtifact,
+                HardwareTemperatureSummary: hardwareTemperatureSummary);
 
             localData.LocalDataHealth = DiagnosticsLocalDataHealthClassifier.ResolveHealth(settingsSaveHealth, localData);
             return localData;

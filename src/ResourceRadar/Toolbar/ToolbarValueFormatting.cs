@@ -5,6 +5,8 @@ namespace ResourceRadar.Toolbar;
 
 internal static class ToolbarValueFormatting
 {
+    internal const int MinMaxTemperatureScaleC = 80;
+    internal const int MaxMaxTemperatureScaleC = 150;
     private const float MinTemperatureC = 0f;
     private static readonly float MinTemperatureF = CelsiusToFahrenheit(MinTemperatureC);
     private static readonly string[] NetworkUnits = ["Kb/s", "Mb/s", "Gb/s", "Tb/s", "Pb/s"];

@@ -155,6 +155,9 @@ public partial class SettingsWindow : Window
     private DateTime? _lastClaudeSuccessfulUpdateUtc;
     private bool _lastClaudeSuccessfulUpdateFromDirectSettingsRead;
     private string? _lastClaudeSuccessfulUpdateCredentialKey;
+    private bool _lastClaudeAppliedValuesDirectSettingsRead;
+    private string? _lastClaudeAppliedCredentialFilePath;
+    private DateTime? _lastClaudeAppliedCredentialLastWriteUtc;
     private DateTime? _lastCodexCheckUtc;
     private DateTime? _lastCodexSuccessfulUpdateUtc;
     private CodexReconnectReusableQuotaSnapshot? _lastCodexReconnectReusableQuotaSnapshot;
@@ -167,7 +170,7 @@ public partial class SettingsWindow : Window
     private bool _lastAutomaticClaudeBrowserlessRecoverySucceeded;
     private string? _lastAutomaticClaudeBrowserlessRecoveryCredentialPath;
     private DateTime? _lastAutomaticClaudeBrowserlessRecoveryCredentialLastWriteUtc;
-    private ClaudeUsageSnapshot? _lastClaudeDirectUsageSnapshot;
+    private ClaudeUsageSnapshot _lastClaudeDirectUsageSnapshot;
     private ClaudeProviderFailureEvidence? _lastClaudeProviderEvidence;
     private ClaudeProviderEvidenceScope? _lastClaudeProviderEvidenceScope;
     private string _codexQuotaReadPathText = ProviderHealthSemantics.NoQuotaDataSourceText;
@@ -179,12 +182,12 @@ public partial class SettingsWindow : Window
     private Func<string, ClaudeQuotaReadPath, CancellationToken, Task<ClaudeUsageSnapshot>>? _claudeUsageSnapshotFetchFunc;
     private DispatcherTimer _refreshButtonLockTimer;
     private ClaudeDiagnosticDetail? _claudeDiagnosticDetail;
-    private ClaudeCredentialStatus? _lastClaudeCredentialStatus;
+    private ClaudeCredentialStatus _lastClaudeCredentialStatus;
     private CredentialHealthKind _lastClaudeCredentialHealth = CredentialHealthKind.NoLoginRequired;
     private string? _claudeProviderHeaderText;
     private Brush? _claudeProviderHeaderBrush;
     private CodexSettingsDiagnosticDetail? _codexDiagnosticDetail;
-    private CodexUsageSnapshot? _lastCodexUsageSnapshot;
+    private CodexUsageSnapshot _lastCodexUsageSnapshot;
     private int _codexRestartCount;
     private CodexUsageService _codexService;
     private CredentialHealthKind _lastCodexCredentialHealth = CredentialHealthKind.NoLoginRequired;
@@ -193,15 +196,14 @@ public partial class SettingsWindow : Window
     private Func<CancellationToken, Task<bool>>? _codexTokenRefreshFunc;
     private Func<DateTime?, CodexUsageSnapshot>? _codexUsageSnapshotReadFunc;
     private Func<CodexAppServerStartupState?>? _getCodexAppServerStartupState;
-    private ICodexStateCleanupInteraction _codexStateCleanupInteraction = NullCodexStateCleanupInteraction.Instance;
+    private ICodexStateCleanupInteraction? _codexStateCleanupInteraction;
     private Func<Window, string, string, MessageBoxButton, MessageBoxImage, MessageBoxResult>? _diagnosticCopyDialogOverride;
     private Func<string, bool>? _diagnosticClipboardOverride;
     private Func<string, string>? _diagnosticsSavePathOverride;
     private Action<string, string, Encoding>? _diagnosticsFileWriteOverride;
     private Func<DiagnosticsStartupTraceSummary> _diagnosticsStartupTraceSummaryProvider =
-        DiagnosticsStartupTraceReader.ReadSummary;
-    private Func<DiagnosticsHardwareTemperatureArtifactSummary> _diagnosticsHardwareTemperatureSummaryProvider =
-        DiagnosticsBuilder.CaptureHardwareTemperatureArtifactSummary;
+        DiagnosticsStartupTraceSummaryCollector.CollectFromDefaultLocation;
+    private Func<DiagnosticsHardwareTemperatureArtifactSummary>? _diagnosticsHardwareTemperatureSummaryProvider;
     private readonly ICloudDiagnosticsReporter? _cloudDiagnosticsReporter;
     private readonly Func<CloudReportingInstallIdentity?>? _cloudReportingInstallIdentityProvider;
     private readonly Action<DateTime>? _cloudDiagnosticsAcceptedAtUtcRecorder;
@@ -227,7 +229,7 @@ public partial class SettingsWindow : Window
     private DispatcherTimer? _temperatureSensorModalSamplerTimer;
     private CancellationTokenSource? _temperatureSensorModalSamplerCts;
     private HardwareTemperatureMetricKind _temperatureSensorModalSamplerMetricKind;
-    private HardwareTemperatureMetricKind _temperatureSensorSelectionCommittedWhileModalOpen = HardwareTemperatureMetricKind.None;
+    private HardwareTemperatureMetricKind _temperatureSensorSelectionCommittedWhileModalOpen = HardwareTemperatureMetricKind.Unknown;
     private int _temperatureSensorModalSampleInFlight;
     private long _temperatureSensorModalSamplerVersion;
     private bool _isSyncingGeneralSettings;

@@ -13,25 +13,25 @@ public sealed record AppSettingsDiff(
     AppSettingsDomainImpact Domains)
 {
     private static readonly AppSettingsDomainImpact EmptyDomains = new(
-        requiresStartupRegistrationSync: false,
-        requiresClaudeServiceUpdateFlow: false,
-        requiresCodexUsageUpdateFlow: false,
-        hardwareMonitor: new HardwareMonitorSettingsImpact(
+        StartupRegistration: false,
+        ClaudeServiceState: false,
+        CodexServiceState: false,
+        HardwareMonitor: new HardwareMonitorSettingsImpact(
             false,
             false,
             false,
             false,
             false),
-        toolbar: new ToolbarSettingsImpact(
-            alwaysOnTopChanged: false,
-            orderedVisibleMetricsChanged: false,
-            metricVisibilityChanged: false,
-            metricDisplayModesChanged: false,
-            runtimeSelectionChanged: false,
-            persistedLineAreaChanged: false,
-            displayFormattingChanged: false,
-            assistantSummaryVisibilityChanged: false,
-            placementChanged: false));
+        Toolbar: new ToolbarSettingsImpact(
+            WindowBehavior: false,
+            Layout: false,
+            Visibility: false,
+            DisplayModes: false,
+            Sources: false,
+            LineAreaScale: false,
+            Rendering: false,
+            AiState: false,
+            Placement: false));
 
     public static AppSettingsDiff None { get; } = new(
         AppSettingsFieldChanges.None,
@@ -264,8 +264,8 @@ public sealed record AppSettingsDiff(
                 current));
 
         ToolbarSettingsImpact toolbar = new(
-            alwaysOnTopChanged: HasAny(changedFields, AppSettingsFieldChanges.AlwaysOnTop),
-            orderedVisibleMetricsChanged: HasAny(
+            WindowBehavior: HasAny(changedFields, AppSettingsFieldChanges.AlwaysOnTop),
+            Layout: HasAny(
                 changedFields,
                 AppSettingsFieldChanges.SelectedDiskSource |
                 AppSettingsFieldChanges.SelectedNetworkSource |
@@ -273,18 +273,18 @@ public sealed record AppSettingsDiff(
                 AppSettingsFieldChanges.MetricVisibility |
                 AppSettingsFieldChanges.MetricOrder |
                 AppSettingsFieldChanges.MetricDisplayModes),
-            metricVisibilityChanged: HasAny(
+            Visibility: HasAny(
                 changedFields,
                 AppSettingsFieldChanges.MetricVisibility),
-            metricDisplayModesChanged: HasAny(
+            DisplayModes: HasAny(
                 changedFields,
                 AppSettingsFieldChanges.MetricDisplayModes),
-            runtimeSelectionChanged: HasAny(
+            Sources: HasAny(
                 changedFields,
                 AppSettingsFieldChanges.SelectedDiskSource |
                 AppSettingsFieldChanges.SelectedNetworkSource |
                 AppSettingsFieldChanges.PreferredGpuSelection),
-            persistedLineAreaChanged: HasAny(
+            LineAreaScale: HasAny(
                 changedFields,
                 AppSettingsFieldChanges.SelectedDiskSource |
                 AppSettingsFieldChanges.SelectedNetworkSource |
@@ -293,36 +293,36 @@ public sealed record AppSettingsDiff(
                 AppSettingsFieldChanges.PersistedNetworkLineAreaScales |
                 AppSettingsFieldChanges.PersistedDiskLineAreaTimestamps |
                 AppSettingsFieldChanges.PersistedNetworkLineAreaTimestamps),
-            displayFormattingChanged: HasAny(
+            Rendering: HasAny(
                 changedFields,
                 AppSettingsFieldChanges.DisplayTemperatureUnit |
                 AppSettingsFieldChanges.MaxTemperatureScale |
                 AppSettingsFieldChanges.MetricPalette |
                 AppSettingsFieldChanges.MetricAppearance),
-            assistantSummaryVisibilityChanged: HasAny(
+            AiState: HasAny(
                 changedFields,
                 AppSettingsFieldChanges.ClaudeServiceEnabled |
                 AppSettingsFieldChanges.ClaudeShowRemaining |
                 AppSettingsFieldChanges.CodexServiceEnabled |
                 AppSettingsFieldChanges.CodexShowRemaining),
-            placementChanged: HasAny(
+            Placement: HasAny(
                 changedFields,
                 AppSettingsFieldChanges.ToolbarPlacement));
 
         return new AppSettingsDomainImpact(
-            requiresStartupRegistrationSync: HasStartupRegistrationImpact(
+            StartupRegistration: HasStartupRegistrationImpact(
                 previous,
                 current,
                 changedFields),
-            requiresClaudeServiceUpdateFlow: HasAny(
+            ClaudeServiceState: HasAny(
                 changedFields,
                 AppSettingsFieldChanges.ClaudeServiceEnabled),
-            requiresCodexUsageUpdateFlow: HasAny(
+            CodexServiceState: HasAny(
                 changedFields,
                 AppSettingsFieldChanges.CodexServiceEnabled |
                 AppSettingsFieldChanges.CodexAutoConnectSuppressed),
-            hardwareMonitor: hardwareMonitor,
-            toolbar: toolbar);
+            HardwareMonitor: hardwareMonitor,
+            Toolbar: toolbar);
     }
 
     private static bool HasStartupRegistrationImpact(

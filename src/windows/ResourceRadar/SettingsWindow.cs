@@ -56,7 +56,7 @@ public partial class SettingsWindow : System.Windows.Window
 
         return SettingsUi.ToolbarMetricBoxPreviewModel.Create(
             item.MetricKey,
-            isEnabled: true,
+            isVisible: true,
             displayMode,
             item.TitleName,
             item.TitleBackgroundColorHex,
@@ -503,7 +503,7 @@ public partial class SettingsWindow : System.Windows.Window
 
         var previousVisibility = IsMetricVisible(_settingsService.Current, item.Key);
         item.IsVisible = toggleButton.IsChecked == true;
-        if (!TryCommitSettingsShellMetricVisibility(item, previousVisibility, updatePreviewOnSuccess: true))
+        if (!TryCommitSettingsShellMetricVisibility(item, previousVisibility, showValidationMessage: true))
         {
             return;
         }

@@ -23,4 +23,15 @@ public sealed class ToolbarValueFormattingTests
         Assert.Equal("37%", ToolbarValueFormatting.FormatUsagePercent(37.2, showRemaining: false).Text);
         Assert.Equal("--", ToolbarValueFormatting.FormatUsagePercent(double.NaN, showRemaining: false).Text);
     }
+
+    [Fact]
+    public void TemperatureFollowsTheUnitSettingAndTheBarSpansZeroToTheScaleMaximum()
+    {
+        Assert.Equal("50°C", ToolbarValueFormatting.FormatTemperatureText(49.6f, useFahrenheit: false, 100f));
+        Assert.Equal("122°F", ToolbarValueFormatting.FormatTemperatureText(50f, useFahrenheit: true, 100f));
+        Assert.Equal(0.5f, ToolbarValueFormatting.NormalizeTemperatureForBar(50f, useFahrenheit: false, 100f), 3);
+        Assert.Equal(0.5f, ToolbarValueFormatting.NormalizeTemperatureForBar(50f, useFahrenheit: true, 100f), 3);
+        Assert.Equal(1f, ToolbarValueFormatting.NormalizeTemperatureForBar(150f, useFahrenheit: false, 100f));
+        Assert.Equal(100f, ToolbarValueFormatting.ClampTemperatureC(130f, 100f));
+    }
 }

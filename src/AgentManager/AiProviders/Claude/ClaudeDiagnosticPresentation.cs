@@ -202,8 +202,12 @@ internal sealed class ClaudeDiagnosticDetail
     /// missing / unavailable) for diagnostics.</summary>
     public string? DesktopMetadataAccountPresent { get; init; }
 
+    public string? DesktopMetadataStatus { get; init; }
+
+    public ClaudeProviderFailureEvidence? ProviderEvidence { get; init; }
+
     /// <summary>Copyable diagnostic summary, already formatted safe (no tokens, cookies, or raw response bodies).</summary>
-    public string CopyableJson { get; init; } = "{}";
+    public string CopyableJson { get; set; } = "{}";
 
     /// <summary>Display text for the expanded Claude Settings diagnostics disclosure, grouped into
     /// credential, account, activity and recovery rows. Small diagnostic categories are shown through

@@ -155,10 +155,10 @@ internal sealed class AmdAdlxNativeApi : IAmdAdlxTemperatureNativeApi, IDisposab
         {
             return AmdAdlxTemperatureNativeResult.Unavailable(
                 GpuTemperatureProviderErrorType.SelectedAdapterMismatch,
-                dependencyUnavailable: false,
-                selectedAdapterMatched: false,
+                supported: false,
+                selected: false,
                 HardwareTemperaturePhysicalDomain.Unknown,
-                unsupportedSensor: false,
+                sensorPresentButNull: false,
                 boundedCandidateCount,
                 boundedCandidateCount);
         }
@@ -167,10 +167,10 @@ internal sealed class AmdAdlxNativeApi : IAmdAdlxTemperatureNativeApi, IDisposab
         {
             return AmdAdlxTemperatureNativeResult.Unavailable(
                 GpuTemperatureProviderErrorType.SelectedAdapterMismatch,
-                dependencyUnavailable: true,
-                selectedAdapterMatched: false,
+                supported: true,
+                selected: false,
                 HardwareTemperaturePhysicalDomain.Unknown,
-                unsupportedSensor: false,
+                sensorPresentButNull: false,
                 boundedCandidateCount,
                 boundedCandidateCount);
         }
@@ -227,10 +227,10 @@ internal sealed class AmdAdlxNativeApi : IAmdAdlxTemperatureNativeApi, IDisposab
 
             return AmdAdlxTemperatureNativeResult.Unavailable(
                 GpuTemperatureProviderErrorType.SelectedAdapterMismatch,
-                dependencyUnavailable: true,
-                selectedAdapterMatched: false,
+                supported: true,
+                selected: false,
                 HardwareTemperaturePhysicalDomain.Unknown,
-                unsupportedSensor: false,
+                sensorPresentButNull: false,
                 boundedCandidateCount,
                 rejectedCount);
         }
@@ -289,13 +289,13 @@ internal sealed class AmdAdlxNativeApi : IAmdAdlxTemperatureNativeApi, IDisposab
             {
                 return AmdAdlxTemperatureNativeResult.Unavailable(
                     GpuTemperatureProviderErrorType.UnsupportedSensor,
-                    dependencyUnavailable: false,
-                    selectedAdapterMatched: true,
+                    supported: false,
+                    selected: true,
                     HardwareTemperaturePhysicalDomain.GpuEdge,
-                    unsupportedSensor: true,
+                    sensorPresentButNull: true,
                     candidateCount,
                     rejectedCandidateCount,
-                    adapterLevelIdentityUnknown: false);
+                    requiresSessionReload: false);
             }
         }
         finally
@@ -484,10 +484,10 @@ internal sealed class AmdAdlxNativeApi : IAmdAdlxTemperatureNativeApi, IDisposab
             errorType != GpuTemperatureProviderErrorType.UnsupportedSensor,
             selectedGpu,
             selectedGpu ? HardwareTemperaturePhysicalDomain.GpuEdge : HardwareTemperaturePhysicalDomain.Unknown,
-            unsupportedSensor: errorType == GpuTemperatureProviderErrorType.UnsupportedSensor,
+            sensorPresentButNull: errorType == GpuTemperatureProviderErrorType.UnsupportedSensor,
             candidateCount,
             rejectedCandidateCount,
-            adapterLevelIdentityUnknown: dependencyUnavailable);
+            requiresSessionReload: dependencyUnavailable);
     }
 
     private static bool IsAdlxSuccess(int result)

@@ -92,7 +92,7 @@ public sealed class ClaudeUsageClient : IDisposable
                 string message = scopeError ? "user:profile scope required" : "Forbidden";
                 return new ClaudeUsageSnapshot(
                     0, 0, null, null, null, false,
-                    scopeError ? ClaudeUsageErrorKind.MissingScope : ClaudeUsageErrorKind.Forbidden,
+                    scopeError ? ClaudeUsageErrorKind.InsufficientScope : ClaudeUsageErrorKind.Forbidden,
                     message)
                 {
                     ProviderEvidence = LastProviderEvidence
@@ -237,7 +237,7 @@ public sealed class ClaudeUsageClient : IDisposable
                 string message = scopeError ? "user:profile scope required" : "Forbidden";
                 return new ClaudeUsageSnapshot(
                     0, 0, null, null, null, false,
-                    scopeError ? ClaudeUsageErrorKind.MissingScope : ClaudeUsageErrorKind.Forbidden,
+                    scopeError ? ClaudeUsageErrorKind.InsufficientScope : ClaudeUsageErrorKind.Forbidden,
                     message)
                 {
                     ProviderEvidence = LastProviderEvidence

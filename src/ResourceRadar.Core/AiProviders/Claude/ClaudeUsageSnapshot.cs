@@ -1,6 +1,6 @@
 namespace ResourceRadar.AiProviders.Claude;
 
-public readonly record struct ClaudeUsageSnapshot(
+public record struct ClaudeUsageSnapshot(
     double FiveHourUtilization,
     double SevenDayUtilization,
     DateTime? FiveHourResetsAt,
@@ -13,6 +13,10 @@ public readonly record struct ClaudeUsageSnapshot(
     public bool IsFromHeaderFallback { get; init; }
     internal bool HasSevenDayUtilizationData { get; init; }
     public string? RawPlanTier { get; init; }
-    internal ClaudeQuotaReadPath QuotaReadPath { get; init; } = ClaudeQuotaReadPath.Unknown;
-    internal ClaudeProviderFailureEvidence? ProviderEvidence { get; init; }
+    internal ClaudeQuotaReadPath QuotaReadPath { get; set; } = ClaudeQuotaReadPath.Unknown;
+    internal ClaudeProviderFailureEvidence? ProviderEvidence { get; set; }
+    public DateTime? LastChecked { get; set; }
+    public DateTime? Updated { get; set; }
+    public bool HasQuotaSummary => IsAvailable || FiveHourResetsAt.HasValue || SevenDayResetsAt.HasValue;
+    public bool IsRateLimited => ErrorKind == ClaudeUsageErrorKind.RateLimited;
 }

@@ -152,8 +152,8 @@ internal sealed class ClaudeAuthStatusReader
                 AuthMethod: Normalize(payload.AuthMethod),
                 ApiProvider: Normalize(payload.ApiProvider),
                 Email: Normalize(payload.Email),
-                OrgId: Normalize(payload.OrgId),
-                OrgName: Normalize(payload.OrgName),
+                OrganizationId: Normalize(payload.OrgId),
+                OrganizationName: Normalize(payload.OrgName),
                 SubscriptionType: Normalize(payload.SubscriptionType));
         }
         catch (JsonException)

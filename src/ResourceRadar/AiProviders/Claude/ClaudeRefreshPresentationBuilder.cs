@@ -1370,7 +1370,7 @@ internal static class ClaudeRefreshPresentationBuilder
             BackoffUntilUtc = backoffUntilUtc,
             RetainedSnapshotSummary = retainedSnapshotSummary,
             DesktopMetadataLastWriteUtc = diagnosticContext.DesktopMetadataLastWriteUtc,
-            DesktopMetadataAccountPresent = diagnosticContext.DesktopMetadataAccountPresent,
+            DesktopMetadataAccountPresent = desktopMetadataStatus,
             DesktopMetadataStatus = desktopMetadataStatus,
         };
 
@@ -1451,7 +1451,7 @@ internal static class ClaudeRefreshPresentationBuilder
             return sanitizedExplicit;
         }
 
-        if (snapshot.QuotaReadPath != ClaudeQuotaReadPath.NotDetermined)
+        if (snapshot.QuotaReadPath != ClaudeQuotaReadPath.Unknown)
         {
             return BuildQuotaReadPathText(snapshot.QuotaReadPath);
         }

@@ -188,7 +188,7 @@ internal sealed class CodexAppServerAuthUsageSyncService : ICodexAppServerAuthUs
             case CodexAppServerRuntimeAuthStateKind.ManagedChatGpt:
                 snapshot = new CodexAppServerAuthoritativeAuthSnapshot(
                     hasAuthoritativeIdentity
-                        ? CodexAppServerAuthoritativeAuthSnapshotKind.ManagedChatGptValid
+                        ? CodexAppServerAuthoritativeAuthSnapshotKind.ManagedChatGpt
                         : CodexAppServerAuthoritativeAuthSnapshotKind.ManagedChatGptMissingAccount,
                     Normalize(account?.AccountType),
                     Normalize(account?.AccountId),
@@ -201,7 +201,7 @@ internal sealed class CodexAppServerAuthUsageSyncService : ICodexAppServerAuthUs
             case CodexAppServerRuntimeAuthStateKind.HostOwnedChatGptAuthTokens:
                 snapshot = new CodexAppServerAuthoritativeAuthSnapshot(
                     hasAuthoritativeIdentity
-                        ? CodexAppServerAuthoritativeAuthSnapshotKind.HostOwnedChatGptAuthTokensValid
+                        ? CodexAppServerAuthoritativeAuthSnapshotKind.HostOwnedChatGptAuthTokens
                         : CodexAppServerAuthoritativeAuthSnapshotKind.HostOwnedChatGptAuthTokensMissingAccount,
                     Normalize(account?.AccountType),
                     Normalize(account?.AccountId),

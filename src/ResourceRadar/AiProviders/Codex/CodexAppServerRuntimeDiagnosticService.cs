@@ -63,8 +63,8 @@ internal sealed class CodexAppServerRuntimeDiagnosticService : ICodexAppServerRu
         return new CodexAppServerRuntimeDiagnosticReadResult(
             sessionResult,
             _currentState,
-            ShouldNotify: false,
-            WasRepeatSuppressed: false,
+            ShouldNotifyUser: false,
+            IsRepeatSuppressed: false,
             TraceMessages: CreateSuccessTraceMessages(sessionResult, recovery));
     }
 
@@ -93,14 +93,14 @@ internal sealed class CodexAppServerRuntimeDiagnosticService : ICodexAppServerRu
                 ? new CodexAppServerRuntimeDiagnosticReadResult(
                     sessionResult,
                     _currentState,
-                    ShouldNotify: false,
-                    WasRepeatSuppressed: true,
+                    ShouldNotifyUser: false,
+                    IsRepeatSuppressed: true,
                     TraceMessages: Array.Empty<string>())
                 : new CodexAppServerRuntimeDiagnosticReadResult(
                     sessionResult,
                     _currentState,
-                    ShouldNotify: true,
-                    WasRepeatSuppressed: false,
+                    ShouldNotifyUser: true,
+                    IsRepeatSuppressed: false,
                     TraceMessages: CreateIssueTraceMessages(sessionResult, mergedIssue));
         }
 
@@ -119,8 +119,8 @@ internal sealed class CodexAppServerRuntimeDiagnosticService : ICodexAppServerRu
         return new CodexAppServerRuntimeDiagnosticReadResult(
             sessionResult,
             _currentState,
-            ShouldNotify: true,
-            WasRepeatSuppressed: false,
+            ShouldNotifyUser: true,
+            IsRepeatSuppressed: false,
             TraceMessages: CreateIssueTraceMessages(sessionResult, newIssue));
     }
 
@@ -171,7 +171,7 @@ internal sealed class CodexAppServerRuntimeDiagnosticService : ICodexAppServerRu
         }
 
         CodexAppServerRuntimeAuthResult authResult = sessionResult.AuthResult.Value;
-        if (authResult.Status == CodexAppServerRuntimeAuthStatus.Success)
+        if (authResult.Status == CodexAppServerRuntimeAuthStatus.Succeeded)
         {
             issue = default;
             return false;
@@ -203,7 +203,7 @@ internal sealed class CodexAppServerRuntimeDiagnosticService : ICodexAppServerRu
         return authResult.BootstrapStatus switch
         {
             CodexAppServerAccountBootstrapStatus.StartupNotStarted => CreateIssue(
-                CodexAppServerRuntimeDiagnosticIssueKind.CodexStartupReadFailed,
+                CodexAppServerRuntimeDiagnosticIssueKind.StartupNotStarted,
                 sessionResult,
                 disconnectReason: null,
                 bootstrapStatus: authResult.BootstrapStatus,
@@ -212,7 +212,7 @@ internal sealed class CodexAppServerRuntimeDiagnosticService : ICodexAppServerRu
                 detailMessage: authResult.DetailMessage,
                 observedAtUtc: observedAtUtc),
             CodexAppServerAccountBootstrapStatus.StartupDegraded => CreateIssue(
-                CodexAppServerRuntimeDiagnosticIssueKind.CodexStartupDegraded,
+                CodexAppServerRuntimeDiagnosticIssueKind.StartupDegraded,
                 sessionResult,
                 disconnectReason: null,
                 bootstrapStatus: authResult.BootstrapStatus,
@@ -221,7 +221,7 @@ internal sealed class CodexAppServerRuntimeDiagnosticService : ICodexAppServerRu
                 detailMessage: authResult.DetailMessage,
                 observedAtUtc: observedAtUtc),
             CodexAppServerAccountBootstrapStatus.ErrorResponse => CreateIssue(
-                CodexAppServerRuntimeDiagnosticIssueKind.AppServerCommunicationError,
+                CodexAppServerRuntimeDiagnosticIssueKind.BootstrapErrorResponse,
                 sessionResult,
                 disconnectReason: null,
                 bootstrapStatus: authResult.BootstrapStatus,
@@ -274,7 +274,7 @@ internal sealed class CodexAppServerRuntimeDiagnosticService : ICodexAppServerRu
         DateTime recoveredAtUtc)
     {
         return new CodexAppServerRuntimeDiagnosticRecovery(
-            RecoveredKind: issue.Kind,
+            Kind: issue.Kind,
             ReadStatus: issue.ReadStatus,
             ReconnectStatus: issue.ReconnectStatus,
             ReconnectAttemptCount: issue.ReconnectAttemptCount,
@@ -282,11 +282,11 @@ internal sealed class CodexAppServerRuntimeDiagnosticService : ICodexAppServerRu
             BootstrapStatus: issue.BootstrapStatus,
             StartupState: issue.StartupState,
             AuthMode: issue.AuthMode,
-            FirstIssueSeenUtc: issue.FirstSeenUtc,
-            LastIssueSeenUtc: issue.LastSeenUtc,
+            FirstSeenUtc: issue.FirstSeenUtc,
+            LastSeenUtc: issue.LastSeenUtc,
             RecoveredAtUtc: recoveredAtUtc,
-            IssueRepeatCount: issue.RepeatCount,
-            IssueSuppressedRepeatCount: issue.SuppressedRepeatCount);
+            RepeatCount: issue.RepeatCount,
+            SuppressedRepeatCount: issue.SuppressedRepeatCount);
     }
 
     private static bool TryCreateTransientRecovery(

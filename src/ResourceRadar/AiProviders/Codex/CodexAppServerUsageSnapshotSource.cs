@@ -209,9 +209,9 @@ internal sealed class CodexAppServerUsageSnapshotSource
             {
                 UsageReadBoundaryUtc = usageReadBoundaryUtc,
             },
-            sessionHistoryUsage: null,
-            rateLimits: canonicalRateLimits,
-            lastSnapshotReadAtUtc: readAtUtc);
+            accountState: null,
+            rateLimitsState: canonicalRateLimits,
+            readAtUtc: readAtUtc);
 
         return snapshot.HasUsageData
             ? CodexUsageSnapshotSourceReadResult.FromSnapshot(snapshot)
@@ -317,7 +317,7 @@ internal sealed class CodexAppServerUsageSnapshotSource
     {
         if (refreshOptions.UseFirstEstablishmentSemantics ||
             refreshOptions.Origin is not (CodexUsageRefreshOrigin.StartupEstablishment or
-                CodexUsageRefreshOrigin.ManualRefresh or
+                CodexUsageRefreshOrigin.Manual or
                 CodexUsageRefreshOrigin.LifecycleRecovery))
         {
             return false;

@@ -38,8 +38,8 @@ internal static class CodexCanonicalUsageSnapshotAdapter
         return baseSnapshot with
         {
             UsageDataStatus = hasUsageData
-                ? CodexUsageDataStatus.Available
-                : CodexUsageDataStatus.NoData,
+                ? CodexUsageDataStatus.AppServerRateLimits
+                : CodexUsageDataStatus.Unavailable,
             RateLimitsObservedAtUtc = rateLimitsState.ObservedAtUtc,
             PlanType = SelectPlanMetadata(
                 rateLimitsState,

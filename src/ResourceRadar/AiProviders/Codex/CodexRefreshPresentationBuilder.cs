@@ -132,8 +132,7 @@ internal static class CodexRefreshPresentationBuilder
         var presentation = CodexAuthStatusFormatter.Format(credentialStatus);
         if (credentialStatus.Kind == CodexCredentialStatusKind.OAuthTokenValid && !isConnected)
         {
-            presentation.Kind = CodexSettingsStatusKind.Warning;
-            presentation.StatusText = "Token found";
+            presentation = presentation with { Kind = CodexSettingsStatusKind.Warning, StatusText = "Token found" };
         }
 
         return presentation;

@@ -119,11 +119,13 @@ public sealed class CodexUsageService : IDisposable
                 && _lastSuccessfulRefreshUtc > DateTime.MinValue
                 && GetUtcNow() - _lastSuccessfulRefreshUtc > SnapshotStaleAfter)
             {
-                var unavailable = _lastSnapshot;
-                unavailable.IsAvailable = false;
-                unavailable.UsageDataStatus = CodexUsageDataStatus.Unavailable;
-                unavailable.PrimaryUsedPercent = null;
-                unavailable.SecondaryUsedPercent = null;
+                var unavailable = _lastSnapshot with
+                {
+                    IsAvailable = false,
+                    UsageDataStatus = CodexUsageDataStatus.Unavailable,
+                    PrimaryUsedPercent = null,
+                    SecondaryUsedPercent = null,
+                };
                 return unavailable;
             }
 
@@ -248,8 +250,8 @@ public sealed class CodexUsageService : IDisposable
         _pollTimer = _timerFactory.Create(
             OnPollTick,
             null,
-            dueTime: initialPollDueTimeMs,
-            period: Timeout.Infinite);
+            dueTimeMs: initialPollDueTimeMs,
+            periodMs: Timeout.Infinite);
     }
 
     public void Stop()
@@ -710,8 +712,7 @@ public sealed class CodexUsageService : IDisposable
         {
             if (!IsFirstUsageEstablishmentPendingNoLock())
             {
-                var converted = refreshOptions;
-                converted.UseFirstEstablishmentSemantics = false;
+                var converted = refreshOptions with { UseFirstEstablishmentSemantics = false };
                 return converted;
             }
 

@@ -374,7 +374,7 @@ internal static class CodexSettingsStatusFormatter
         {
             return startup.Status switch
             {
-                CodexAppServerStartupStatus.ExecutableNotConfigured => "Process launch: not started",
+                CodexAppServerStartupStatus.NotStarted => "Process launch: not started",
                 _ when startup.ProcessStartStatus == CodexAppServerProcessStartStatus.Unsuitable =>
                     "Process launch: executable not found (" + CodexExecutableLocationDiagnostics.FormatSource(startup.ExecutableLocation) + ")",
                 _ => startup.ProcessStartStatus == null ? "Process launch: failed" : "Process launch: failed (" + startup.ProcessStartStatus.Value + ")"

@@ -89,7 +89,7 @@ public partial class ToolbarWindow : Window
         value.Replace(" ", string.Empty, StringComparison.Ordinal)
              .Replace("-", string.Empty, StringComparison.Ordinal);
 
-    private static string AppendOptionalDetail(string valueLine, string detailText)
+    private static string AppendOptionalDetail(string valueLine, string? detailText = null)
     {
         return string.IsNullOrWhiteSpace(detailText)
             ? valueLine

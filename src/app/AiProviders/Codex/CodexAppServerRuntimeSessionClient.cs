@@ -178,7 +178,7 @@ internal sealed class CodexAppServerRuntimeSessionClient :
             CodexAppServerAccountBootstrapStatus.ProcessUnavailable =>
                 processWasAvailable
                     ? CodexAppServerRuntimeDisconnectReason.WriteFailed
-                    : CodexAppServerRuntimeDisconnectReason.NotStarted,
+                    : CodexAppServerRuntimeDisconnectReason.ProcessUnavailable,
             CodexAppServerAccountBootstrapStatus.WriteFailed =>
                 CodexAppServerRuntimeDisconnectReason.WriteFailed,
             CodexAppServerAccountBootstrapStatus.ReadEndOfStream =>

@@ -18,16 +18,16 @@ internal static class CodexWatcherRefreshDebouncePolicy
         SlowPathDelayMs;
 
     public static bool IsAuthInvalidatingChange(CodexLocalStateChangeKind changeKind) =>
-        changeKind is CodexLocalStateChangeKind.AuthChanged or
-            CodexLocalStateChangeKind.ConfigChanged;
+        changeKind is CodexLocalStateChangeKind.AuthFile or
+            CodexLocalStateChangeKind.CodexRootLifecycle;
 
     public static CodexUsageRefreshOptions ResolveRefreshOptions(
         CodexLocalStateChangeKind changeKind) =>
         IsAuthInvalidatingChange(changeKind)
             ? new CodexUsageRefreshOptions(
-                ForceAppServerRefresh: true,
+                InvalidateCredentialCache: true,
                 Origin: CodexUsageRefreshOrigin.Watcher)
             : new CodexUsageRefreshOptions(
-                ForceAppServerRefresh: false,
+                InvalidateCredentialCache: false,
                 Origin: CodexUsageRefreshOrigin.Watcher);
 }

@@ -10,6 +10,17 @@ internal readonly record struct ClaudeRefreshPresentation(
     bool ShowSignInButton,
     string? RateLimitInfoMessage)
 {
+    public ClaudeRefreshPresentation(
+        AiRefreshStatusResult result,
+        string? statusText,
+        string? planText,
+        string? hintText,
+        bool credentialFileBlocked,
+        bool showRefreshButton)
+        : this(result, statusText, planText, hintText, credentialFileBlocked, showRefreshButton, RateLimitInfoMessage: null)
+    {
+    }
+
     /// <summary>
     /// Additional presentation fields owned by the provider.
     /// </summary>

@@ -82,6 +82,12 @@ public sealed class ClaudeUsageService : IDisposable
         }
     }
 
+    public bool TryGetLatestSnapshot(out ClaudeUsageSnapshot snapshot)
+    {
+        snapshot = GetSnapshot();
+        return Volatile.Read(ref _isPolling) == 0 && GetLastCheckedUtc() is not null;
+    }
+
     public bool IsConfigured => _credentialProvider.HasValidToken;
 
     public bool IsAvailable => GetSnapshot().IsAvailable;
@@ -280,7 +286,7 @@ public sealed class ClaudeUsageService : IDisposable
             cancellationToken.ThrowIfCancellationRequested();
             TryApplyQuotaSourceKey(resolvedQuotaSourceKey);
 
-            if (status.Kind == ClaudeCredentialStatusKind.NotDetected && !status.HasClaudeCredentialsFile)
+            if (status.Kind == ClaudeCredentialStatusKind.None && !status.HasClaudeCredentialsFile)
             {
                 if (TryStoreCurrentSnapshot(
                     new() { ErrorKind = ClaudeUsageErrorKind.None, ErrorMessage = "Not connected" },
@@ -659,6 +665,7 @@ public sealed class ClaudeUsageService : IDisposable
             }
 
             _pendingSuspiciousUsageObservation = null;
+            snapshot.LastChecked = _lastCheckedUtc;
             _lastSnapshot = snapshot;
             return true;
         }
@@ -692,10 +699,12 @@ public sealed class ClaudeUsageService : IDisposable
             }
 
             _pendingSuspiciousUsageObservation = null;
+            _lastSuccessfulPollUtc = DateTime.UtcNow;
+            snapshot.LastChecked = _lastCheckedUtc;
+            snapshot.Updated = _lastSuccessfulPollUtc;
             _lastSnapshot = snapshot;
             _lastSuccessfulSnapshot = snapshot;
             _lastSuccessfulQuotaSourceKey = quotaSourceKey;
-            _lastSuccessfulPollUtc = DateTime.UtcNow;
             return true;
         }
     }

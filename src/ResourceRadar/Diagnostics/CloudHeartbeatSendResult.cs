@@ -1,0 +1,5 @@
+namespace ResourceRadar.Diagnostics;
+
+internal sealed record CloudHeartbeatSendResult(
+    bool Succeeded,
+    int? StatusCode);

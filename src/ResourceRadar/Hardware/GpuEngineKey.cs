@@ -1,0 +1,3 @@
+namespace ResourceRadar.Hardware;
+
+internal readonly record struct GpuEngineKey(GpuAdapterKey AdapterKey, int EngineIndex);

@@ -1,0 +1,8 @@
+namespace ResourceRadar.Hardware;
+
+internal enum HardwareReaderOperationSkipReason
+{
+    None,
+    InFlight,
+    TimedOut,
+}

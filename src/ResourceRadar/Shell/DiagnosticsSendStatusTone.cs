@@ -1,0 +1,8 @@
+namespace ResourceRadar;
+
+internal enum DiagnosticsSendStatusTone
+{
+    Neutral,
+    Success,
+    Error,
+}

@@ -1,0 +1,6 @@
+namespace ResourceRadar;
+
+internal enum GpuTemperatureUnavailableHintState
+{
+    None,
+}

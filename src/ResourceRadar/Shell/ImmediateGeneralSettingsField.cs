@@ -1,0 +1,8 @@
+namespace ResourceRadar;
+
+internal enum ImmediateGeneralSettingsField
+{
+    AlwaysOnTop,
+    StartWithWindows,
+    StartElevatedForHardwareSensors,
+}

@@ -1,0 +1,13 @@
+namespace ResourceRadar;
+
+internal enum InspectorAppearanceColorSlot
+{
+    TitleBackground,
+    TitleFont,
+    Low,
+    Moderate,
+    High,
+    Critical,
+    LineAreaPrimary,
+    LineAreaSecondary,
+}

@@ -1,0 +1,9 @@
+namespace ResourceRadar;
+
+internal enum SelectedResourceCommitScope
+{
+    DisplayAndAppearance,
+    DisplayAppearanceAndGpuDeviceSelectionReset,
+    DisplayAppearanceAndTemperatureSensorSelectionReset,
+    SelectedResourceFields,
+}

@@ -1,0 +1,11 @@
+namespace ResourceRadar;
+
+internal enum SettingsShellModalKind
+{
+    None,
+    Settings,
+    About,
+    Diagnostics,
+    CpuTemperatureSensor,
+    GpuTemperatureSensor,
+}

@@ -1,0 +1,9 @@
+namespace ResourceRadar;
+
+internal enum SourceFocusTarget
+{
+    None,
+    Gpu,
+    Disk,
+    Network,
+}
