@@ -14,20 +14,11 @@ public sealed class ClaudeOAuthService : IDisposable
     private static readonly TimeSpan SignInTimeout = TimeSpan.FromMinutes(5);
 
     private readonly ClaudeCredentialProvider _credentialProvider;
-    private readonly Func<ProcessStartInfo, IClaudeCliProcess?> _startProcess;
     private CancellationTokenSource? _signInCancellation;
 
     public ClaudeOAuthService(ClaudeCredentialProvider credentialProvider)
-        : this(credentialProvider, ClaudeCliProcess.Start)
-    {
-    }
-
-    internal ClaudeOAuthService(
-        ClaudeCredentialProvider credentialProvider,
-        Func<ProcessStartInfo, IClaudeCliProcess?> startProcess)
     {
         _credentialProvider = credentialProvider ?? throw new ArgumentNullException(nameof(credentialProvider));
-        _startProcess = startProcess ?? throw new ArgumentNullException(nameof(startProcess));
     }
 
     public async Task<OAuthFlowResult> SignInViaCliAsync(CancellationToken ct = default)
@@ -49,7 +40,7 @@ public sealed class ClaudeOAuthService : IDisposable
         IClaudeCliProcess? process;
         try
         {
-            process = _startProcess(new ProcessStartInfo(executablePath, "auth login")
+            process = ClaudeCliProcess.Start(new ProcessStartInfo(executablePath, "auth login")
             {
                 UseShellExecute = false,
                 CreateNoWindow = true,
