@@ -460,7 +460,6 @@ namespace ResourceRadar.AiProviders.Claude
         EmptyResponse = 5,
         RequestFailed = 6,
         BillingStatus = 7,
-        InvalidToken = 8,
         Unavailable = 9,
     }
 

@@ -659,7 +659,7 @@ public partial class SettingsWindow
             return;
         }
 
-        if (imported is null || !this.TryUpdateSettings(imported.Clone()))
+        if (imported is null || !this.TryUpdateSettings(imported))
         {
             ShowSettingsFileErrorMessage("Failed to import settings.");
             return;

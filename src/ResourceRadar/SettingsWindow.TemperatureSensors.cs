@@ -44,7 +44,7 @@ public partial class SettingsWindow
     private bool TryReadManualTemperatureSensorKey(string metricKey, out string manualSensorKey, bool showValidationMessage)
     {
         HardwareTemperatureMetricKind metricKind = ResolveTemperatureMetricKind(metricKey);
-        manualSensorKey = NormalizeTemperatureManualSensorKey(GetPendingTemperatureManualSensorKey(metricKind));
+        manualSensorKey = GetPendingTemperatureManualSensorKey(metricKind);
         if (manualSensorKey.Length > 0)
         {
             return true;

@@ -46,14 +46,7 @@ internal readonly record struct ToolbarWindowApplyActions(
             ApplyMetricVisibility: diff.Intersects(
                 AppSettingsFieldChanges.MetricVisibility |
                 AppSettingsFieldChanges.MetricOrder),
-            ApplyLineAreaScaleState: diff.Intersects(
-                AppSettingsFieldChanges.SelectedDiskSource |
-                AppSettingsFieldChanges.SelectedNetworkSource |
-                AppSettingsFieldChanges.MetricDisplayModes |
-                AppSettingsFieldChanges.PersistedDiskLineAreaScales |
-                AppSettingsFieldChanges.PersistedNetworkLineAreaScales |
-                AppSettingsFieldChanges.PersistedDiskLineAreaTimestamps |
-                AppSettingsFieldChanges.PersistedNetworkLineAreaTimestamps),
+            ApplyLineAreaScaleState: diff.Domains.Toolbar.LineAreaScale,
             UpdateClaudeSignInState: diff.Intersects(AppSettingsFieldChanges.ClaudeServiceEnabled),
             UpdateCodexSignInState: diff.Intersects(AppSettingsFieldChanges.CodexServiceEnabled),
             UpdateTempBufferFloors: diff.Intersects(AppSettingsFieldChanges.MaxTemperatureScale));

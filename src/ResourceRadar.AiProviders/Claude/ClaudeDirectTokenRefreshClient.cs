@@ -12,9 +12,9 @@ internal sealed class ClaudeDirectTokenRefreshClient : IClaudeDirectTokenRefresh
 {
     private readonly HttpClient _http;
 
-    public ClaudeDirectTokenRefreshClient(HttpMessageHandler? handler = null, Uri? baseAddress = null)
+    public ClaudeDirectTokenRefreshClient(Uri? baseAddress = null)
     {
-        _http = handler == null ? new HttpClient() : new HttpClient(handler, disposeHandler: true);
+        _http = new HttpClient();
         _http.BaseAddress = baseAddress ?? new Uri("https://console.anthropic.com/");
         _http.Timeout = TimeSpan.FromSeconds(15);
     }

@@ -1,5 +1,4 @@
 namespace ResourceRadar.Diagnostics;
 
 internal sealed record CloudHeartbeatSendResult(
-    bool Succeeded,
-    int? StatusCode);
+    bool Succeeded);

@@ -84,7 +84,7 @@ internal sealed class CloudReportingClient : ICloudDiagnosticsReporter, ICloudHe
         ArgumentNullException.ThrowIfNull(request);
         if (_options.Endpoint is null)
         {
-            return new CloudHeartbeatSendResult(false, null);
+            return new CloudHeartbeatSendResult(false);
         }
 
         var body = new HeartbeatBody(
@@ -98,7 +98,7 @@ internal sealed class CloudReportingClient : ICloudDiagnosticsReporter, ICloudHe
         using var response = await _httpClient
             .PostAsync(new Uri(_options.Endpoint, HeartbeatPath), content, cancellationToken)
             .ConfigureAwait(false);
-        return new CloudHeartbeatSendResult(response.IsSuccessStatusCode, (int)response.StatusCode);
+        return new CloudHeartbeatSendResult(response.IsSuccessStatusCode);
     }
 
     public void Dispose()

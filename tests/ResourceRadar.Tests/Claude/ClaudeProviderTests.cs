@@ -64,7 +64,7 @@ public sealed class ClaudeProviderTests : IDisposable
     public async Task BrowserlessRecoveryRenewsAnExpiredTokenAndBlocksARejectedRefreshToken()
     {
         using var server = new LoopbackServer();
-        using var refreshClient = new ClaudeDirectTokenRefreshClient(null, server.Endpoint);
+        using var refreshClient = new ClaudeDirectTokenRefreshClient(server.Endpoint);
         var provider = CreateProvider(refreshClient);
         var path = WriteCredentials(TimeSpan.FromHours(-1), refreshToken: "sk-ant-ort01-r");
 

@@ -14,6 +14,7 @@ namespace ResourceRadar.AiProviders.Codex;
 /// </summary>
 public sealed class CodexCredentialProvider
 {
+    private const string RefreshTokenRejectedMessage = "Saved refresh token was rejected";
     private readonly string _authFilePath;
     private readonly string? _codexHomePath;
     private readonly object _lock = new();
@@ -60,15 +61,9 @@ public sealed class CodexCredentialProvider
             return CreateStatus(read, CodexCredentialStatusKind.OAuthTokenValid, null);
         }
 
-        lock (_lock)
-        {
-            if (read.RefreshToken != null && string.Equals(_rejectedRefreshToken, read.RefreshToken, StringComparison.Ordinal))
-            {
-                return CreateStatus(read, CodexCredentialStatusKind.OAuthTokenRejected, "Saved refresh token was rejected");
-            }
-        }
-
-        return CreateStatus(read, CodexCredentialStatusKind.OAuthTokenExpired, null);
+        return IsRefreshTokenRejected(read.RefreshToken)
+            ? CreateStatus(read, CodexCredentialStatusKind.OAuthTokenRejected, RefreshTokenRejectedMessage)
+            : CreateStatus(read, CodexCredentialStatusKind.OAuthTokenExpired, null);
     }
 
     public CodexAuthMetadataSnapshot InspectAuthMetadata()
@@ -123,12 +118,9 @@ public sealed class CodexCredentialProvider
             return (false, null, CodexTokenRefreshErrorKind.InvalidRefreshToken, "No refresh token in ~/.codex/auth.json");
         }
 
-        lock (_lock)
+        if (IsRefreshTokenRejected(read.RefreshToken))
         {
-            if (string.Equals(_rejectedRefreshToken, read.RefreshToken, StringComparison.Ordinal))
-            {
-                return (false, null, CodexTokenRefreshErrorKind.InvalidRefreshToken, "Saved refresh token was rejected");
-            }
+            return (false, null, CodexTokenRefreshErrorKind.InvalidRefreshToken, RefreshTokenRejectedMessage);
         }
 
         var result = await refreshClient.RefreshAsync(read.RefreshToken, ct).ConfigureAwait(false);
@@ -173,14 +165,16 @@ public sealed class CodexCredentialProvider
         }
     }
 
-    private CodexCredentialStatus CreateStatus(CodexAuthFileRead read, CodexCredentialStatusKind kind, string? detailMessage)
+    private bool IsRefreshTokenRejected(string? refreshToken)
     {
-        bool isRefreshTokenRejected;
         lock (_lock)
         {
-            isRefreshTokenRejected = read.RefreshToken != null && string.Equals(_rejectedRefreshToken, read.RefreshToken, StringComparison.Ordinal);
+            return refreshToken != null && string.Equals(_rejectedRefreshToken, refreshToken, StringComparison.Ordinal);
         }
+    }
 
+    private CodexCredentialStatus CreateStatus(CodexAuthFileRead read, CodexCredentialStatusKind kind, string? detailMessage)
+    {
         return new CodexCredentialStatus(
             kind,
             _authFilePath,
@@ -191,7 +185,7 @@ public sealed class CodexCredentialProvider
             !string.IsNullOrEmpty(read.RefreshToken),
             read.Kind == CodexCredentialStatusKind.AuthFileMissing ? CodexCredentialSource.None : CodexCredentialSource.AuthFile)
         {
-            IsRefreshTokenRejected = isRefreshTokenRejected,
+            IsRefreshTokenRejected = IsRefreshTokenRejected(read.RefreshToken),
             UninspectedStorage = read.Kind == CodexCredentialStatusKind.AuthFileMissing && _codexHomePath != null &&
                 File.Exists(Path.Combine(_codexHomePath, "auth.json"))
                     ? CodexUninspectedCredentialStorage.CodexHomeAuthFile
