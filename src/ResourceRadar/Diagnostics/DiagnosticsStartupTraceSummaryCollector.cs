@@ -334,6 +334,7 @@ internal static class DiagnosticsStartupTraceSummaryCollector
                string.Equals(message, "SettingsWindow: opened", StringComparison.Ordinal) ||
                string.Equals(message, "SettingsWindow: closed", StringComparison.Ordinal) ||
                message.StartsWith("RuntimeIdentity: ", StringComparison.Ordinal) ||
+               message.StartsWith("SessionExitSentinel: previousExit=", StringComparison.Ordinal) ||
                message.StartsWith("ToolbarWindow: shown (IsVisible=", StringComparison.Ordinal) ||
                message.StartsWith("HardwareMonitorService: deferred start ", StringComparison.Ordinal) ||
                string.Equals(message, "HardwareMonitorService: started", StringComparison.Ordinal) ||

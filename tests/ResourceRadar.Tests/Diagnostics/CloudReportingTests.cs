@@ -74,6 +74,28 @@ public sealed class CloudReportingTests : IDisposable
     }
 
     [Fact]
+    public async Task TheProductionOptionsReachTheReportingServiceThatTheEnvironmentNames()
+    {
+        using var server = new LoopbackReportingServer();
+        var request = new CloudDiagnosticsSendRequest("report", "message", "a@example.com", DateTime.UtcNow, Guid.NewGuid());
+        try
+        {
+            Environment.SetEnvironmentVariable(CloudReportingOptions.EndpointEnvironmentVariable, server.Endpoint.ToString());
+            using var client = new CloudReportingClient(CloudReportingOptions.Production);
+            var sending = client.SendDiagnosticsAsync(request, CancellationToken.None);
+            await server.AnswerNextAsync(202, "{\"reportId\":\"RR-77\"}");
+            Assert.Equal("RR-77", (await sending).ReportId);
+
+            Environment.SetEnvironmentVariable(CloudReportingOptions.EndpointEnvironmentVariable, "/srv/reports");
+            Assert.Null(CloudReportingOptions.Production.Endpoint);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable(CloudReportingOptions.EndpointEnvironmentVariable, null);
+        }
+    }
+
+    [Fact]
     public void MessageAndReplyEmailAreCheckedBeforeSending()
     {
         Assert.True(CloudReportingInputValidation.IsValidUserMessage("The GPU box says unavailable."));

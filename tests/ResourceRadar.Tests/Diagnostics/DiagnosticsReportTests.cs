@@ -148,6 +148,26 @@ public sealed class DiagnosticsReportTests : IDisposable
         Assert.Equal(DiagnosticsStartupTraceSummary.Absent, DiagnosticsStartupTraceSummaryCollector.CollectFromRoot(_root));
     }
 
+    [Fact]
+    public void ACleanStartTraceLeavesLocalDataHealthy()
+    {
+        var traceRoot = Path.Combine(_root, "trace");
+        var logPath = StartupTraceLog.GetActiveLogPath(traceRoot);
+        StartupTraceLog.StartNewSession(logPath);
+        StartupTraceLog.WriteEntry(logPath, "OnStartup: begin");
+        StartupTraceLog.WriteEntry(logPath, "RuntimeIdentity: processElevation=standardUser, singleInstance=owned");
+        StartupTraceLog.WriteEntry(logPath, "SessionExitSentinel: previousExit=cleanExit");
+        StartupTraceLog.WriteEntry(logPath, "SettingsService: initialized");
+        StartupTraceLog.WriteEntry(logPath, "ToolbarWindow: shown (IsVisible=True)");
+        StartupTraceLog.WriteEntry(logPath, "Startup guard passed.");
+        var localData = DiagnosticsLocalDataProjection.Unknown with
+        {
+            StartupTraceSummary = DiagnosticsStartupTraceSummaryCollector.CollectFromRoot(traceRoot),
+        };
+
+        Assert.Equal("healthy", DiagnosticsLocalDataHealthClassifier.ResolveHealth("lastSaveSucceeded", localData with { LocalDataHealth = "healthy" }));
+    }
+
     private string BuildReportText(string previousSessionExitState)
     {
         return new DiagnosticsSnapshotBuilder(_clock).BuildText(new DiagnosticsSnapshotBuilderInput

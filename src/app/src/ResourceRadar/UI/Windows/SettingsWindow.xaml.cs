@@ -605,7 +605,7 @@ namespace ResourceRadar
             DiagnosticsUserMessageTextBox.Height = 80;
             DiagnosticsUserMessageTextBox.AcceptsReturn = true;
             DiagnosticsUserMessageTextBox.TextWrapping = TextWrapping.Wrap;
-            DiagnosticsUserMessagePlaceholderTextBlock.Text = "Describe the problem (optional)";
+            DiagnosticsUserMessagePlaceholderTextBlock.Text = "Describe the problem";
             DiagnosticsUserMessagePlaceholderTextBlock.IsHitTestVisible = false;
             DiagnosticsUserMessagePlaceholderTextBlock.Margin = new Thickness(6, 4, 6, 4);
             DiagnosticsUserMessagePlaceholderTextBlock.SetResourceReference(TextBlock.ForegroundProperty, "SettingsMutedTextBrush");
@@ -618,7 +618,7 @@ namespace ResourceRadar
             DiagnosticsSendStatusTextBlock.TextWrapping = TextWrapping.Wrap;
             DiagnosticsModalPanel.Child = Stack(Orientation.Vertical,
                 DiagnosticsSummaryTextBox, Label("Message"), diagnosticsMessageGrid,
-                Label("Reply email (optional)"), DiagnosticsReplyEmailTextBox,
+                Label("Reply email"), DiagnosticsReplyEmailTextBox,
                 Stack(Orientation.Horizontal, SendDiagnosticsButton, CopyDiagnosticsSummaryButton, SaveDiagnosticsSummaryButton),
                 DiagnosticsSendStatusTextBlock);
 
