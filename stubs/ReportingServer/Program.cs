@@ -26,8 +26,9 @@ while (true)
     var context = await listener.GetContextAsync();
     var request = context.Request;
     var response = context.Response;
-    using var body = new MemoryStream();
-    await request.InputStream.CopyToAsync(body);
+    using var bodyStream = new MemoryStream();
+    await request.InputStream.CopyToAsync(bodyStream);
+    var body = bodyStream.ToArray();
     var path = request.Url!.AbsolutePath;
 
     if (request.HttpMethod != "POST" || path is not ("/v1/diagnostics" or "/v1/heartbeat"))
@@ -36,7 +37,7 @@ while (true)
     }
     else if (path == "/v1/diagnostics")
     {
-        var json = TryDecompress(body.ToArray());
+        var json = TryDecompress(body);
         if (json is null || !HasFields(json, diagnosticsFields))
         {
             response.StatusCode = 400;
@@ -52,7 +53,7 @@ while (true)
             Console.WriteLine($"Diagnostics upload stored as {reportId}");
         }
     }
-    else if (!HasFields(body.ToArray(), heartbeatFields))
+    else if (!HasFields(body, heartbeatFields))
     {
         response.StatusCode = 400;
     }
@@ -60,7 +61,7 @@ while (true)
     {
         await File.AppendAllTextAsync(
             Path.Combine(dataFolder, "heartbeats.jsonl"),
-            Encoding.UTF8.GetString(body.ToArray()) + Environment.NewLine);
+            Encoding.UTF8.GetString(body) + Environment.NewLine);
         response.StatusCode = 204;
         Console.WriteLine("Heartbeat recorded");
     }

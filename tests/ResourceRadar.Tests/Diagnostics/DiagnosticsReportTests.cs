@@ -122,14 +122,11 @@ public sealed class DiagnosticsReportTests : IDisposable
     [Fact]
     public void StartupTraceIsSummarizedInTheReportWithoutCopyingItsLines()
     {
-        var traceRoot = Path.Combine(_root, "trace");
-        var logPath = StartupTraceLog.GetActiveLogPath(traceRoot);
-        StartupTraceLog.StartNewSession(logPath);
-        StartupTraceLog.WriteEntry(logPath, "OnStartup: begin");
-        StartupTraceLog.WriteEntry(logPath, @"Loading profile from C:\Users\alice\AppData");
-        StartupTraceLog.WriteEntry(logPath, "ToolbarWindow: shown (IsVisible=True)");
-        StartupTraceLog.WriteEntry(logPath, "Startup guard passed.");
-        var summary = DiagnosticsStartupTraceSummaryCollector.CollectFromRoot(traceRoot);
+        var summary = CollectStartupTrace(
+            "OnStartup: begin",
+            @"Loading profile from C:\Users\alice\AppData",
+            "ToolbarWindow: shown (IsVisible=True)",
+            "Startup guard passed.");
 
         var text = new DiagnosticsSnapshotBuilder(_clock).BuildText(new DiagnosticsSnapshotBuilderInput
         {
@@ -151,21 +148,32 @@ public sealed class DiagnosticsReportTests : IDisposable
     [Fact]
     public void ACleanStartTraceLeavesLocalDataHealthy()
     {
+        var localData = DiagnosticsLocalDataProjection.Unknown with
+        {
+            LocalDataHealth = "healthy",
+            StartupTraceSummary = CollectStartupTrace(
+                "OnStartup: begin",
+                "RuntimeIdentity: processElevation=standardUser, singleInstance=owned",
+                "SessionExitSentinel: previousExit=cleanExit",
+                "SettingsService: initialized",
+                "ToolbarWindow: shown (IsVisible=True)",
+                "Startup guard passed."),
+        };
+
+        Assert.Equal("healthy", DiagnosticsLocalDataHealthClassifier.ResolveHealth("lastSaveSucceeded", localData));
+    }
+
+    private DiagnosticsStartupTraceSummary CollectStartupTrace(params string[] messages)
+    {
         var traceRoot = Path.Combine(_root, "trace");
         var logPath = StartupTraceLog.GetActiveLogPath(traceRoot);
         StartupTraceLog.StartNewSession(logPath);
-        StartupTraceLog.WriteEntry(logPath, "OnStartup: begin");
-        StartupTraceLog.WriteEntry(logPath, "RuntimeIdentity: processElevation=standardUser, singleInstance=owned");
-        StartupTraceLog.WriteEntry(logPath, "SessionExitSentinel: previousExit=cleanExit");
-        StartupTraceLog.WriteEntry(logPath, "SettingsService: initialized");
-        StartupTraceLog.WriteEntry(logPath, "ToolbarWindow: shown (IsVisible=True)");
-        StartupTraceLog.WriteEntry(logPath, "Startup guard passed.");
-        var localData = DiagnosticsLocalDataProjection.Unknown with
+        foreach (var message in messages)
         {
-            StartupTraceSummary = DiagnosticsStartupTraceSummaryCollector.CollectFromRoot(traceRoot),
-        };
+            StartupTraceLog.WriteEntry(logPath, message);
+        }
 
-        Assert.Equal("healthy", DiagnosticsLocalDataHealthClassifier.ResolveHealth("lastSaveSucceeded", localData with { LocalDataHealth = "healthy" }));
+        return DiagnosticsStartupTraceSummaryCollector.CollectFromRoot(traceRoot);
     }
 
     private string BuildReportText(string previousSessionExitState)
