@@ -310,6 +310,11 @@ internal sealed partial class CodexAppServerRateLimitsReadClient : ICodexAppServ
             ClearPendingReadRequest(requestId);
             return CreateTimeoutFailure().WithTransport(CodexAppServerRateLimitsReadTransport.Listener);
         }
+        catch
+        {
+            ClearPendingReadRequest(requestId);
+            throw;
+        }
     }
 
     private async Task ListenForMessagesAsync(

@@ -44,6 +44,7 @@ public sealed class CodexAppServerTests
 
         var rateLimits = new CodexAppServerRateLimitsReadClient(lifecycle);
         rateLimits.StartListening();
+        Assert.ThrowsAny<OperationCanceledException>(() => rateLimits.ReadRateLimits(new CancellationToken(canceled: true)));
         var refused = rateLimits.ReadRateLimits();
         rateLimits.StopListening();
         Assert.Equal((CodexAppServerRateLimitsReadStatus.ErrorResponse, CodexAppServerRateLimitsReadTransport.Listener), (refused.Status, refused.Transport));
