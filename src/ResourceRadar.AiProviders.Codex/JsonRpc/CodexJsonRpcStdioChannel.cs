@@ -640,7 +640,7 @@ internal sealed class CodexJsonRpcStdioChannel : ICodexJsonRpcChannel, ICodexJso
                     finalBytes = finalBytes[..^1];
                 }
 
-                return TransportLineReadResult.FromLine(HeaderEncoding.GetString(finalBytes));
+                return TransportLineReadResult.FromLine(Encoding.UTF8.GetString(finalBytes));
             }
 
             var consumedByte = oneByteBuffer[0];
@@ -669,7 +669,7 @@ internal sealed class CodexJsonRpcStdioChannel : ICodexJsonRpcChannel, ICodexJso
                 lineBytes = lineBytes[..^1];
             }
 
-            return TransportLineReadResult.FromLine(HeaderEncoding.GetString(lineBytes));
+            return TransportLineReadResult.FromLine(Encoding.UTF8.GetString(lineBytes));
         }
     }
 

@@ -89,6 +89,18 @@ public sealed class CodexAppServerTests
         Assert.Equal(new CodexWindowLabels("Primary", "Secondary"), CodexWindowLabelFormatter.GetLabels(unknownWindows));
     }
 
+    [Fact]
+    public async Task ALineWithNonAsciiTextKeepsItsCharacters()
+    {
+        const string text = "Sign in to see your limits — café";
+        var line = "{\"id\":\"7\",\"error\":{\"code\":-32600,\"message\":\"" + text + "\"}}\n";
+        var channel = new CodexJsonRpcStdioChannel(new MemoryStream(), new MemoryStream(Encoding.UTF8.GetBytes(line)));
+
+        var read = await channel.ReadAsync();
+
+        Assert.Equal(text, read.Message?.Response?.Error?.Message);
+    }
+
     private static async Task<CodexUsageSnapshot> ReadSnapshotAsync(string line, DateTime readAtUtc)
     {
         var channel = new CodexJsonRpcStdioChannel(new MemoryStream(), new MemoryStream(Encoding.UTF8.GetBytes(line + "\n")));
