@@ -321,7 +321,7 @@ public sealed class CodexOAuthService : IDisposable
             return CodexTokenExchangeResult.Fail("Token response did not include required refresh token");
         }
 
-        var scopes = ParseScopes(data.Scope);
+        var scopes = string.IsNullOrWhiteSpace(data.Scope) ? (string[])RequiredScopeNames.Clone() : ParseScopes(data.Scope);
         if (!HasRequiredScopes(scopes))
         {
             return CodexTokenExchangeResult.Fail("Token response is missing required scopes");

@@ -153,6 +153,9 @@ public sealed class CodexCredentialTests : IDisposable
         Assert.Equal("access-1", savedAccessToken);
         Assert.Equal(new[] { HttpStatusCode.BadRequest, HttpStatusCode.OK }, callbackAnswers);
         Assert.Contains("grant_type=authorization_code&code=code-1&", tokenRequest);
+        var withoutScope = CodexOAuthService.CreateTokenExchangeResult(
+            new CodexTokenResponse { AccessToken = "access-2", RefreshToken = "refresh-2", TokenType = "Bearer" });
+        Assert.True(withoutScope.Success, withoutScope.ErrorMessage);
     }
 
     private sealed class CheckingHandler(Func<HttpRequestMessage, Task<string>> answer) : HttpMessageHandler
