@@ -6,10 +6,10 @@ internal sealed class IntelLevelZeroSysmanNativeApi : IIntelLevelZeroSysmanTempe
 {
     private const int ZeResultSuccess = 0;
     private const int ZeResultErrorDeviceLost = 0x70000001;
-    private const int ZeResultErrorDependencyUnavailable = 0x70000007;
-    private const int ZeResultErrorUnsupportedFeature = 0x7000000A;
-    private const int ZeResultErrorInvalidArgument = 0x7000000B;
-    private const int ZeResultErrorDeviceInLowPowerState = 0x7000002D;
+    private const int ZeResultErrorDependencyUnavailable = 0x70020000;
+    private const int ZeResultErrorUnsupportedFeature = 0x78000003;
+    private const int ZeResultErrorInvalidArgument = 0x78000004;
+    private const int ZeResultErrorDeviceInLowPowerState = 0x70000007;
     private const int ZesStructureTypeTempProperties = 20;
     private const uint ZesTempSensorsGlobal = 0x00000000;
     private const uint ZesTempSensorsGpu = 0x00000001;
