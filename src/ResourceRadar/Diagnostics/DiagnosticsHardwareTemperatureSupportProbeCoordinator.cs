@@ -66,6 +66,8 @@ internal sealed class DiagnosticsHardwareTemperatureSupportProbeCoordinator
             }
 
             _liveSummaryTask = StartLiveSummaryTask(liveSummaryProvider);
+            if (_cachedLiveSummary is { } completedLiveSummary)
+                return MarkCachedLiveSummary(completedLiveSummary);
         }
 
         return SettingsWindow.BuildHardwareTemperatureProbeFailureSummary(
