@@ -159,10 +159,25 @@ internal sealed class DiskIoCollector : IDisposable
         string? selectedInstance,
         IEnumerable<string>? availableInstances = null)
     {
+        List<string> candidates = [];
         string candidate = NormalizeSelectedInstance(selectedInstance);
-        return candidate.Length > 0
-            ? [candidate]
-            : [];
+        if (candidate.Length > 0)
+        {
+            candidates.Add(candidate);
+        }
+
+        candidates.Add("_Total");
+
+        foreach (string instance in availableInstances ?? [])
+        {
+            string normalized = NormalizeSelectedInstance(instance);
+            if (normalized.Length > 0 && !candidates.Contains(normalized, StringComparer.OrdinalIgnoreCase))
+            {
+                candidates.Add(normalized);
+            }
+        }
+
+        return candidates;
     }
 
     private static string NormalizeSelectedInstance(string? selectedInstance)
