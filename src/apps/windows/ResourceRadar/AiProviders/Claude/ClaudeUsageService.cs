@@ -263,6 +263,7 @@ public sealed class ClaudeUsageService : IDisposable
 
         if (Interlocked.CompareExchange(ref _isPolling, 1, 0) != 0)
         {
+            Interlocked.Exchange(ref _pendingQuotaSourceRefresh, 1);
             return;
         }
 
@@ -320,6 +321,7 @@ public sealed class ClaudeUsageService : IDisposable
 
             if (!IsQuotaSourceCurrent(resolvedQuotaSourceKey))
             {
+                ScheduleNext(0, cancellationToken);
                 return;
             }
 
@@ -379,6 +381,7 @@ public sealed class ClaudeUsageService : IDisposable
 
                         if (!IsQuotaSourceCurrent(resolvedQuotaSourceKey))
                         {
+                            ScheduleNext(0, cancellationToken);
                             return;
                         }
 
@@ -458,7 +461,7 @@ public sealed class ClaudeUsageService : IDisposable
             Interlocked.Exchange(ref _isPolling, 0);
 
             if (!_disposed
-                && !cancellationToken.IsCancellationRequested
+                && !GetPollingCancellationToken().IsCancellationRequested
                 && Interlocked.Exchange(ref _pendingQuotaSourceRefresh, 0) == 1)
             {
                 ScheduleNext(0);
