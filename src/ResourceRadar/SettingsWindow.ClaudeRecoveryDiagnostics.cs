@@ -88,18 +88,18 @@ public partial class SettingsWindow
                 StoredResultAgeBucket: "unavailable");
         }
 
-        var result2 = result.Value;
-        var skipReason = result2.CliFallbackSkipReason ?? MapClaudeRecoveryOutcomeToCliFallbackSkipReason(result2);
+        var recoveryResult = result.Value;
+        var skipReason = recoveryResult.CliFallbackSkipReason ?? MapClaudeRecoveryOutcomeToCliFallbackSkipReason(recoveryResult);
         var skipped = skipReason.HasValue;
 
         return new ClaudeRecoveryDiagnostics(
-            MethodSequence: ResolveClaudeRecoveryMethodSequence(result2, skipReason),
-            DirectRefreshOutcome: FormatClaudeDirectRefreshOutcome(result2.DirectRefreshOutcome),
-            CliBrowserlessOutcome: ResolveClaudeCliBrowserlessOutcome(result2, skipped),
+            MethodSequence: ResolveClaudeRecoveryMethodSequence(recoveryResult, skipReason),
+            DirectRefreshOutcome: FormatClaudeDirectRefreshOutcome(recoveryResult.DirectRefreshOutcome),
+            CliBrowserlessOutcome: ResolveClaudeCliBrowserlessOutcome(recoveryResult, skipped),
             CliFallbackSkipped: skipped,
             CliFallbackSkipReason: FormatClaudeCliFallbackSkipReason(skipReason),
-            SameBoundaryBlockActive: IsClaudeSameBoundaryRecoveryBlockActive(result2),
-            CooldownActive: IsClaudeRecoveryCooldownActive(result2, generatedUtc),
+            SameBoundaryBlockActive: IsClaudeSameBoundaryRecoveryBlockActive(recoveryResult),
+            CooldownActive: IsClaudeRecoveryCooldownActive(recoveryResult, generatedUtc),
             StoredResultAgeBucket: FormatClaudeStoredRecoveryResultAgeBucket(generatedUtc));
     }
 

@@ -296,8 +296,8 @@ public partial class SettingsWindow : Window
 
             return status.BatteryFlag switch
             {
-                128 => "desktop",
-                255 => "unknown",
+                DiagnosticsBatteryNoSystemBattery => "desktop",
+                DiagnosticsBatteryUnknown => "unknown",
                 _ => "laptop"
             };
         }
@@ -318,8 +318,8 @@ public partial class SettingsWindow : Window
 
             return status.ACLineStatus switch
             {
-                0 => "battery",
-                1 => "plugged",
+                DiagnosticsPowerAcLineOffline => "battery",
+                DiagnosticsPowerAcLineOnline => "plugged",
                 _ => "unknown"
             };
         }

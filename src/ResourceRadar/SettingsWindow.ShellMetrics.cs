@@ -586,8 +586,8 @@ public partial class SettingsWindow
         if (string.IsNullOrWhiteSpace(raw)
             || (!int.TryParse(raw, NumberStyles.Integer, CultureInfo.CurrentCulture, out value)
                 && !int.TryParse(raw, NumberStyles.Integer, CultureInfo.InvariantCulture, out value))
-            || value < 80
-            || value > 150)
+            || value < ToolbarValueFormatting.MinMaxTemperatureScaleC
+            || value > ToolbarValueFormatting.MaxMaxTemperatureScaleC)
         {
             this.ShowCustomizationValidationMessage(
                 "Temperature scale maximum must be between 80 and 150.",

@@ -149,7 +149,7 @@ public partial class SettingsWindow : Window
     {
         textBlock.Inlines.Clear();
         textBlock.Text = string.Empty;
-        textBlock.LineHeight = 24;
+        textBlock.LineHeight = SettingsProviderSummaryRowsLineHeight;
         textBlock.LineStackingStrategy = LineStackingStrategy.BlockLineHeight;
 
         if (string.IsNullOrWhiteSpace(text))

@@ -172,7 +172,7 @@ public partial class SettingsWindow : Window
 
     private void ApplyContentAwareHeightBounds()
     {
-        double compactMaxHeight = SystemParameters.WorkArea.Height - 24d;
+        double compactMaxHeight = SystemParameters.WorkArea.Height - SettingsWindowWorkAreaHeightMargin;
         MaxHeight = Math.Max(MinHeight, compactMaxHeight);
     }
 

@@ -34,13 +34,13 @@ namespace ResourceRadar
 
         private static bool PersistedScaleMapsEqual(System.Collections.Generic.IReadOnlyDictionary<string, float>? left, System.Collections.Generic.IReadOnlyDictionary<string, float>? right)
         {
-            int num = ((left != null) ? left.Count : 0);
-            int num2 = ((right != null) ? right.Count : 0);
-            if (num != num2)
+            int leftCount = ((left != null) ? left.Count : 0);
+            int rightCount = ((right != null) ? right.Count : 0);
+            if (leftCount != rightCount)
             {
                 return false;
             }
-            if (num == 0)
+            if (leftCount == 0)
             {
                 return true;
             }
@@ -56,13 +56,13 @@ namespace ResourceRadar
 
         private static bool PersistedTimestampMapsEqual(System.Collections.Generic.IReadOnlyDictionary<string, long>? left, System.Collections.Generic.IReadOnlyDictionary<string, long>? right)
         {
-            int num = ((left != null) ? left.Count : 0);
-            int num2 = ((right != null) ? right.Count : 0);
-            if (num != num2)
+            int leftCount = ((left != null) ? left.Count : 0);
+            int rightCount = ((right != null) ? right.Count : 0);
+            if (leftCount != rightCount)
             {
                 return false;
             }
-            if (num == 0)
+            if (leftCount == 0)
             {
                 return true;
             }
@@ -78,15 +78,15 @@ namespace ResourceRadar
 
         private static bool PersistedScaleEntryChanged(System.Collections.Generic.IReadOnlyDictionary<string, float>? oldValues, System.Collections.Generic.IReadOnlyDictionary<string, float>? newValues, string key)
         {
-            bool num = ResourceRadar.ToolbarWindow.TryGetPersistedScale(oldValues, key, out var scale);
-            bool num2 = ResourceRadar.ToolbarWindow.TryGetPersistedScale(newValues, key, out var scale2);
-            if (num != num2)
+            bool hasOldScale = ResourceRadar.ToolbarWindow.TryGetPersistedScale(oldValues, key, out var oldScale);
+            bool hasNewScale = ResourceRadar.ToolbarWindow.TryGetPersistedScale(newValues, key, out var newScale);
+            if (hasOldScale != hasNewScale)
             {
                 return true;
             }
-            if (num)
+            if (hasOldScale)
             {
-                return Math.Abs(scale - scale2) > 0.0001f;
+                return Math.Abs(oldScale - newScale) > 0.0001f;
             }
             return false;
         }
@@ -214,9 +214,8 @@ namespace ResourceRadar
         private bool ShouldShowSourcePrompt(ResourceRadar.Toolbar.ToolbarMetricKey metricKey)
         {
             var activeSettings = this._activeSettings;
-            ResourceRadar.Toolbar.ToolbarMetricKey toolbarMetricKey = metricKey;
             bool result;
-            switch (toolbarMetricKey)
+            switch (metricKey)
             {
                 default:
                     result = false;
@@ -260,8 +259,8 @@ namespace ResourceRadar
 
         private void OnWindowRightClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
-            string contextMenuState = ResolveContextMetricSettingsKey(e.OriginalSource as System.Windows.DependencyObject);
-            System.Windows.Controls.ContextMenu contextMenu = this.BuildContextMenu(contextMenuState);
+            string contextMetricKey = ResolveContextMetricSettingsKey(e.OriginalSource as System.Windows.DependencyObject);
+            System.Windows.Controls.ContextMenu contextMenu = this.BuildContextMenu(contextMetricKey);
             _isContextMenuOpen = true;
             contextMenu.IsOpen = true;
         }
@@ -385,8 +384,7 @@ namespace ResourceRadar
                 };
                 string appSettingsKey = ResourceRadar.Toolbar.ToolbarMetricCatalog.ToAppSettingsKey(key);
                 ResourceRadar.Toolbar.MetricDisplayMode currentDisplayMode = this._activeSettings.GetDisplayMode(appSettingsKey);
-                ResourceRadar.Toolbar.ToolbarMetricKey toolbarMetricKey = key;
-                bool showLineAreaOption = toolbarMetricKey != ResourceRadar.Toolbar.ToolbarMetricKey.Claude && toolbarMetricKey != ResourceRadar.Toolbar.ToolbarMetricKey.Codex;
+                bool showLineAreaOption = key != ResourceRadar.Toolbar.ToolbarMetricKey.Claude && key != ResourceRadar.Toolbar.ToolbarMetricKey.Codex;
                 string defaultModeHeader;
                 switch (key)
                 {

@@ -3095,7 +3095,7 @@ public partial class App : Application
             return 0;
         }
 
-        var remaining = (_lastCodexWatcherRefreshStartedUtc.AddMilliseconds(1500) - DateTime.UtcNow).TotalMilliseconds;
+        var remaining = (_lastCodexWatcherRefreshStartedUtc.AddMilliseconds(CodexWatcherRefreshDebouncePolicy.BackgroundRefreshMinimumGapMs) - DateTime.UtcNow).TotalMilliseconds;
         if (!(remaining > 0))
         {
             return 0;

@@ -42,7 +42,7 @@ public sealed class ClaudeUsageService : IDisposable
     public event EventHandler? SnapshotUpdated;
 
     public ClaudeUsageService(ClaudeCredentialProvider credentialProvider)
-        : this(credentialProvider, (SettingsService?)null, null, null)
+        : this(credentialProvider, null, null, null)
     {
     }
 
