@@ -99,7 +99,7 @@ internal sealed class IntelLevelZeroSysmanNativeApi : IIntelLevelZeroSysmanTempe
             }
 
             // This bounded Sysman client observes Level Zero's subdevice-only hierarchy. Two
-            // observed devices are not a card relationship, and this phase has no non-ambiguous
+            // observed devices are not a card relationship, and there is no non-ambiguous
             // device-level selected-card topology. A count mismatch or actual multi-device
             // sibling ambiguity must never be satisfied by reading a nonselected sibling.
             return IntelLevelZeroSysmanTemperatureNativeResult.Unavailable(
@@ -144,7 +144,7 @@ internal sealed class IntelLevelZeroSysmanNativeApi : IIntelLevelZeroSysmanTempe
             }
 
             // Count only. This client intentionally avoids constructing or dereferencing Level
-            // Zero device structures for adapter-name or topology inference in this phase.
+            // Zero device structures for adapter-name or topology inference.
             providerVisibleDeviceCount = AddClamped(providerVisibleDeviceCount, deviceCount);
         }
 
@@ -347,7 +347,7 @@ internal sealed class IntelLevelZeroSysmanNativeApi : IIntelLevelZeroSysmanTempe
             _ => GpuTemperatureProviderErrorType.DependencyUnavailable
         };
 
-        var sleepAppropriate = levelZeroReturn == ZeResultErrorDeviceLost || levelZeroReturn == ZeResultErrorDependencyUnavailable;
+        var requiresSessionReload = levelZeroReturn == ZeResultErrorDeviceLost || levelZeroReturn == ZeResultErrorDependencyUnavailable;
         var deviceMatched = !(providerError == GpuTemperatureProviderErrorType.UnsupportedSensor);
 
         return IntelLevelZeroSysmanTemperatureNativeResult.Unavailable(
@@ -358,7 +358,7 @@ internal sealed class IntelLevelZeroSysmanNativeApi : IIntelLevelZeroSysmanTempe
             providerError == GpuTemperatureProviderErrorType.UnsupportedSensor,
             candidateCount,
             rejectedCandidateCount,
-            sleepAppropriate);
+            requiresSessionReload);
     }
 
     private TDelegate GetRequiredDelegate<TDelegate>(string entryPoint)

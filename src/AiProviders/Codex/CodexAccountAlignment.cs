@@ -21,7 +21,7 @@ internal static class CodexAccountAlignment
         var localEmail = NormalizeEmail(localMetadata?.AccountEmail);
         var hasLocalAccountId = localAccountId is not null;
         var hasLocalEmail = localEmail is not null;
-        var localAccountIdMasked = CodexAccountCandidateFactory.MaskAccountId(localAccountId);
+        var localAccountIdMasked = CodexAccountIdMasker.MaskAccountId(localAccountId);
 
         if (!runtimeState.HasSnapshot)
         {
@@ -44,7 +44,7 @@ internal static class CodexAccountAlignment
         var runtimeEmail = NormalizeEmail(runtimeSnapshot.Email);
         var hasRuntimeAccountId = runtimeAccountId is not null;
         var hasRuntimeEmail = runtimeEmail is not null;
-        var runtimeAccountIdMasked = CodexAccountCandidateFactory.MaskAccountId(runtimeAccountId);
+        var runtimeAccountIdMasked = CodexAccountIdMasker.MaskAccountId(runtimeAccountId);
 
         if (runtimeSnapshot.SuppressUsage)
         {

@@ -290,9 +290,7 @@ public sealed class CodexOAuthService : IDisposable
             }
 
             var data = JsonSerializer.Deserialize<CodexTokenResponse>(json);
-            var exchangeResult = CreateTokenExchangeResult(data);
-
-            return exchangeResult;
+            return CreateTokenExchangeResult(data);
         }
         catch (JsonException)
         {

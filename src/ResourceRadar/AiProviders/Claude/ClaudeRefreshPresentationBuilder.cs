@@ -1181,7 +1181,6 @@ internal static class ClaudeRefreshPresentationBuilder
         var userProfile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         var accountDataCheckUtc = diagnosticContext.AccountDataCheckUtc ?? lastCheckedUtc;
         var lastQuotaAttemptUtc = diagnosticContext.LastQuotaAttemptUtc ?? diagnosticContext.AccountDataCheckUtc ?? lastCheckedUtc;
-        var lastQuotaReadUtc = lastSuccessfulPollUtc;
         var currentOperation = SanitizeDiagnosticMessage(diagnosticContext.CurrentOperation);
         var quotaReadPath = BuildQuotaReadPathText(snapshot, diagnosticContext.QuotaReadPath);
         var recoveryStatus = SanitizeDiagnosticMessage(diagnosticContext.RecoveryStatus);

@@ -29,9 +29,9 @@ internal static class CodexCanonicalUsageSnapshotAdapter
             : rateLimitsState.PlanType;
 
         CodexCanonicalRateLimitWindow? primaryWindow =
-            SelectWindowFromBuckets(rateLimitsState.Buckets, relevantPlanType, 300);
+            SelectWindowFromBuckets(rateLimitsState.Buckets, relevantPlanType, CodexRateLimitWindowNormalizer.FiveHourWindowMinutes);
         CodexCanonicalRateLimitWindow? secondaryWindow =
-            SelectWindowFromBuckets(rateLimitsState.Buckets, relevantPlanType, 10080);
+            SelectWindowFromBuckets(rateLimitsState.Buckets, relevantPlanType, CodexRateLimitWindowNormalizer.SevenDayWindowMinutes);
 
         bool hasUsageData = primaryWindow is not null || secondaryWindow is not null;
 
@@ -219,8 +219,8 @@ internal static class CodexCanonicalUsageSnapshotAdapter
     {
         foreach (CodexCanonicalRateLimitWindow window in bucket.Windows)
         {
-            if (window.WindowDurationMins == 300 ||
-                window.WindowDurationMins == 10080)
+            if (window.WindowDurationMins == CodexRateLimitWindowNormalizer.FiveHourWindowMinutes ||
+                window.WindowDurationMins == CodexRateLimitWindowNormalizer.SevenDayWindowMinutes)
             {
                 return true;
             }

@@ -712,8 +712,7 @@ public sealed class CodexUsageService : IDisposable
         {
             if (!IsFirstUsageEstablishmentPendingNoLock())
             {
-                var converted = refreshOptions with { UseFirstEstablishmentSemantics = false };
-                return converted;
+                return refreshOptions with { UseFirstEstablishmentSemantics = false };
             }
 
             return refreshOptions;
@@ -941,7 +940,7 @@ public sealed class CodexUsageService : IDisposable
             return false;
         }
 
-        if ((snapshot.SecondaryWindowMinutes ?? 0) != 10080)
+        if ((snapshot.SecondaryWindowMinutes ?? 0) != CodexRateLimitWindowNormalizer.SevenDayWindowMinutes)
         {
             return false;
         }

@@ -208,7 +208,7 @@ internal static class CodexSettingsStatusFormatter
         string credentialScope = BuildCredentialScope(credentialStatus);
 
         string? accountIdMasked = diagnosticContext.AuthMetadata?.AccountId is { } accountId
-            ? CodexAccountCandidateFactory.MaskAccountId(accountId)
+            ? CodexAccountIdMasker.MaskAccountId(accountId)
             : null;
 
         var accountProjection = BuildDiagnosticAccountAlignment(diagnosticContext);

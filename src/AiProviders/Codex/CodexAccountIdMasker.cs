@@ -1,6 +1,6 @@
 namespace ResourceRadar.AiProviders.Codex;
 
-internal static class CodexAccountCandidateFactory
+internal static class CodexAccountIdMasker
 {
     public static string? MaskAccountId(string? accountId)
     {
