@@ -167,16 +167,6 @@ internal sealed class DiskIoCollector : IDisposable
         }
 
         candidates.Add("_Total");
-
-        foreach (string instance in availableInstances ?? [])
-        {
-            string normalized = NormalizeSelectedInstance(instance);
-            if (normalized.Length > 0 && !candidates.Contains(normalized, StringComparer.OrdinalIgnoreCase))
-            {
-                candidates.Add(normalized);
-            }
-        }
-
         return candidates;
     }
 
