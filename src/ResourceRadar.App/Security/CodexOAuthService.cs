@@ -499,7 +499,7 @@ public sealed class CodexOAuthService : IDisposable
                 tokens.Remove("refresh_token");
             }
 
-            // id_token carries the user subject; read its claims and keep only account_id.
+            // id_token carries the account claims; read them and keep only account_id.
             string? accountId = null;
             if (!string.IsNullOrEmpty(idToken))
             {
@@ -563,10 +563,11 @@ public sealed class CodexOAuthService : IDisposable
             payload = payload.Replace('-', '+').Replace('_', '/');
             var jsonBytes = Convert.FromBase64String(payload);
             using var doc = JsonDocument.Parse(Encoding.UTF8.GetString(jsonBytes));
-            // The subject claim is used as the account id.
-            if (doc.RootElement.TryGetProperty("sub", out var subEl))
+            // The account id sits in the auth claim, apart from the user subject.
+            if (doc.RootElement.TryGetProperty("https://api.openai.com/auth", out var authEl)
+                && authEl.TryGetProperty("chatgpt_account_id", out var accountEl))
             {
-                return subEl.GetString();
+                return accountEl.GetString();
             }
 
             return null;

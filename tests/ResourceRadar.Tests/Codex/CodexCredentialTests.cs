@@ -117,7 +117,7 @@ public sealed class CodexCredentialTests : IDisposable
             {
                 access_token = "access-1",
                 refresh_token = "refresh-1",
-                id_token = CodexTestHome.Jwt(new { sub = "acct-9" }),
+                id_token = CodexTestHome.Jwt(new Dictionary<string, object> { ["sub"] = "user-9", ["https://api.openai.com/auth"] = new { chatgpt_account_id = "acct-9" } }),
                 token_type = "Bearer",
                 expires_in = 3600,
                 scope = "openid profile email offline_access api.connectors.read api.connectors.invoke",
@@ -139,10 +139,11 @@ public sealed class CodexCredentialTests : IDisposable
                     callbackAnswers.Add((await browserClient.GetAsync(callback + Uri.EscapeDataString(query["state"]!))).StatusCode);
                 });
             },
-            (accessToken, _, _) =>
+            (accessToken, refreshToken, idToken) =>
             {
                 savedAccessToken = accessToken;
-                return true;
+                return CodexOAuthService.WriteCredentialsFile(
+                    accessToken, refreshToken, idToken, _home.CodexRoot, File.Exists, File.ReadAllText, path => Directory.CreateDirectory(path), File.WriteAllText, () => DateTime.UtcNow);
             },
             TimeSpan.FromSeconds(20));
 
@@ -151,6 +152,7 @@ public sealed class CodexCredentialTests : IDisposable
 
         Assert.True(result.Success, result.ErrorMessage);
         Assert.Equal("access-1", savedAccessToken);
+        Assert.Equal("acct-9", (string?)System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(_home.AuthFilePath))!["tokens"]!["account_id"]);
         Assert.Equal(new[] { HttpStatusCode.BadRequest, HttpStatusCode.OK }, callbackAnswers);
         Assert.Contains("grant_type=authorization_code&code=code-1&", tokenRequest);
         var withoutScope = CodexOAuthService.CreateTokenExchangeResult(
