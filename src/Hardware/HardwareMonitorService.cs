@@ -307,7 +307,7 @@ namespace ResourceRadar
                 ? ResolveEffectiveGpuTemperatureUnavailableReason(
                     hardwareTelemetry.GpuTemperatureUnavailableReason,
                     selectedGpu.IsKnown)
-                : GpuTemperatureUnavailableReason.NoConfiguredGpuSelection;
+                : GpuTemperatureUnavailableReason.SourceSelectionRequired;
             var temperatureIdentityMatchesSelectedGpu =
                 hasConfiguredGpuSelection
                 && hardwareTelemetry.SelectedGpu.IsKnown

@@ -102,7 +102,6 @@ namespace ResourceRadar
         SharedProxyRestricted = 5,
         SourceSelectionRequired = 6,
         ProviderUnavailable = 7,
-        NoConfiguredGpuSelection = 8,
     }
 
     internal enum HardwareTelemetryRefreshReason

@@ -463,7 +463,7 @@ public sealed partial class HardwareMonitorService : IDisposable
 
             HardwareTemperatureSensorInventoryResultState state =
                 skipReason == HardwareReaderOperationSkipReason.InFlight
-                    ? HardwareTemperatureSensorInventoryResultState.Skipped
+                    ? HardwareTemperatureSensorInventoryResultState.InFlight
                     : HardwareTemperatureSensorInventoryResultState.Failed;
             return HardwareTemperatureSensorInventoryResult.WithState(
                 state,

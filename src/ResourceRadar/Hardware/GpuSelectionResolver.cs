@@ -130,6 +130,11 @@ internal static class GpuSelectionResolver
                 continue;
             }
 
+            if (!candidate.Identity.IsDiscrete && bestIdentity.IsDiscrete)
+            {
+                continue;
+            }
+
             if (string.Compare(candidate.Identity.StableId, bestIdentity.StableId, StringComparison.OrdinalIgnoreCase) < 0)
             {
                 bestIndex = i;

@@ -1990,7 +1990,7 @@ public sealed class HardwareReader : IDisposable
         return selection.SelectionMode == HardwareTemperatureSensorSelectionMode.Manual
             && selection.HasStableSensorKey
             && selection.CacheState == HardwareTemperatureSensorCacheState.Current
-            && selection.ManualFailureReason is HardwareTemperatureManualFailureReason.MissingCurrentValue or HardwareTemperatureManualFailureReason.InvalidValue
+            && selection.ManualFailureReason is HardwareTemperatureManualFailureReason.MissingValue or HardwareTemperatureManualFailureReason.InvalidValue
             && selection.ValueState is HardwareTemperatureSensorValueState.MissingValue or HardwareTemperatureSensorValueState.InvalidValue;
     }
 

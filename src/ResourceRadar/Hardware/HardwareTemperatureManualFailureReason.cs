@@ -19,5 +19,4 @@ internal enum HardwareTemperatureManualFailureReason
     MissingCacheState,
     HardwareClassMismatch,
     UnknownDomain,
-    MissingCurrentValue,
 }

@@ -8,5 +8,4 @@ internal enum HardwareTemperatureSensorInventoryResultState
     InFlight,
     TimedOut,
     Failed,
-    Skipped,
 }

@@ -405,7 +405,7 @@ public sealed partial class HardwareMonitorService : IDisposable
 
     private void RefreshGpuTaskManagerAdapterInfoIfNeeded(IReadOnlyCollection<GpuAdapterKey> visibleAdapters)
     {
-        if (visibleAdapters.Count <= 1)
+        if (visibleAdapters.Count == 0)
             return;
 
         var now = DateTime.UtcNow;

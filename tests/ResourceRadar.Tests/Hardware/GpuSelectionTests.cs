@@ -47,6 +47,10 @@ public sealed class GpuSelectionTests
         Assert.Equal(Discrete, GpuSelectionResolver.SelectPreferredGpuIdentity(
             [new(Integrated, float.NaN), new(Discrete, 0f)],
             dynamic));
+        var amdIntegrated = Integrated with { StableId = WindowsGpuAdapterId.Create(0x1002, 0x15BF, 0, 0, "AMD Radeon 780M", 0).Value };
+        Assert.Equal(Discrete, GpuSelectionResolver.SelectPreferredGpuIdentity(
+            [new(Discrete, 100f), new(amdIntegrated, 100f)],
+            dynamic));
 
         var pinned = HardwareSensorPreferences.Default with
         {

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Net.NetworkInformation;
+using System.Reflection;
 using ResourceRadar.Hardware;
 using Xunit;
 
@@ -41,10 +42,21 @@ public sealed class HardwareMonitorCycleTests : IDisposable
         Assert.False(snapshot.CpuUsageAvailable || snapshot.RamUsageAvailable || snapshot.DiskReadAvailable || snapshot.GpuAvailable);
         Assert.False(snapshot.CpuTemperatureAvailable || snapshot.GpuTemperatureAvailable);
         Assert.Equal(CpuTemperatureSource.Unavailable, snapshot.CpuTemperatureSource);
-        Assert.Equal(GpuTemperatureUnavailableReason.NoConfiguredGpuSelection, snapshot.GpuTemperatureUnavailableReason);
-        Assert.Equal(TemperatureUnavailableReason.NoSupportedSource, snapshot.GpuTemperatureMetadata.UnavailableReason);
+        Assert.Equal(GpuTemperatureUnavailableReason.SourceSelectionRequired, snapshot.GpuTemperatureUnavailableReason);
+        Assert.Equal(TemperatureUnavailableReason.SourceSelectionRequired, snapshot.GpuTemperatureMetadata.UnavailableReason);
         Assert.Equal(SelectedGpuIdentity.Empty, snapshot.SelectedGpu);
         Assert.Throws<ObjectDisposedException>(service.Start);
+    }
+
+    [Fact]
+    public void SensorListWhileTheReaderIsBusySaysARefreshIsRunning()
+    {
+        using var service = new HardwareMonitorService(intervalMs: 500, settingsService: new SettingsService(Path.Combine(_root, "settings.json")));
+        typeof(HardwareMonitorService).GetField("_hardwareReaderOperationInFlight", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(service, 1);
+
+        var options = ResourceRadar.SettingsUi.SettingsTemperatureSensorOptionsProvider.BuildCpuTemperatureOptions(service, null);
+
+        Assert.Equal("Temperature sensor refresh already in progress", Assert.Single(options).Display);
     }
 
     [Fact]

@@ -103,4 +103,29 @@ public sealed class TemperatureSourceSelectionTests
         Assert.Equal(HardwareTemperatureManualFailureReason.SensorMissing,
             HardwareTemperatureSensorSelection.CreateMissingManualSelection(HardwareTemperatureMetricKind.CpuTemperature, "rr-temp-v1|x").ManualFailureReason);
     }
+
+    [Fact]
+    public void ManualSensorKeepsItsLastValueThroughOneMissedRead()
+    {
+        using var reader = new HardwareReader();
+        HardwareTemperatureSensorSelection Read(bool hasValue) => HardwareTemperatureSensorSelection.CreateManual(
+            HardwareTemperatureMetricKind.CpuTemperature,
+            new HardwareTemperatureSensorIdentity(
+                HardwareTemperatureProviderKind.LibreHardwareMonitor, "Cpu", "/intelcpu/0", "Intel Core i7",
+                "/intelcpu/0", string.Empty, "/intelcpu/0/temperature/0", "CPU Package", "Temperature", string.Empty, 0),
+            HardwareTemperaturePhysicalDomain.CpuPackage,
+            TemperatureConfidence.High,
+            hasValue,
+            hasValue ? 61f : null,
+            DateTime.UtcNow,
+            HardwareTemperatureSensorCacheState.Current);
+        string key = Read(true).StableSensorKey;
+        HardwareReader.CpuManualTemperatureResolution Apply(bool hasValue) => reader.ApplyCpuManualTemperatureFreshnessGuard(
+            key, HardwareReader.ResolveCpuManualTemperatureSelection(key, [Read(hasValue)]), DateTime.UtcNow);
+
+        Assert.True(Apply(true).IsAvailable);
+        HardwareReader.CpuManualTemperatureResolution missed = Apply(false);
+        Assert.Equal((true, 61f), (missed.IsAvailable, missed.TemperatureC));
+        Assert.False(Apply(false).IsAvailable);
+    }
 }
