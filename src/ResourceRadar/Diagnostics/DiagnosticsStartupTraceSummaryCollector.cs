@@ -570,16 +570,15 @@ internal static class DiagnosticsStartupTraceSummaryCollector
 
     private static void ApplyClaudeMessage(StartupTraceSessionState state, string message)
     {
-        if (string.Equals(message, "ClaudeUsageService: started", StringComparison.Ordinal))
+        if (message.StartsWith("ClaudeUsageService: started", StringComparison.Ordinal))
         {
             state.ClaudeStartupState = "started";
         }
-        else if (string.Equals(message, "ClaudeUsageService: already started", StringComparison.Ordinal))
+        else if (message.StartsWith("ClaudeUsageService: already started", StringComparison.Ordinal))
         {
             state.ClaudeStartupState = "alreadyStarted";
         }
-        else if (string.Equals(
-                     message,
+        else if (message.StartsWith(
                      "ClaudeUsageService: no usable Claude credential or disabled, skipped",
                      StringComparison.Ordinal))
         {

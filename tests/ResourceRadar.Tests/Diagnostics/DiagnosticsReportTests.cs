@@ -1,5 +1,6 @@
 using System.IO;
 using ResourceRadar.Diagnostics;
+using ResourceRadar.Hardware;
 using Xunit;
 
 namespace ResourceRadar.Tests.Diagnostics;
@@ -128,14 +129,7 @@ public sealed class DiagnosticsReportTests : IDisposable
             "ToolbarWindow: shown (IsVisible=True)",
             "Startup guard passed.");
 
-        var text = new DiagnosticsSnapshotBuilder(_clock).BuildText(new DiagnosticsSnapshotBuilderInput
-        {
-            GeneratedAtUtc = GeneratedUtc,
-            AppEnvironment = new DiagnosticsAppEnvironmentProjectionInput
-            {
-                LocalData = DiagnosticsLocalDataProjection.Unknown with { StartupTraceSummary = summary },
-            },
-        }).Text;
+        var text = BuildReportText(DiagnosticsLocalDataProjection.Unknown with { StartupTraceSummary = summary });
 
         Assert.Contains("Startup Trace Summary Status: parsed", text);
         Assert.Contains("Startup Trace Latest Session Outcome: startupGuardPassed", text);
@@ -163,6 +157,47 @@ public sealed class DiagnosticsReportTests : IDisposable
         Assert.Equal("healthy", DiagnosticsLocalDataHealthClassifier.ResolveHealth("lastSaveSucceeded", localData));
     }
 
+    [Fact]
+    public void ClaudeStartLinesOfTheAppGiveTheClaudeStartupState()
+    {
+        foreach (var (line, state) in new[]
+        {
+            ("ClaudeUsageService: started (deferred)", "started"),
+            ("ClaudeUsageService: already started (deferred)", "alreadyStarted"),
+            ("ClaudeUsageService: no usable Claude credential or disabled, skipped (deferred)", "skipped"),
+        })
+        {
+            var localData = DiagnosticsLocalDataProjection.Unknown with { StartupTraceSummary = CollectStartupTrace("OnStartup: begin", line) };
+
+            Assert.Contains("Startup Trace Claude Startup State: " + state + "\n", BuildReportText(localData));
+        }
+    }
+
+    [Fact]
+    public void RejectedSensorCountsAgreeWithTheRejectsListedWhenNothingWasSelected()
+    {
+        static HardwareTemperatureDiagnosticsSensorSelection Rejected(params string[] names)
+        {
+            var selection = new HardwareTemperatureDiagnosticsSensorSelection { RejectedCandidateCount = names.Length };
+            selection.RejectedCandidates.AddRange(names.Select(name =>
+                new HardwareTemperatureDiagnosticsRejectedCandidate { Name = name, PhysicalDomain = "Unknown", RejectReason = "InvalidValue" }));
+            return selection;
+        }
+
+        var report = new HardwareTemperatureDiagnosticsReport { CapturedAtUtc = GeneratedUtc };
+        report.Lhm.CpuHardware.Add(new HardwareTemperatureDiagnosticsLhmCpuHardware { TemperatureSelection = Rejected("Core #1", "Core #2", "CPU Package") });
+        report.Lhm.GpuHardware.Add(new HardwareTemperatureDiagnosticsLhmGpuHardware { TemperatureSelection = Rejected("GPU Core", "GPU Hot Spot") });
+
+        var text = BuildReportText(DiagnosticsLocalDataProjection.Unknown with
+        {
+            HardwareTemperatureSummary = DiagnosticsHardwareTemperatureArtifactSummaryCollector.CollectFromReport(report, GeneratedUtc),
+        });
+
+        Assert.Contains("Hardware Temperature CPU Rejected Candidates: individualCore=Unknown=InvalidValue,individualCore=Unknown=InvalidValue,cpuPackage=Unknown=InvalidValue\n", text);
+        Assert.Contains("Hardware Temperature CPU Rejected Candidate Count Bucket: 2-5\n", text);
+        Assert.Contains("Hardware Temperature GPU Rejected Candidate Count Bucket: 2-5\n", text);
+    }
+
     private DiagnosticsStartupTraceSummary CollectStartupTrace(params string[] messages)
     {
         var traceRoot = Path.Combine(_root, "trace");
@@ -182,6 +217,15 @@ public sealed class DiagnosticsReportTests : IDisposable
         {
             GeneratedAtUtc = GeneratedUtc,
             AppEnvironment = new DiagnosticsAppEnvironmentProjectionInput { PreviousSessionExitState = previousSessionExitState },
+        }).Text;
+    }
+
+    private string BuildReportText(DiagnosticsLocalDataProjection localData)
+    {
+        return new DiagnosticsSnapshotBuilder(_clock).BuildText(new DiagnosticsSnapshotBuilderInput
+        {
+            GeneratedAtUtc = GeneratedUtc,
+            AppEnvironment = new DiagnosticsAppEnvironmentProjectionInput { LocalData = localData },
         }).Text;
     }
 }
