@@ -710,14 +710,16 @@ namespace ResourceRadar
             row.AppendChild(badge);
             row.AppendChild(texts);
             row.AppendChild(visibilityToggle);
-            return new DataTemplate { VisualTree = row };
+            var rowBorder = new FrameworkElementFactory(typeof(Border), "MetricRowBorder");
+            rowBorder.AppendChild(row);
+            return new DataTemplate { VisualTree = rowBorder };
         }
 
         private static DataTemplate CreateTemperatureSensorItemTemplate()
         {
             var row = new FrameworkElementFactory(typeof(StackPanel));
             row.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
-            foreach (var (path, width) in new[] { ("Label", 360.0), ("ValueDisplay", 100.0), ("StatusBadge", 120.0) })
+            foreach (var (path, width) in new[] { ("Label", 360.0), ("ValueDisplay", 100.0), ("StateDisplay", 120.0) })
             {
                 var text = new FrameworkElementFactory(typeof(TextBlock));
                 text.SetBinding(TextBlock.TextProperty, new Binding(path));
