@@ -293,13 +293,7 @@ namespace ResourceRadar.AiProviders
         NeedsRefresh = 2,
         NeedsSignIn = 3,
         NeedsAccountAlignment = 4,
-        NotSignedIn = 5,
-        SignInRequired = 6,
-        Expired = 7,
-        MissingScope = 8,
-        Disconnected = 9,
         NoLoginRequired = 10,
-        AccountSelectionRequired = 11,
     }
 }
 
@@ -825,12 +819,10 @@ namespace ResourceRadar.AiProviders.Codex
         Connected = 15,
         NotConnected = 16,
         ServiceDisabled = 17,
-        UnsupportedApiKeyMode = 18,
         TokenExpired = 19,
         TokenRejected = 20,
         RefreshTokenRejected = 21,
         AccountMismatch = 22,
-        AccountIdentityUnavailable = 23,
     }
 
     internal enum CodexSettingsStatusKind

@@ -194,10 +194,7 @@ namespace ResourceRadar
             CodexUseAutoButton.Visibility = presentation.ShowUseAutoButton
                 ? Visibility.Visible
                 : Visibility.Collapsed;
-            var showSignInButton = presentation.CredentialHealth is
-                CredentialHealthKind.SignInRequired or
-                CredentialHealthKind.AccountSelectionRequired or
-                CredentialHealthKind.Disconnected;
+            var showSignInButton = presentation.ShowSignInButton;
             CodexSignInButton.Visibility = showSignInButton
                 ? Visibility.Visible
                 : Visibility.Collapsed;

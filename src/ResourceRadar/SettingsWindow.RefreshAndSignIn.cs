@@ -200,6 +200,7 @@ public partial class SettingsWindow : Window
         var needsAccountAlignment = _lastCodexCredentialHealth == CredentialHealthKind.NeedsAccountAlignment
             || credentialStatus.Kind is CodexCredentialStatusKind.NeedsAccountAlignment or CodexCredentialStatusKind.MissingAccountId;
         var hasOfferableCredential = needsAccountAlignment
+            || CodexConnectionState.CanUseDetectedCredential(credentialStatus)
             || CodexConnectionState.CanUseSavedRefreshToken(credentialStatus);
         var isSignInRequired = _lastCodexCredentialHealth == CredentialHealthKind.NeedsSignIn || !hasOfferableCredential;
         var localNowUtc = GetCodexExplicitRefreshNowUtc();

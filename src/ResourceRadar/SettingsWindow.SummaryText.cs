@@ -277,9 +277,7 @@ public partial class SettingsWindow : Window
             operationVersion,
             !ShouldHideClaudeAccountTypeForPresentation(presentation));
         ClaudeUseAutoButton.Visibility = presentation.ShowUseAutoButton ? Visibility.Visible : Visibility.Collapsed;
-        var showSignInButton = presentation.CredentialHealth is CredentialHealthKind.NotSignedIn
-            or CredentialHealthKind.Expired
-            or CredentialHealthKind.MissingScope;
+        var showSignInButton = presentation.ShowSignInButton;
         ClaudeSignInButton.Visibility = showSignInButton ? Visibility.Visible : Visibility.Collapsed;
         ClaudeCliRequiredHint.Visibility = Visibility.Collapsed;
         if (showSignInButton)

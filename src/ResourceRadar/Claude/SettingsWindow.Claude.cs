@@ -144,7 +144,7 @@ public partial class SettingsWindow
 
     private static bool IsExplicitClaudeRecoveryOrigin(ClaudeRefreshOrigin origin)
     {
-        return origin is ClaudeRefreshOrigin.ExplicitRefreshButton or ClaudeRefreshOrigin.ExplicitConnectAttempt or ClaudeRefreshOrigin.BrowserlessRecovery;
+        return origin is ClaudeRefreshOrigin.UserInitiated or ClaudeRefreshOrigin.UseAuto or ClaudeRefreshOrigin.BrowserlessRecovery;
     }
 
     private async Task<bool> RecoverExpiredClaudeCredentialsFileWithBrowserlessProvisioningAsync(

@@ -94,6 +94,20 @@ public sealed class ClaudeProviderTests : IDisposable
     }
 
     [Fact]
+    public void UseAutoAfterLogOutCanGoOnWithAValidCredentialThatWasNeverRejected()
+    {
+        var provider = CreateProvider();
+        Assert.False(provider.CanClearRejectionsForChangedClaudeCodeCredential());
+
+        WriteCredentials(TimeSpan.FromHours(1), refreshToken: "sk-ant-ort01-r");
+        provider.InvalidateCredentialCache();
+
+        Assert.True(provider.CanClearRejectionsForChangedClaudeCodeCredential());
+        Assert.True(provider.TryClearRejectionsForChangedClaudeCodeCredential());
+        Assert.Equal(ClaudeCredentialStatusKind.ClaudeCodeTokenValid, provider.InspectStatus().Kind);
+    }
+
+    [Fact]
     public async Task TheRealClaudeCliIsDiscoveredOnPathAndReadsAuthStatus()
     {
         using var coordinator = new ClaudeCliDiscoveryCoordinator();

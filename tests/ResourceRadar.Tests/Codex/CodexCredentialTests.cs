@@ -4,6 +4,7 @@ using System.Net.Http;
 using System.Text;
 using System.Text.Json;
 using System.Web;
+using ResourceRadar.AiProviders;
 using ResourceRadar.AiProviders.Codex;
 using ResourceRadar.Security;
 using ResourceRadar.Tests.Diagnostics;
@@ -99,6 +100,26 @@ public sealed class CodexCredentialTests : IDisposable
         Assert.Equal(CodexCredentialStatusKind.OAuthTokenRejected, provider.InspectStatus().Kind);
         Assert.True(CodexConnectionState.CanUseSavedRefreshToken(provider.InspectStatus()));
         Assert.Null(provider.GetAccessToken());
+    }
+
+    [Fact]
+    public void SettingsPanelReadsTheStatesTheFormatterDerives()
+    {
+        var provider = new CodexCredentialProvider(_home.Root);
+        var noUsage = new CodexUsageSnapshot(0, 0, false);
+        File.WriteAllText(_home.AuthFilePath, "{\"auth_mode\":\"apikey\",\"OPENAI_API_KEY\":\"sk-proj-1\"}");
+        var apiKeyOnly = CodexRefreshPresentationBuilder.Build(provider.InspectStatus(), noUsage, serviceEnabled: true, null, null);
+        Assert.Equal("Disconnected", CodexRefreshPresentationBuilder.BuildSettingsStatusPresentation(apiKeyOnly).HeaderText);
+
+        _home.WriteAuth(DateTime.UtcNow.AddHours(1));
+        provider.InvalidateCache();
+        var runtime = new CodexAppServerAuthoritativeUsageState(
+            new CodexAppServerAuthoritativeAuthSnapshot(CodexAppServerAuthoritativeAuthSnapshotKind.ManagedChatGptMissingAccount, "chatgpt", null!, null!, "chatgpt"), null);
+        var noAccount = CodexRefreshPresentationBuilder.Build(
+            provider.InspectStatus(), noUsage, serviceEnabled: true, null, null,
+            diagnosticContext: new CodexSettingsDiagnosticContext { AuthoritativeUsageState = runtime });
+        Assert.Equal(CredentialHealthKind.NeedsAccountAlignment, noAccount.CredentialHealth);
+        Assert.True(noAccount.ShowSignInButton);
     }
 
     [Fact]

@@ -10,6 +10,4 @@ internal enum ClaudeRefreshOrigin
     BackgroundWatcher,
     BrowserlessRecovery,
     UseAuto,
-    ExplicitRefreshButton,
-    ExplicitConnectAttempt,
 }

@@ -94,7 +94,7 @@ internal static class CodexRefreshPresentationBuilder
                 return presentationState switch
                 {
                     CodexSettingsPresentationStateKind.AccountMismatch or
-                    CodexSettingsPresentationStateKind.AccountIdentityUnavailable =>
+                    CodexSettingsPresentationStateKind.AuthDetectedButRuntimeAccountMissing =>
                         CredentialHealthKind.NeedsAccountAlignment,
                     CodexSettingsPresentationStateKind.Connected =>
                         CredentialHealthKind.Healthy,
@@ -162,7 +162,7 @@ internal static class CodexRefreshPresentationBuilder
 
         if (state is CodexSettingsPresentationStateKind.NotConnected or
             CodexSettingsPresentationStateKind.ServiceDisabled or
-            CodexSettingsPresentationStateKind.UnsupportedApiKeyMode)
+            CodexSettingsPresentationStateKind.UnsupportedMode)
         {
             return DisconnectedHeaderText;
         }
@@ -230,7 +230,7 @@ internal static class CodexRefreshPresentationBuilder
         return presentationState is
             CodexSettingsPresentationStateKind.TokenExpired or
             CodexSettingsPresentationStateKind.AccountMismatch or
-            CodexSettingsPresentationStateKind.AccountIdentityUnavailable or
+            CodexSettingsPresentationStateKind.AuthDetectedButRuntimeAccountMissing or
             CodexSettingsPresentationStateKind.TokenRejected or
             CodexSettingsPresentationStateKind.RefreshTokenRejected;
     }
